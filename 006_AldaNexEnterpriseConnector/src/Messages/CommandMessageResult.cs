@@ -1,0 +1,11 @@
+namespace AldaNex.Enterprise.Connector.Messages {
+
+    /// <summary>
+    /// Result written into command replies; Ok is the default value, 0.
+    /// </summary>
+    public enum CommandMessageResult {
+        Ok,
+        Failed,
+        Error
+    }
+}

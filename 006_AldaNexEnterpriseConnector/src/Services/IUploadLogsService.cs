@@ -1,0 +1,8 @@
+namespace AldaNex.Enterprise.Connector.Services {
+    /// <summary>
+    /// R fixes the request type a given uploader accepts.
+    /// </summary>
+    public interface IUploadLogsService<R> where R : IUploadLogsServiceRequest {
+        bool Upload(R request);
+    }
+}

@@ -1,0 +1,29 @@
+using System;
+using AldaNex.Enterprise.Models;
+
+namespace AldaNex.Enterprise.Repositories
+{
+    public class SafeSyncUserAccountQueue : SafeQueue<SyncQueueEntry<string, SyncUserAccount>>, ISyncUserAccountQueue
+    {
+        public SafeSyncUserAccountQueue(long maxQueueSize)
+            : base(maxQueueSize)
+        {
+
+        }
+
+        /// <summary>
+        /// Rejects entries before they are queued: every operation needs an Entry, and all but
+        /// Delete and MissingDelete also need an Account.
+        /// </summary>
+        protected override void OnBeforeEnqueue(SyncQueueEntry<string, SyncUserAccount> item)
+        {
+            if (item.Entry == null)
+                throw new ArgumentOutOfRangeException("userItem", "Entry property must not be null");
+            if (item.Operation != SyncQueueOperation.MissingDelete && item.Operation != SyncQueueOperation.Delete)
+            {
+                if (item.Entry.Account == null)
+                    throw new ArgumentOutOfRangeException("userItem", string.Format("Entry must not contain a null account for operation {0}", item.Operation));
+            }
+        }
+    }
+}
