@@ -74,6 +74,8 @@ namespace AldaNex.Enterprise.DirectoryServices {
         /// </summary>
         public DirectoryService() { }
 
+        public DirectoryService(LdapConnectionConfiguration settings) : this(settings, 0, 0) { }
+
         public DirectoryService(LdapConnectionConfiguration ldapConnectionConfig, Int32 requestRetryCount, Int32 requestRetryDelay) {
             
             this._connection = new LdapConnectionManager(ldapConnectionConfig);

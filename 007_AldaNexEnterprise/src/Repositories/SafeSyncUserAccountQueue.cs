@@ -11,6 +11,11 @@ namespace AldaNex.Enterprise.Repositories
 
         }
 
+        public void Enqueue(string context, SyncUserAccount user, SyncQueueOperation operation)
+        {
+            Enqueue(new SyncQueueEntry<string, SyncUserAccount> { Context = context, Entry = user, Operation = operation });
+        }
+
         /// <summary>
         /// Rejects entries before they are queued: every operation needs an Entry, and all but
         /// Delete and MissingDelete also need an Account.

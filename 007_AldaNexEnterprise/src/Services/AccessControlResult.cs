@@ -1,5 +1,3 @@
-using AldaNex.Enterprise.AD;
-using AldaNex.Enterprise.ActiveDirectory;
 using System;
 using System.Collections.Generic;
 

@@ -3,7 +3,6 @@ using AldaNex.Enterprise.DirectoryServices;
 using AldaNex.Enterprise.Extensions;
 using AldaNex.Enterprise.Models;
 using AldaNex.Enterprise.Security.Principal;
-using AldaNex.Enterprise.Services.Resources;
 using AldaNex.Enterprise.Utils;
 using System;
 using System.Collections.Generic;

@@ -32,7 +32,7 @@ namespace AldaNex.Enterprise.Services
             DirectoryService directory,
             string domainNetBiosName
             )
-            : base(directory, domainNetBiosName, isLocalForest :false)
+            : base(directory, domainNetBiosName, IsLocalForest :false)
         {
             _logger.InfoFormat("Created: {0}", typeof(ActiveDirectoryAuthenticationService_DirectoryEntry).Name);
         }

@@ -15,6 +15,7 @@ using System.Linq;
 using System.Text;
 using System.Threading;
 using System.Diagnostics;
+using DirectoryServer = AldaNex.Enterprise.Models.DirectoryServer;
 
 #endregion
 
@@ -250,7 +251,7 @@ namespace AldaNex.Enterprise.Services {
 									if(ff != null) ff.Dispose();
 								}
 							}
-						}, exceptionHandler: null);
+						}, OnException: null);
 				}catch (Exception e) {
 					if(Failedones != null && forest!= null) {
 						Failedones.Add(forest.Name);
@@ -725,7 +726,7 @@ namespace AldaNex.Enterprise.Services {
 					// the class.
 					foreach(var m in props) {
 						try {
-							ActiveDirectoryDiscoveryService.SchemaStore.Add((m as ActiveDirectorySchemaProperty).SchemaGuid.ToString(), (m as ActiveDirectorySchemaProperty).Name);
+							SchemaStore.Add((m as ActiveDirectorySchemaProperty).SchemaGuid.ToString(), (m as ActiveDirectorySchemaProperty).Name);
 							lg(string.Format("{0} {4}Property - [ [{1}]=>[{2}] [{3}] ]", Environment.NewLine, forest.Name, adClass, examinAdProp(m), prefix));
 						}catch(Exception ae) {
 							lg(prefix + "Prop:" + ae.ToString());
@@ -919,7 +920,7 @@ namespace AldaNex.Enterprise.Services {
 			var defaultNamingContextDn = _directory.GetNamingContextDN(DirectoryServices.NamingContext.Default);
 			
 			var pageResults = _directory.LazyPageSearch(defaultNamingContextDn, 
-				filter: QueryComparison.GetCategory("organizationalUnit"), 
+				ldapFilter: QueryComparison.GetCategory("organizationalUnit"), 
 
 				scope: System.DirectoryServices.Protocols.SearchScope.Subtree,
 				attributes: new [] { "distinguishedName", "objectGUID", "objectSid" },

@@ -12,7 +12,7 @@ namespace AldaNex.Enterprise.Services
     using Contracts;
     using log4net;
 
-    public class ActiveDirectoryProvisioningService : IUserAccountProvisioningService
+    public class ActiveDirectoryProvisioningService : IProvisioningService
     {
         private static readonly ILog _logger = LogManager.GetLogger(typeof(ActiveDirectoryProvisioningService));
 

@@ -1,0 +1,7 @@
+namespace AldaNex.Enterprise.Repositories
+{
+    public interface IIdentifiable<T>
+    {
+        string Identifier { get; }
+    }
+}
