@@ -12,7 +12,6 @@ using ServiceStack.ServiceHost;
 using System.Reflection;
 using ServiceStack.Logging.Log4Net;
 using ServiceStack.WebHost.Endpoints.Formats;
-using AldaNex.Enterprise.Web.Templates;
 
 namespace AldaNex.Enterprise.Connector.Hosts
 {
