@@ -35,6 +35,7 @@ print_env() {
         LDAPBASE "$BASEDN" \
         LDAPSASL_MECH GSSAPI \
         LDAPSASL_NOCANON on \
+        LDAPTLS_CACERT "$DIR/private/tls/ca.pem" \
         KRB5_CONFIG "$KRB5CONF" \
         KRB5CCNAME "FILE:$CCACHE" \
         ADDC_HOST "$FQDN" \

@@ -1,7 +1,10 @@
 using System;
 using System.Linq;
+using System.Security.Cryptography.X509Certificates;
+using System.Text;
 using System.Threading;
 using System.Xml;
+using Newtonsoft.Json.Linq;
 
 namespace AldaNex.Enterprise.Extensions
 {
@@ -82,6 +85,51 @@ namespace AldaNex.Enterprise.Extensions
                 return uri.ToString();
             var query = uri.Query.TrimStart('?').Split('&').Select(pair => pair.Split('=')[0] + "=***");
             return uri.GetLeftPart(UriPartial.Path) + "?" + string.Join("&", query);
+        }
+
+        /// <summary>The first four characters and asterisks for the rest, for logs.</summary>
+        public static string Mask(this string value)
+        {
+            if (string.IsNullOrEmpty(value) || value.Length <= 4)
+                return new string('*', value == null ? 0 : value.Length);
+            return value.Substring(0, 4) + new string('*', value.Length - 4);
+        }
+
+        /// <summary>The token's text, or null for a missing or null token.</summary>
+        public static string ToSafeString(this JToken token)
+        {
+            return token == null || token.Type == JTokenType.Null ? null : token.ToString();
+        }
+
+        /// <summary>Type and message of the exception and of each inner exception, one line each.</summary>
+        public static string GetInnerExceptionDetails(this Exception exception)
+        {
+            var details = new StringBuilder();
+            for (var e = exception; e != null; e = e.InnerException)
+                details.AppendFormat("{0}: {1}\r\n", e.GetType().FullName, e.Message);
+            return details.ToString();
+        }
+
+        public static string CertificateDetails(this X509Certificate certificate)
+        {
+            if (certificate == null)
+                return "No certificate";
+            return string.Format("Subject: {0} | Issuer: {1} | Valid: {2} - {3} | Hash: {4}", certificate.Subject, certificate.Issuer,
+                certificate.GetEffectiveDateString(), certificate.GetExpirationDateString(), certificate.GetCertHashString());
+        }
+
+        public static string CertificateChainDetails(this X509Chain chain)
+        {
+            if (chain == null)
+                return "No chain";
+            var details = new StringBuilder();
+            foreach (var element in chain.ChainElements)
+            {
+                details.AppendLine(element.Certificate.CertificateDetails());
+                foreach (var status in element.ChainElementStatus)
+                    details.AppendLine("\t" + status.Status + ": " + status.StatusInformation);
+            }
+            return details.ToString();
         }
     }
 }

@@ -8,7 +8,7 @@ namespace AldaNex.Enterprise.Utils
         /// Compares only from the first "dc=" onward, ignoring case. A DN without "dc=" is compared
         /// whole.
         /// </summary>
-        public static bool DCMatch(string dn1, string dn2)
+        public static bool DCMatch(this string dn1, string dn2)
         {
             return Substring_DC(dn1).ToLower().Equals(Substring_DC(dn2).ToLower());
         }

@@ -28,7 +28,7 @@ namespace AldaNex.Enterprise.Utils
         /// The default filename "" means no file is written. The XML has no declaration and is
         /// indented with tabs.
         /// </summary>
-        public static string SerializeToXml(object obj, string filename = "", XmlWriter writeTo = null)
+        public static string SerializeToXml(this object obj, string filename = "", XmlWriter writeTo = null)
         {
             string data = filename;
             using (var ms = new MemoryStream())
@@ -53,7 +53,7 @@ namespace AldaNex.Enterprise.Utils
         /// <summary>
         /// Returns default(T) for a null or empty string without parsing anything.
         /// </summary>
-        public static T DeSerializeFromXml<T>(string stringData)
+        public static T DeSerializeFromXml<T>(this string stringData)
         {
             var resultObject = default(T);
             System.Xml.Serialization.XmlSerializer xs;
