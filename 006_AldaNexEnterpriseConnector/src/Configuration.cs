@@ -1,4 +1,3 @@
-using AldaNex.Enterprise.Connector.Utilities;
 using AldaNex.Enterprise.DirectoryServices;
 using AldaNex.Enterprise.Global;
 using AldaNex.Enterprise.Models;

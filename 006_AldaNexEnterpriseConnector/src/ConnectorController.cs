@@ -2,7 +2,7 @@ using log4net;
 using AldaNex.Enterprise.DirectoryServices;
 using AldaNex.Enterprise.Connector.Contracts;
 using AldaNex.Enterprise.Connector.Handlers;
-using AldaNex.Enterprise.Connector.Helpers;
+using static AldaNex.Enterprise.Connector.Helpers;
 using AldaNex.Enterprise.Connector.Properties;
 using AldaNex.Enterprise.Connector.Services;
 using AldaNex.Enterprise.Connector.Validators;

@@ -5,11 +5,7 @@ using AldaNex.Enterprise.Connector.Workers;
 using System.Threading;
 using AldaNex.Enterprise.Connector.Handlers;
 using System.DirectoryServices.Protocols;
-using AldaNex.Enterprise.Core.Extensions;
 using AldaNex.Enterprise.DirectoryServices;
-using AldaNex.Enterprise.ApiClient;
-using AldaNex.Enterprise.DirectoryServices.CustomRules;
-using DPContext = AldaNex.Enterprise.DirectoryServices.CustomRules.ProfileDomainContext<AldaNex.Enterprise.Models.ConnectorProfile, AldaNex.Enterprise.DirectoryServices.DirectoryService, AldaNex.Enterprise.DirectoryServices.CustomRules.ProvisionDirectoryConnectionState>;
 
 namespace AldaNex.Enterprise.Connector
 {

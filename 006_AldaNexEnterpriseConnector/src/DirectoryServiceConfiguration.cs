@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using AldaNex.Enterprise.Models;
 using AldaNex.Enterprise.DirectoryServices;
 using AldaNex.Enterprise.Connector.Properties;
-using AldaNex.Enterprise.Core.Extensions;
-using AldaNex.Enterprise.DirectoryServices.CustomRules;
 using AldaNex.Enterprise.Connector.Validators;
 using System.DirectoryServices.ActiveDirectory;
 using System.DirectoryServices.Protocols;
@@ -69,7 +67,7 @@ namespace AldaNex.Enterprise.Connector
             return GetHashCode(this);
         }
 
-        public DirectoryService CreateDirectoryService(string DnsDomainName, string ntDomainName, string[] dcWhiteList, bool useGlobalCatalog = false, string dcIP = null)
+        public DirectoryService CreateDirectoryService(string DnsDomainName = null, string ntDomainName = null, string[] dcWhiteList = null, bool useGlobalCatalog = false, string dcIP = null)
         {
 
             // A global catalog lookup needs a GC server. Otherwise a writeable domain controller

@@ -4,7 +4,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using AldaNex.Enterprise.Extensions;
-using AldaNex.Enterprise.Messages;
 
 namespace AldaNex.Enterprise.Connector
 {

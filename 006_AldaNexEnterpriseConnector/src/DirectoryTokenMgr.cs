@@ -1,4 +1,4 @@
-using AldaNex.Enterprise.Connector.Helpers;
+using static AldaNex.Enterprise.Connector.Helpers;
 using AldaNex.Enterprise.Global;
 using System;
 using System.Linq;

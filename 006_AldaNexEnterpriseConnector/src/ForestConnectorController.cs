@@ -20,7 +20,6 @@ using AldaNex.Enterprise.Connector.Workers;
 using AldaNex.Enterprise.Connector.Workers.ListenerWorker;
 using AldaNex.Enterprise.Connector.Workers.Processors;
 using AldaNex.Enterprise.Connector.Hosts;
-using AldaNex.Enterprise.ConnectorSettings;
 using AldaNex.Enterprise.Contracts;
 using AldaNex.Enterprise.DirectoryServices;
 using AldaNex.Enterprise.Extensions;
@@ -240,7 +239,7 @@ namespace AldaNex.Enterprise.Connector
         {
             try
             {
-                _logger.DebugFormat("DssoTranslateWindowsUserNameToDNUsingUpn: {0}", ConnectorAppSetting.DssoTranslateWindowsUserNameToDNUsingUpn);
+                _logger.DebugFormat("DssoTranslateWindowsUserNameToDNUsingUpn: {0}", Settings.Default.DssoTranslateWindowsUserNameToDNUsingUpn);
                InitializeSpecialDirectoryAttributes();
                 InitializeListener();
 

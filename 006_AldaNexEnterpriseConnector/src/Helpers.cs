@@ -1,15 +1,9 @@
 using AldaNex.Enterprise.Extensions;
-using AldaNex.Enterprise.Logging;
 using AldaNex.Enterprise.Models;
-using AldaNex.Enterprise.Utility;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using log4net;
-using AldaNex.Enterprise.Core;
-using AldaNex.Enterprise.Core.Extensions;
-using AldaNex.Enterprise.Exceptions;
-using AldaNex.Enterprise.Exceptions.ClientExceptions;
 using AldaNex.Enterprise.DirectoryServices;
 using System.Reflection;
 using System.IO;

@@ -1,4 +1,3 @@
-using AldaNex.Enterprise.Core;
 using AldaNex.Enterprise.Global;
 using AldaNex.Enterprise.Hosting;
 using AldaNex.Enterprise.Security;

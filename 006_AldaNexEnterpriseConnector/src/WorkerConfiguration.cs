@@ -4,10 +4,6 @@ using System.Linq;
 using AldaNex.Enterprise.Models;
 using AldaNex.Enterprise.Connector.Properties;
 using System.Security.Permissions;
-using AldaNex.Enterprise.Logging;
-using AldaNex.Enterprise.Core;
-using AldaNex.Enterprise.Core.Extensions;
-using AldaNex.Enterprise.DirectoryServices.CustomRules;
 
 namespace AldaNex.Enterprise.Connector
 {

@@ -3,7 +3,6 @@ namespace AldaNex.Enterprise.Connector.Handlers {
     using Models;
     using Contracts;
     using Messages;
-    using Core;
 
     public class AuthenticationCommandHandler : CommandHandler {
         private static readonly log4net.ILog _logger = log4net.LogManager.GetLogger(typeof(AuthenticationCommandHandler));

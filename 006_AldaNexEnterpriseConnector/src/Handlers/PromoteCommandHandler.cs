@@ -1,7 +1,6 @@
 namespace AldaNex.Enterprise.Connector.Handlers {
     using System;
     using System.Threading;
-    using Core;
     using Contracts;
     using Messages;
     using AldaNex.Enterprise.Hosting;

@@ -4,7 +4,6 @@ namespace AldaNex.Enterprise.Connector.Handlers {
     using Models;
     using Contracts;
     using Messages;
-    using Core;
     using AldaNex.Enterprise.Hosting;
 
     /// <summary>

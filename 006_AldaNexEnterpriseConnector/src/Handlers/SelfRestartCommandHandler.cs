@@ -3,7 +3,7 @@ using System.IO;
 using System.Threading;
 using log4net;
 using AldaNex.Enterprise.Connector.Contracts;
-using AldaNex.Enterprise.Connector.Helpers;
+using static AldaNex.Enterprise.Connector.Helpers;
 using AldaNex.Enterprise.Connector.Messages;
 using AldaNex.Enterprise.Connector.Validators;
 

@@ -10,7 +10,7 @@ using System.Security.Cryptography.X509Certificates;
 using System.Threading;
 using log4net;
 using AldaNex.Enterprise.Connector.Contracts;
-using AldaNex.Enterprise.Connector.Helpers;
+using static AldaNex.Enterprise.Connector.Helpers;
 using AldaNex.Enterprise.Connector.Messages;
 using AldaNex.Enterprise.Connector.Properties;
 using AldaNex.Enterprise.Connector.Validators;

@@ -3,7 +3,6 @@ namespace AldaNex.Enterprise.Connector.Handlers {
     using Models;
     using Contracts;
     using Messages;
-    using Core;
     using AldaNex.Enterprise.Hosting;
 
     public class UpdateUsersCommandHandler : CommandHandler {

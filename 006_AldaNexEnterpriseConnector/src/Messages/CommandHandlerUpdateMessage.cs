@@ -1,5 +1,4 @@
 using AldaNex.Enterprise.Connector.Handlers;
-using AldaNex.Enterprise.Core;
 using AldaNex.Enterprise.Models;
 using System.Collections.Generic;
 

@@ -170,6 +170,11 @@ namespace AldaNex.Enterprise.Connector.Messages
             }
         }
 
+        public void WriteLine(string command)
+        {
+            WriteLine("cmd", command);
+        }
+
         public string ReadCommand()
         {
             return ReadLine("cmd");

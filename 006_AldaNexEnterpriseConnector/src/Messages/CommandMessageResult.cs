@@ -8,4 +8,11 @@ namespace AldaNex.Enterprise.Connector.Messages {
         Failed,
         Error
     }
+
+    /// <summary>
+    /// Reason codes of failed command replies.
+    /// </summary>
+    public enum CommandMessageReasonCode {
+        InvalidRequest = 1
+    }
 }

@@ -1,5 +1,4 @@
 using AldaNex.Enterprise.Global;
-using AldaNex.Enterprise.Core;
 using Amazon.S3;
 using Newtonsoft.Json;
 using Amazon.S3.Model;

@@ -1,11 +1,9 @@
 using AldaNex.Enterprise.Connector.Contracts;
 using AldaNex.Enterprise.Connector.Extensions;
-using AldaNex.Enterprise.Connector.Helpers;
+using static AldaNex.Enterprise.Connector.Helpers;
 using AldaNex.Enterprise.Connector.Hosts;
 using AldaNex.Enterprise.Connector.Logging;
-using AldaNex.Enterprise.Connector.OIDC_Helpers;
 using AldaNex.Enterprise.Connector.Properties;
-using AldaNex.Enterprise.Connector.Utils;
 using AldaNex.Enterprise.Connector.Workers.ListenerWorker;
 using AldaNex.Enterprise.Contracts;
 using AldaNex.Enterprise.DirectoryServices;

@@ -242,7 +242,7 @@ namespace AldaNex.Enterprise.Connector.Services
             {
                 var user = new DigestUserAccount();
                 // Md5 is the default for records that carry no hash algorithm element.
-                user.Algorithm = AldaNexDigestBuilder.DigestAlgorithm.Md5;
+                user.Algorithm = AldaNexDigestBuilder.DigestAlgorithm.MD5;
 
                 
                 foreach (XmlNode prop in userNode.ChildNodes)
@@ -270,11 +270,11 @@ namespace AldaNex.Enterprise.Connector.Services
 
                             {
                                 case "sha1":
-                                    user.Algorithm = AldaNexDigestBuilder.DigestAlgorithm.Sha1; break;
+                                    user.Algorithm = AldaNexDigestBuilder.DigestAlgorithm.SHA1; break;
                                 case "md5":
-                                    user.Algorithm = AldaNexDigestBuilder.DigestAlgorithm.Md5; break;
+                                    user.Algorithm = AldaNexDigestBuilder.DigestAlgorithm.MD5; break;
                                 default:
-                                    user.Algorithm = AldaNexDigestBuilder.DigestAlgorithm.Sha1; break;
+                                    user.Algorithm = AldaNexDigestBuilder.DigestAlgorithm.SHA1; break;
                             }
                             break;
                     }

@@ -5,4 +5,10 @@ namespace AldaNex.Enterprise.Connector.Services {
     public interface IUploadLogsService<R> where R : IUploadLogsServiceRequest {
         bool Upload(R request);
     }
+
+    /// <summary>
+    /// Marks the request type of a log uploader.
+    /// </summary>
+    public interface IUploadLogsServiceRequest {
+    }
 }

@@ -414,13 +414,13 @@ namespace AldaNex.Enterprise.Connector.Workers
             {
                 var message = String.Format("Unable to receive directory change notification for directory partition [{0}] on directory server [{1}|{2}] due to error '{3}'", _searchRootDN, _directory.Connection.DomainName, _directory.Connection.ToUriAuthority(), e.Error.Message);
                 _eventService.Publish(ConnectorEventType.VisibleException, message);
-                _directoryHealth.ReportError(message, suppressEventTrigger:false);
+                _directoryHealth.ReportError(message, isSync:false);
             }
             else
             {
                 var message = String.Format("Directory Notification Error (NO EVENT SENT): [{0}]", e.Error.Message);
                 _logger.Debug(message);
-                _directoryHealth.ReportError(message, suppressEventTrigger:false);
+                _directoryHealth.ReportError(message, isSync:false);
             }
         }
 
@@ -464,7 +464,7 @@ namespace AldaNex.Enterprise.Connector.Workers
                     _directoryHealth.ADEventStatus.subscribed = false;
                     _directoryHealth.ADEventStatus.subscribeErrorCountRate++;
                     var message = String.Format("Unable to subscribe to directory change notifications for directory partition [{0}] on directory server [{1}|{2}] due to error '{3}'", _searchRootDN, _directory.Connection.DomainName, _directory.Connection.ToUriAuthority(), e.Message);
-                    _directoryHealth.ReportError(message, suppressEventTrigger:false);
+                    _directoryHealth.ReportError(message, isSync:false);
                     _logger.Error(String.Format("{0}. Will retry in {1} seconds...\r\n{2}", message, NextRetry.TotalSeconds, e));
                     if (rc <= 1)
                     {
@@ -562,7 +562,7 @@ namespace AldaNex.Enterprise.Connector.Workers
                     var message = String.Format("Unable to initialize worker [{0}] due to directory service error '{1}' => Administrative corrective action is required.", Name, e.Message);
                     _logger.Error(message, e);
                     _eventService.Publish(ConnectorEventType.VisibleException, message);
-                    _directoryHealth.ReportError(message, suppressEventTrigger:false);
+                    _directoryHealth.ReportError(message, isSync:false);
                     throw;
                 }
 

@@ -2,14 +2,11 @@ using System;
 using System.Linq;
 using System.Threading;
 using System.DirectoryServices.Protocols;
-using AldaNex.Enterprise.Logging;
 using AldaNex.Enterprise.Connector.Contracts;
 using AldaNex.Enterprise.DirectoryServices;
-using AldaNex.Enterprise.DirectoryServices.Contracts;
 using AldaNex.Enterprise.Connector.Properties;
 using AldaNex.Enterprise.Models;
 using AldaNex.Enterprise.Repositories;
-using AldaNex.Enterprise.Crypto;
 
 namespace AldaNex.Enterprise.Connector.Workers
 {

@@ -1,10 +1,8 @@
 using AldaNex.Enterprise.Connector.Contracts;
 using AldaNex.Enterprise.Contracts;
 using AldaNex.Enterprise.DirectoryServices;
-using AldaNex.Enterprise.Exceptions;
 using AldaNex.Enterprise.Extensions;
 using AldaNex.Enterprise.Hosting;
-using AldaNex.Enterprise.Lib;
 using System;
 using System.Collections.Generic;
 using System.Linq;

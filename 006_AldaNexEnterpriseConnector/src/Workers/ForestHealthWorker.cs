@@ -1,7 +1,6 @@
 using log4net;
 using AldaNex.Enterprise.Connector.Contracts;
 using AldaNex.Enterprise.Hosting;
-using AldaNex.Enterprise.Logging;
 using AldaNex.Enterprise.Models;
 using AldaNex.Enterprise.Models.Health;
 using AldaNex.Enterprise.Utils;
@@ -145,9 +144,9 @@ namespace AldaNex.Enterprise.Connector.Workers
             };
 
             report.Init(
-                profile: Forest.ActiveProfile,
-                workerWaitTimeout: LoopSignalTimeout,
-                lastSuccessfulPollTime: Forest.Worker_ForestDomainsPollWorker.LastTimeExeucted,
+                connectorProfile: Forest.ActiveProfile,
+                loopSignalTimeout: LoopSignalTimeout,
+                lastTimeExeucted: Forest.Worker_ForestDomainsPollWorker.LastTimeExeucted,
                 cloudConfigInfo: cloudConfigInfo,
                 serverInfo: _serverInfo);
 

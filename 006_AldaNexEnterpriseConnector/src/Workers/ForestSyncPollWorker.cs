@@ -1,8 +1,6 @@
 using log4net;
 using AldaNex.Enterprise.Connector.Contracts;
-using AldaNex.Enterprise.Exceptions;
 using AldaNex.Enterprise.Hosting;
-using AldaNex.Enterprise.Logging;
 using AldaNex.Enterprise.Models;
 using System;
 using System.Linq;

@@ -1,7 +1,5 @@
 using log4net;
-using AldaNex.Enterprise.Connector.Utils;
 using AldaNex.Enterprise.Connector.Workers.Processors;
-using AldaNex.Enterprise.Exceptions;
 using AldaNex.Enterprise.Hosting;
 using System;
 using System.Collections.Concurrent;

@@ -4,11 +4,9 @@ using System.Diagnostics.CodeAnalysis;
 using AldaNex.Enterprise.Connector.Contracts;
 using AldaNex.Enterprise.Connector.Handlers;
 using AldaNex.Enterprise.Connector.Messages;
-using AldaNex.Enterprise.Connector.Models;
 using AldaNex.Enterprise.Contracts;
 using AldaNex.Enterprise.Extensions;
 using AldaNex.Enterprise.Hosting;
-using AldaNex.Enterprise.Lib;
 using AldaNex.Enterprise.Utils;
 
 namespace AldaNex.Enterprise.Connector.Workers.ListenerWorker

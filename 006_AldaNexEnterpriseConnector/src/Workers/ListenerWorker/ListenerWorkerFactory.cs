@@ -1,6 +1,5 @@
 using AldaNex.Enterprise.Connector.Contracts;
 using AldaNex.Enterprise.Hosting;
-using AldaNex.Enterprise.SocketClient;
 
 namespace AldaNex.Enterprise.Connector.Workers.ListenerWorker
 {

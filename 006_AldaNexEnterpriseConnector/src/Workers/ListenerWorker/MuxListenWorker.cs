@@ -3,8 +3,8 @@ namespace AldaNex.Enterprise.Connector.Workers.ListenerWorker
     using System;
     using System.Linq;
     using Contracts;
-    using Extensions;
-    using Helpers;
+    using AldaNex.Enterprise.Extensions;
+    using static Helpers;
     using Hosting;
     using Messages;
     using Models;

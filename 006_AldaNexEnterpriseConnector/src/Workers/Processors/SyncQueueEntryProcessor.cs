@@ -14,7 +14,6 @@ using AldaNex.Enterprise.Connector.Contracts;
 using AldaNex.Enterprise.Contracts;
 using AldaNex.Enterprise.Services;
 using System.Text;
-using Microsoft.IdentityModel.Protocols;
 using AldaNex.Enterprise.Models;
 
 namespace AldaNex.Enterprise.Connector.Workers.Processors
