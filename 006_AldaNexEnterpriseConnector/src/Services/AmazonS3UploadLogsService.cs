@@ -196,12 +196,12 @@ namespace AldaNex.Enterprise.Connector.Services
             // Created but unused; the upload goes through PutObject below.
             TransferUtility transfer = new TransferUtility(client);
 
-            client.PutObject(new PutObjectRequest
+            client.PutObjectAsync(new PutObjectRequest
             {
                 BucketName = this._bucketName,
                 Key = request.TargetFileName,
                 FilePath = request.SourceFileName
-            });
+            }).GetAwaiter().GetResult();
 
             _logger.Debug("Uploading: " + request.SourceFileName + " - [COMPLETE]");
         }
