@@ -385,6 +385,7 @@ namespace AldaNex.Enterprise.Connector.Services
 									config.IdentityProvider.Base64SigningKey = signingKeySectionNode.GetNonEmptyInnerTextOrDefault(string.Empty);
 								}
 							}
+						}
 
 					
 
@@ -472,7 +473,6 @@ namespace AldaNex.Enterprise.Connector.Services
 							{
 								config.ForestService.ExcludeDomains.Add(excludeNode.InnerText);
 							}
-						}
 						}
 
 
