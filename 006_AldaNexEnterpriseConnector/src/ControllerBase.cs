@@ -115,6 +115,8 @@ namespace AldaNex.Enterprise.Connector
         /// </summary>
         public virtual void SwitchProfile(AldaNex.Enterprise.Models.ConnectorProfile profile)
         {
+            // The forest's active profile, Defined, is Production for a domain.
+            if (profile == ConnectorProfile.Defined) profile = ConnectorProfile.Production;
             if (profile != _activeProfile)
             {
                 // The stop event is signalled before the workers are destroyed, so they see
@@ -125,9 +127,9 @@ namespace AldaNex.Enterprise.Connector
 
                 _activeProfile = profile;
 
-                // Only the AldaNexSso profile recreates workers and clears the stop event. Any
+                // Only the Production profile recreates workers and clears the stop event. Any
                 // other profile leaves no workers and keeps the stop event set.
-                if (profile == ConnectorProfile.AldaNexSso)
+                if (profile == ConnectorProfile.Production)
                 {
                     _stopEvent.Reset();
 

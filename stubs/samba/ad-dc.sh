@@ -206,6 +206,9 @@ sd = SDUtils(db)
 sd.dacl_add_ace(base, "(OA;;CR;1131f6aa-9c07-11d1-f79f-00c04fc2dcd2;;%s)" % sid)
 for ou in ("Sales", "Engineering", "Disabled"):
     sd.dacl_add_ace("OU=%s,%s" % (ou, base), "(A;CI;GA;;;%s)" % sid)
+# The connector checks that it can read the Deleted Objects container.
+sd.update_aces_in_dacl("CN=Deleted Objects,%s" % base, add_aces=["(A;;LCRP;;;%s)" % sid],
+                       controls=["show_deleted:1", "sd_flags:1:%d" % security.SECINFO_DACL])
 PY
 }
 

@@ -221,9 +221,9 @@ namespace AldaNex.Enterprise.Connector.Services
 				var isPrimary = doc.SelectSingleNode("/configuration/is_primary");
 				if (isPrimary != null)
 				{
-					// "true" makes this connector PrimaryActive, "false" SecondaryPassive; any
+					// "true" makes this connector active (Defined), "false" standby (Logging); any
 					// other text throws and stops the parse.
-					config.Workers.Profile = Convert.ToBoolean(isPrimary.InnerText) ? ConnectorProfile.PrimaryActive : ConnectorProfile.SecondaryPassive;
+					config.Workers.Profile = Convert.ToBoolean(isPrimary.InnerText) ? ConnectorProfile.Defined : ConnectorProfile.Logging;
 				}
 
 				var provisioningEnabled = doc.SelectSingleNode("/configuration/provisioning_enabled");

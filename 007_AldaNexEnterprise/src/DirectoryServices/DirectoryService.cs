@@ -585,7 +585,8 @@ namespace AldaNex.Enterprise.DirectoryServices {
 
         public SearchResultEntry GetAttributes(String distinguishedName, params String[] attributes) {
 
-            var searchRequest = new SearchRequest(distinguishedName, QueryComparison.Default, SearchScope.Base, attributes);
+            // The RootDSE is the empty DN; libldap drops the requested attributes for a null one.
+            var searchRequest = new SearchRequest(distinguishedName ?? String.Empty, QueryComparison.Default, SearchScope.Base, attributes);
             var searchResults = this.GetResponse<SearchResponse>(searchRequest).Entries;
             // Throws if the search returned no entries or a null response.
             return searchResults[0];

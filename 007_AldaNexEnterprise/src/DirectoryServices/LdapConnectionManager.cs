@@ -781,6 +781,12 @@ namespace AldaNex.Enterprise.DirectoryServices
         }
 
         /// <summary>
+        /// libldap has no DC locator, Negotiate credentials or several session options; off Windows
+        /// the found server, the Kerberos ticket cache and libldap's defaults take their place.
+        /// </summary>
+        private static readonly bool IsWindows = Environment.OSVersion.Platform == PlatformID.Win32NT;
+
+        /// <summary>
         /// For a global catalog, a null server, or a missing IP, the identifier is serverless and
         /// the locator flags choose a server. The port is 3268 for a global catalog and 389
         /// otherwise. In that case the DomainServer is the given server, or null.
@@ -793,7 +799,8 @@ namespace AldaNex.Enterprise.DirectoryServices
             {
                 var port = isGlobal ? 3268 : 389;
                 _logger.DebugFormat("{0}: Creating Ldap Connection with port: [{1}]. IsGlobalCatalog: [{2}]", this.guid, port, isGlobal);
-                conn = new AldanexLdapConnection(new LdapDirectoryIdentifier((string)null, port));
+                conn = new AldanexLdapConnection(new LdapDirectoryIdentifier(IsWindows || server == null ? null : server.Name, port));
+                if (IsWindows)
                 conn.SessionOptions.LocatorFlag = this._config.LocatorFlags;
             }
             else
@@ -802,17 +809,22 @@ namespace AldaNex.Enterprise.DirectoryServices
                 _logger.DebugFormat("{0}: Creating Ldap Connection to Server: [{1}]", this.guid, ip);
                 conn = new AldanexLdapConnection(new LdapDirectoryIdentifier(ip));
             }
+            if (IsWindows)
             conn.Credential = this._config.Credential;
-            conn.SessionOptions.ReferralChasing = this._config.ReferralChasing;
+            // libldap chases all referrals or none; off Windows a partial choice means none.
+            conn.SessionOptions.ReferralChasing = IsWindows || this._config.ReferralChasing == ReferralChasingOptions.All ? this._config.ReferralChasing : ReferralChasingOptions.None;
             conn.AutoBind = true;
             conn.AuthType = AuthType.Negotiate;
             conn.SessionOptions.ProtocolVersion = 3;
+            if (IsWindows)
+            {
             conn.SessionOptions.AutoReconnect = true;
             conn.SessionOptions.RootDseCache = true;
             conn.SessionOptions.TcpKeepAlive = true;
             // Signing and sealing protect traffic under Negotiate authentication.
             conn.SessionOptions.Signing = true;
             conn.SessionOptions.Sealing = true;
+            }
             conn.Timeout = this._config.ConnectionTimeout;
             conn.DomainServer = server;
             _logger.DebugFormat("{1}: Created Ldap Connection: [{0}]", conn.ID, this.guid);
@@ -872,6 +884,10 @@ namespace AldaNex.Enterprise.DirectoryServices
                         _isServerWorkerCanceled = true;
                         // The worker catches ThreadAbortException and leaves its loop.
                         _serverWorkerThread.Abort();
+                    }
+                    catch (PlatformNotSupportedException)
+                    {
+                        // .NET cannot abort threads; the worker leaves its loop on the cancel flag.
                     }
                     finally
                     {
