@@ -15,11 +15,13 @@ namespace Security.Tests
     /// </summary>
     public sealed class ConnectorFixture : IDisposable
     {
-        public const string CloudUrl = "http://127.0.0.1:18080/";
+        /// <summary>CLOUD_PORT moves the cloud stand-in, so that several checkouts can run their tests at once.</summary>
+        public static readonly string CloudUrl = "http://127.0.0.1:" + (Environment.GetEnvironmentVariable("CLOUD_PORT") ?? "18080") + "/";
 
         public static readonly string Root = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "..", "..", "..", "..", ".."));
 
-        public static readonly string ConsoleFolder = Path.Combine(Root, "002_AldaNexEnterpriseConnectorConsol", "bin", "Debug", "net10.0");
+        /// <summary>A copy of the console's folder, with its token file and its settings pointed at CloudUrl.</summary>
+        public static readonly string ConsoleFolder = CopyConsole();
 
         public readonly HttpClient Http = new HttpClient { BaseAddress = new Uri(CloudUrl), Timeout = TimeSpan.FromSeconds(90) };
 
@@ -32,9 +34,24 @@ namespace Security.Tests
             _cloud = Start(Path.Combine(Root, "stubs", "cloud", "bin", "Debug", "net10.0"), "dotnet", "Cloud.dll --urls " + CloudUrl.TrimEnd('/'));
             WaitFor(() => Get("_control/connector") != null, "the cloud stand-in");
 
-            File.WriteAllText(Path.Combine(ConsoleFolder, "DirectoryToken.txt"), "test-directory-token");
             _console = Start(ConsoleFolder, Path.Combine(ConsoleFolder, "Console"), "");
             WaitFor(() => (bool?)Get("_control/connector")?["registered"] == true, "the connector's registration");
+        }
+
+        private static string CopyConsole()
+        {
+            var source = Path.Combine(Root, "002_AldaNexEnterpriseConnectorConsol", "bin", "Debug", "net10.0");
+            var folder = Path.Combine(Path.GetTempPath(), "console-" + Guid.NewGuid().ToString("N"));
+            foreach (var file in Directory.GetFiles(source, "*", SearchOption.AllDirectories))
+            {
+                var target = Path.Combine(folder, Path.GetRelativePath(source, file));
+                Directory.CreateDirectory(Path.GetDirectoryName(target));
+                File.Copy(file, target);
+            }
+            var config = Path.Combine(folder, "Console.exe.config");
+            File.WriteAllText(config, File.ReadAllText(config).Replace("http://127.0.0.1:18080/", CloudUrl).Replace("<value>18080</value>", "<value>" + new Uri(CloudUrl).Port + "</value>"));
+            File.WriteAllText(Path.Combine(folder, "DirectoryToken.txt"), "test-directory-token");
+            return folder;
         }
 
         public static Process Start(string folder, string file, string arguments)
@@ -88,6 +105,7 @@ namespace Security.Tests
                 if (process != null && !process.HasExited)
                     process.Kill(true);
             }
+            Directory.Delete(ConsoleFolder, true);
         }
     }
 
