@@ -75,7 +75,7 @@ namespace AldaNex.Enterprise.Connector.Workers
 
         public void StartSync(EventWaitHandle stopHandle, ISyncQueueEntryProcessor syncQueueEntryProcessor)
         {
-            Logger.InfoFormat("# {0} [Start] on {1}", Name, _directory.GetNamingContextDN(NamingContext.Configuration));
+            Logger.InfoFormat("# {0} [Start] on {1}", Name, _directory.GetNamingContextDN(NamingContext.Default));
             _mycnt = 0;
             _potentialUserCount = 0;
             var timer = Stopwatch.StartNew();
@@ -83,7 +83,7 @@ namespace AldaNex.Enterprise.Connector.Workers
             string searchRootDN = null;
             if (ValidateDirectoryServer(_directory))
             {
-                searchRootDN = _directory.GetNamingContextDN(NamingContext.Configuration);
+                searchRootDN = _directory.GetNamingContextDN(NamingContext.Default);
                 Logger.InfoFormat("# ValidateDirectoryServer and got [{0}] ", searchRootDN);
             }
 
@@ -178,7 +178,7 @@ namespace AldaNex.Enterprise.Connector.Workers
             timer.Stop();
 
             _directoryHealth.SyncStatus.timeTakenToPoll = timer.Elapsed;
-            Logger.InfoFormat("# {0} [Complete] | Elapsed Seconds: [{1}] on {2}", Name, timer.Elapsed.TotalSeconds, _directory.GetNamingContextDN(NamingContext.Configuration));
+            Logger.InfoFormat("# {0} [Complete] | Elapsed Seconds: [{1}] on {2}", Name, timer.Elapsed.TotalSeconds, _directory.GetNamingContextDN(NamingContext.Default));
         }
 
         /// <summary>
@@ -268,7 +268,7 @@ namespace AldaNex.Enterprise.Connector.Workers
                 try
                 {
                     if (_Managers == null || !_Managers.ContainsKey(account.Account.Manager))
-                        PopulateManagers(_directory.GetNamingContextDN(NamingContext.Configuration), account.Account.Manager);
+                        PopulateManagers(_directory.GetNamingContextDN(NamingContext.Default), account.Account.Manager);
                     account.Account.ManagerGuid= _Managers.ContainsKey(account.Account.Manager) ?
                         _Managers[account.Account.Manager] : "Unknown";
                 }
@@ -429,7 +429,7 @@ namespace AldaNex.Enterprise.Connector.Workers
                     var skip =
                         string.Format(
                             "Unable to process deleted users because the connector service account does not have access to the deleted objects container in naming context [{0}] for directory server [{1}|{2}].",
-                            _directory.GetNamingContextDN(NamingContext.Configuration),
+                            _directory.GetNamingContextDN(NamingContext.Default),
                             _directory.Connection.DomainName,
                             _directory.Connection.ToUriAuthority());
                     Logger.Warn(skip);
@@ -742,11 +742,11 @@ namespace AldaNex.Enterprise.Connector.Workers
         {
             Logger.InfoFormat("# Querying Directory Forest Groups [Start]");
 
-            // An empty root falls back to the configuration naming context; the constructor relies
+            // An empty root falls back to the default naming context; the constructor relies
             // on this.
             if (string.IsNullOrEmpty(searchRootDN))
             {
-                searchRootDN = _directory.GetNamingContextDN(NamingContext.Configuration);
+                searchRootDN = _directory.GetNamingContextDN(NamingContext.Default);
             }
 
             bool allSucceeded = false;
@@ -805,7 +805,7 @@ namespace AldaNex.Enterprise.Connector.Workers
         {
             try
             {
-                var statusReport = Helpers.StatusReport.Domains.FirstOrDefault(d => d.BaseDN == _directory.GetNamingContextDN(NamingContext.Configuration));
+                var statusReport = Helpers.StatusReport.Domains.FirstOrDefault(d => d.BaseDN == _directory.GetNamingContextDN(NamingContext.Default));
                 if (statusReport != null)
                 {
                     if (ex != null)
@@ -953,7 +953,7 @@ namespace AldaNex.Enterprise.Connector.Workers
             Logger.InfoFormat(
                             "{0}\r\n\t{1} has completed loopone\r\n{0}",
                             sep,
-                            _directory.GetNamingContextDN(NamingContext.Configuration));
+                            _directory.GetNamingContextDN(NamingContext.Default));
 
             //signal that we have completed successfully.
             stopHandle.Set();
@@ -973,7 +973,7 @@ namespace AldaNex.Enterprise.Connector.Workers
         {
             get
             {
-                string DName = _directory.GetNamingContextDN(NamingContext.Configuration);
+                string DName = _directory.GetNamingContextDN(NamingContext.Default);
 
                 bool isFGroup = _config.TargetUserContainers
                     .Where(ou => ou == ExtractDC(ou))

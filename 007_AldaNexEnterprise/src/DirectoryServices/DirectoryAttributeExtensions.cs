@@ -29,9 +29,10 @@ namespace AldaNex.Enterprise.DirectoryServices
 			return Bytes(attribute).Select(b => new Guid(b)).ToArray();
 		}
 
+		/// <summary>One SID per value; off Windows, where .NET has no SecurityIdentifier, each is null.</summary>
 		public static SecurityIdentifier[] ToSidArray(this DirectoryAttribute attribute)
 		{
-			return Bytes(attribute).Select(b => new SecurityIdentifier(b, 0)).ToArray();
+			return Bytes(attribute).Select(b => Environment.OSVersion.Platform == PlatformID.Win32NT ? new SecurityIdentifier(b, 0) : null).ToArray();
 		}
 
 		public static HashSet<string> ToStringHashSet(this DirectoryAttribute attribute)

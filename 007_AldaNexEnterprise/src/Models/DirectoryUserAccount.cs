@@ -409,7 +409,7 @@ namespace AldaNex.Enterprise.Models
             }
 
             var objSid = allAttributes.GetObjectSid();
-            if (objSid != null)
+            if (objSid is object)
             {
                 attrs["objectSid"] = CreateValueSet(objSid.Value);
             }
@@ -446,7 +446,7 @@ namespace AldaNex.Enterprise.Models
             }
 
             var objSid = searchResult.GetObjectSid();
-            if (objSid != null)
+            if (objSid is object)
             {
                 attrs["objectSid"] = CreateValueSet(objSid.Value);
             }

@@ -56,7 +56,7 @@ namespace AldaNex.Enterprise.Models
         /// </summary>
         public void Clean()
         {
-            if (this.ObjectSid != null) this.ObjectSid = null;
+            if (this.ObjectSid is object) this.ObjectSid = null;
             if (this.MemberOf != null)
             {
                 this.MemberOf.Clear();

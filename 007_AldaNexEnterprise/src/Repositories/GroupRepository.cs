@@ -75,7 +75,7 @@ namespace AldaNex.Enterprise.Repositories
         {
             lock (_lock)
             {
-                group = _groups.Values.FirstOrDefault(g => g.ObjectSid != null && g.ObjectSid.Value.EndsWith("-" + primaryGroupId, StringComparison.Ordinal));
+                group = _groups.Values.FirstOrDefault(g => g.ObjectSid is object && g.ObjectSid.Value.EndsWith("-" + primaryGroupId, StringComparison.Ordinal));
                 group = group == null ? null : group.Copy();
                 return group != null;
             }

@@ -221,7 +221,7 @@ namespace AldaNex.Enterprise.Connector.Workers.Processors
 				_logger.WarnFormat("Unable to process {0} because the user is null", queueEntry);
 				_syncUserHealth.ReportWarning("Unable to process because the user is null");
 			}
-			else if (queueEntry.Operation != SyncQueueOperation.InvalidDnDelete && queueEntry.Operation != SyncQueueOperation.MissingDelete && queueEntry.Entry.Account == null)
+			else if (queueEntry.Operation != SyncQueueOperation.Delete && queueEntry.Operation != SyncQueueOperation.InvalidDnDelete && queueEntry.Operation != SyncQueueOperation.MissingDelete && queueEntry.Entry.Account == null)
 			{
 				_logger.WarnFormat("Unable to process {0} because the user account is null", queueEntry);
 				_syncUserHealth.ReportWarning("Unable to process because the user account is null", queueEntry.Entry);
