@@ -25,13 +25,18 @@ namespace Security.Tests
 
         public readonly HttpClient Http = new HttpClient { BaseAddress = new Uri(CloudUrl), Timeout = TimeSpan.FromSeconds(90) };
 
+        /// <summary>The configuration the cloud stand-in serves: a copy of its configuration.xml, which a test may rewrite and then send reload_config.</summary>
+        public readonly string ConfigFile = Path.Combine(Path.GetTempPath(), "cloud-configuration-" + Guid.NewGuid().ToString("N") + ".xml");
+
         private readonly Process _cloud;
         private readonly Process _console;
 
         public ConnectorFixture()
         {
             Assert.False(string.IsNullOrEmpty(Environment.GetEnvironmentVariable("LDAPURI")), "run the tests through test.sh, which starts the Samba DC");
-            _cloud = Start(Path.Combine(Root, "stubs", "cloud", "bin", "Debug", "net10.0"), "dotnet", "Cloud.dll --urls " + CloudUrl.TrimEnd('/'));
+            var cloud = Path.Combine(Root, "stubs", "cloud", "bin", "Debug", "net10.0");
+            File.Copy(Path.Combine(cloud, "configuration.xml"), ConfigFile);
+            _cloud = Start(cloud, "dotnet", "Cloud.dll --urls " + CloudUrl.TrimEnd('/') + " --ConfigFile " + ConfigFile);
             WaitFor(() => Get("_control/connector") != null, "the cloud stand-in");
 
             _console = Start(ConsoleFolder, Path.Combine(ConsoleFolder, "Console"), "");
@@ -106,6 +111,7 @@ namespace Security.Tests
                     process.Kill(true);
             }
             Directory.Delete(ConsoleFolder, true);
+            File.Delete(ConfigFile);
         }
     }
 
