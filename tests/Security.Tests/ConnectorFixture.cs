@@ -54,7 +54,9 @@ namespace Security.Tests
                 File.Copy(file, target);
             }
             var config = Path.Combine(folder, "Console.exe.config");
-            File.WriteAllText(config, File.ReadAllText(config).Replace("http://127.0.0.1:18080/", CloudUrl).Replace("<value>18080</value>", "<value>" + new Uri(CloudUrl).Port + "</value>"));
+            File.WriteAllText(config, File.ReadAllText(config).Replace("http://127.0.0.1:18080/", CloudUrl).Replace("<value>18080</value>", "<value>" + new Uri(CloudUrl).Port + "</value>")
+                // DirSync change tracking polls every 2 s instead of 30 s.
+                .Replace("<setting name=\"ChangeNotificationPollInterval\" serializeAs=\"String\">\n        <value>00:00:30</value>", "<setting name=\"ChangeNotificationPollInterval\" serializeAs=\"String\">\n        <value>00:00:02</value>"));
             File.WriteAllText(Path.Combine(folder, "DirectoryToken.txt"), "test-directory-token");
             return folder;
         }
