@@ -154,6 +154,12 @@ if add:
     m["servicePrincipalName"] = ldb.MessageElement(add, ldb.FLAG_MOD_ADD, "servicePrincipalName")
     db.modify(m)
 
+# Password changes may follow each other at once (the tests change a password more than once a day).
+if str(db.search(base=base, scope=ldb.SCOPE_BASE, attrs=["minPwdAge"])[0]["minPwdAge"][0], "utf-8") != "0":
+    m = ldb.Message(ldb.Dn(db, base))
+    m["minPwdAge"] = ldb.MessageElement("0", ldb.FLAG_MOD_REPLACE, "minPwdAge")
+    db.modify(m)
+
 for ou in ("Sales", "Engineering", "Disabled"):
     dn = "OU=%s,%s" % (ou, base)
     if not db.search(base=base, scope=ldb.SCOPE_ONELEVEL, expression="(distinguishedName=%s)" % dn):
