@@ -28,6 +28,9 @@ namespace Security.Tests
         /// <summary>The configuration the cloud stand-in serves: a copy of its configuration.xml, which a test may rewrite and then send reload_config.</summary>
         public readonly string ConfigFile = Path.Combine(Path.GetTempPath(), "cloud-configuration-" + Guid.NewGuid().ToString("N") + ".xml");
 
+        /// <summary>The cloud stand-in's self-signed https certificate; the console trusts it as its only root (SSL_CERT_FILE, which .NET reads on Linux).</summary>
+        public static readonly string CertFile = Path.Combine(Path.GetTempPath(), "cloud-cert-" + Guid.NewGuid().ToString("N") + ".crt");
+
         private readonly Process _cloud;
         private readonly Process _console;
 
@@ -36,7 +39,7 @@ namespace Security.Tests
             Assert.False(string.IsNullOrEmpty(Environment.GetEnvironmentVariable("LDAPURI")), "run the tests through test.sh, which starts the Samba DC");
             var cloud = Path.Combine(Root, "stubs", "cloud", "bin", "Debug", "net10.0");
             File.Copy(Path.Combine(cloud, "configuration.xml"), ConfigFile);
-            _cloud = Start(cloud, "dotnet", "Cloud.dll --urls " + CloudUrl.TrimEnd('/') + " --ConfigFile " + ConfigFile);
+            _cloud = Start(cloud, "dotnet", "Cloud.dll --urls " + CloudUrl.TrimEnd('/') + " --ConfigFile " + ConfigFile + " --CertFile " + CertFile);
             WaitFor(() => Get("_control/connector") != null, "the cloud stand-in");
 
             _console = Start(ConsoleFolder, Path.Combine(ConsoleFolder, "Console"), "");
@@ -67,7 +70,8 @@ namespace Security.Tests
                 RedirectStandardInput = true,
                 RedirectStandardOutput = true,
                 RedirectStandardError = true,
-                UseShellExecute = false
+                UseShellExecute = false,
+                Environment = { ["SSL_CERT_FILE"] = CertFile }
             };
             var process = Process.Start(info);
             process.OutputDataReceived += (s, e) => { };
@@ -112,6 +116,7 @@ namespace Security.Tests
             }
             Directory.Delete(ConsoleFolder, true);
             File.Delete(ConfigFile);
+            File.Delete(CertFile);
         }
     }
 

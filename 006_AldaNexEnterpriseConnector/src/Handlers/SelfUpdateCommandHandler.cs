@@ -291,7 +291,7 @@ namespace AldaNex.Enterprise.Connector.Handlers
                 // 60,000 ms, i.e. one minute, to obtain the response.
                 request.Timeout = 1000*60;
                 request.KeepAlive = true;
-                var iwProxy = WebProxy.GetDefaultProxy();
+                var iwProxy = WebRequest.GetSystemWebProxy();
                 if (iwProxy != null)
                 {
                     iwProxy.Credentials = CredentialCache.DefaultNetworkCredentials;
