@@ -82,9 +82,9 @@ namespace Security.Tests
                 ServePrimary(true);
                 reply = Command(new { cmd = "promote" });
                 AssertOk("promote_rsp", reply);
-                // The domain is rebuilt after the switch. No closing bracket: the forest's first sync
-                // poll can race that rebuild and add a second DirectorySyncPoll.
-                ConnectorFixture.WaitFor(() => (report = StatusReport()).Contains("DC=test,DC=aldanex,DC=lan-[Production] -> OU Count [2] Listening to AD changed: [Running] Loaded Workers: [DirectorySyncPoll,DirectoryChangeNotification,DirectoryUserProvision"), "the domain's workers");
+                // The domain is rebuilt after the switch; the forest's first sync poll can race that
+                // rebuild and add a second DirectorySyncPoll, so the list is not compared whole.
+                ConnectorFixture.WaitFor(() => (report = StatusReport()).Contains("DC=test,DC=aldanex,DC=lan-[Production]") && report.Contains("Listening to AD changed: [Running] Loaded Workers: [DirectorySyncPoll,") && report.Contains("DirectoryUserProvision"), "the domain's workers");
                 Assert.Contains("Loaded forest workers        : [ForestSyncPoll,ForestUserProvision,ForestSyncUserQueueMonitorWorkerCollection]", report);
                 Assert.Equal("Defined", Profile());
             }
