@@ -24,7 +24,9 @@ namespace AldaNex.Enterprise.Connector.UpdateProxy
             string path = UPDATER_NAME;
             Logger.Info(string.Format("Running process: [{0}]", path));
             using (var p = new Process()) {
-                p.StartInfo = new ProcessStartInfo(path);
+                // Mono starts a .exe by name only when it has the exec bit, which an unzipped update
+                // lacks; handed to mono, it runs without.
+                p.StartInfo = Type.GetType("Mono.Runtime") != null ? new ProcessStartInfo("mono", path) : new ProcessStartInfo(path);
                 p.StartInfo.CreateNoWindow = true;
                 p.StartInfo.ErrorDialog = false;
                 p.StartInfo.RedirectStandardError = true;

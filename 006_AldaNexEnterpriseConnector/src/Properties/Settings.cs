@@ -13,6 +13,7 @@ namespace AldaNex.Enterprise.Connector.Properties
     /// ConnectorService.exe.config); a setting missing there takes the default given here.
     /// Public because the console (002) reads it as well.
     /// </summary>
+    [SettingsProvider(typeof(AppDomainSettingsProvider))]
     public sealed partial class Settings : ApplicationSettingsBase
     {
         private static Settings defaultInstance = (Settings)Synchronized(new Settings());
@@ -252,5 +253,40 @@ namespace AldaNex.Enterprise.Connector.Properties
 
         [ApplicationScopedSetting, DefaultSettingValue("00:01:00")]
         public TimeSpan WorkerDirectoryConnectRetryTimeout { get { return (TimeSpan)this["WorkerDirectoryConnectRetryTimeout"]; } }
+    }
+
+    /// <summary>
+    /// Reads the section from the configuration file of the AppDomain the connector runs in, as
+    /// .NET Framework does. Mono's own provider reads the entry assembly's .config instead, and
+    /// the domain that the service (005) creates has no entry assembly, so there the connector
+    /// would get only the defaults.
+    /// </summary>
+    public sealed class AppDomainSettingsProvider : SettingsProvider
+    {
+        public override string ApplicationName { get; set; }
+
+        public override void Initialize(string name, NameValueCollection config)
+        {
+            base.Initialize(name ?? nameof(AppDomainSettingsProvider), config);
+        }
+
+        public override SettingsPropertyValueCollection GetPropertyValues(SettingsContext context, SettingsPropertyCollection collection)
+        {
+            var section = ConfigurationManager.GetSection("applicationSettings/" + typeof(Settings).FullName) as ClientSettingsSection;
+            var values = new SettingsPropertyValueCollection();
+            foreach (SettingsProperty property in collection)
+            {
+                var value = new SettingsPropertyValue(property);
+                var element = section?.Settings.Get(property.Name);
+                if (element != null)
+                    value.SerializedValue = element.SerializeAs == SettingsSerializeAs.Xml ? element.Value.ValueXml.InnerXml : element.Value.ValueXml.InnerText;
+                values.Add(value);
+            }
+            return values;
+        }
+
+        public override void SetPropertyValues(SettingsContext context, SettingsPropertyValueCollection collection)
+        {
+        }
     }
 }

@@ -594,7 +594,7 @@ namespace AldaNex.Enterprise.Connector.Service.Updater
             get { return filesWritten; }
         }
 
-        const string SERVICE_NAME = "ConnectorService.exe";
+        const string SERVICE_NAME = "AldaNex Active Directory Connector";
         private ServiceController controller;
         /// <summary>
         /// Fixed when the object is built, so Run, Revert and cleanup all point to the same backup
