@@ -4,10 +4,13 @@
 // controls a service that mono-service runs (Debian mono-4.0-service):
 //  - a service named N runs with the lock file /tmp/N.lock, spaces in N written as '_'
 //    (mono-service -l:/tmp/AldaNex_Active_Directory_Connector.lock -d:DIR DIR/ConnectorService.exe);
-//  - Status is Running while that lock file names a live mono-service process, else Stopped
-//    (mono-service writes it before OnStart and deletes it after OnStop);
+//  - Status is Running while that lock file names a live mono-service process (mono-service writes
+//    it before OnStart and deletes it after OnStop), StopPending while the process last seen
+//    there is still exiting, else Stopped;
 //  - Stop sends SIGTERM, which mono-service turns into OnStop;
-//  - Start runs mono-service again with the arguments it had when this object last saw it running.
+//  - Start runs mono-service again with the arguments it had when this object last saw it running,
+//    after removing a lock file that a service which died left behind (mono-service deletes it
+//    only on a clean exit, and refuses to start while it exists).
 // There are no display names under mono-service, so DisplayName is the service name.
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -30,6 +33,7 @@ namespace System.ServiceProcess
     {
         private const string LockFolder = "/tmp";
         private string[] _arguments;
+        private int _pid;
 
         public ServiceController(string name)
         {
@@ -42,7 +46,8 @@ namespace System.ServiceProcess
 
         private string LockFile => Path.Combine(LockFolder, ServiceName.Replace(' ', '_') + ".lock");
 
-        public ServiceControllerStatus Status => ServicePid() > 0 ? ServiceControllerStatus.Running : ServiceControllerStatus.Stopped;
+        public ServiceControllerStatus Status => ServicePid() > 0 ? ServiceControllerStatus.Running
+            : _pid > 0 && kill(_pid, 0) == 0 ? ServiceControllerStatus.StopPending : ServiceControllerStatus.Stopped;
 
         public static ServiceController[] GetServices()
         {
@@ -64,6 +69,8 @@ namespace System.ServiceProcess
         {
             if (_arguments == null)
                 throw new InvalidOperationException($"Cannot start service {ServiceName}: it has not been seen running under mono-service");
+            if (ServicePid() == 0)
+                File.Delete(LockFile);
             using (var p = Process.Start(new ProcessStartInfo("mono-service", string.Join(" ", _arguments)) { UseShellExecute = false }))
                 p.WaitForExit();
         }
@@ -84,7 +91,7 @@ namespace System.ServiceProcess
             }
         }
 
-        /// <summary>The pid in the lock file when it is a live mono-service process, else 0; remembers that process's arguments for Start.</summary>
+        /// <summary>The pid in the lock file when it is a live mono-service process, else 0; remembers that process and its arguments.</summary>
         private int ServicePid()
         {
             try
@@ -95,7 +102,7 @@ namespace System.ServiceProcess
                 if (runner < 0)
                     return 0;
                 _arguments = argv.Skip(runner + 1).ToArray();
-                return pid;
+                return _pid = pid;
             }
             catch (Exception e) when (e is IOException || e is FormatException || e is UnauthorizedAccessException)
             {
