@@ -12,7 +12,6 @@
 //    after removing a lock file that a service which died left behind (mono-service deletes it
 //    only on a clean exit, and refuses to start while it exists).
 // There are no display names under mono-service, so DisplayName is the service name.
-using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -96,7 +95,8 @@ namespace System.ServiceProcess
         {
             try
             {
-                var pid = int.Parse(File.ReadAllText(LockFile).Trim());
+                if (!int.TryParse(File.ReadAllText(LockFile).Trim(), out var pid))
+                    return 0;
                 var argv = File.ReadAllText($"/proc/{pid}/cmdline").Split(new[] { '\0' }, StringSplitOptions.RemoveEmptyEntries);
                 var runner = Array.FindIndex(argv, a => Path.GetFileName(a) == "mono-service.exe");
                 if (runner < 0)
@@ -104,7 +104,7 @@ namespace System.ServiceProcess
                 _arguments = argv.Skip(runner + 1).ToArray();
                 return _pid = pid;
             }
-            catch (Exception e) when (e is IOException || e is FormatException || e is UnauthorizedAccessException)
+            catch (Exception e) when (e is IOException || e is UnauthorizedAccessException)
             {
                 return 0;
             }
