@@ -93,11 +93,11 @@ namespace Service.Tests
         [Fact]
         public void With_no_update_folder_nothing_runs_and_the_service_keeps_running()
         {
-            Assert.Null(AldaNex.Enterprise.Connector.UpdateProxy.UpdaterStarter.FindLatestUpdate());
             var install = ServiceHost.NewInstall();
             try
             {
                 var sid = ServiceHost.StartService(install);
+                Assert.Null(AldaNex.Enterprise.Connector.UpdateProxy.UpdaterStarter.FindLatestUpdate());
                 var files = Directory.GetFiles(install).OrderBy(f => f).Select(f => f + File.GetLastWriteTimeUtc(f).Ticks).ToArray();
 
                 Assert.Equal(0, ServiceHost.Run("mono", ServiceHost.UpdaterExe, install));
