@@ -14,12 +14,12 @@ using Xunit;
 namespace Service.Tests
 {
     /// <summary>
-    /// The cloud stand-in on CLOUD_PORT + 2 (the console tests use CLOUD_PORT and its https port),
+    /// The cloud stand-in on CLOUD_PORT + 10 (the console tests use CLOUD_PORT to CLOUD_PORT + 3),
     /// and install folders of the service (005's build output) run by mono-service.
     /// </summary>
     public sealed class ServiceHost : IDisposable
     {
-        public static readonly int Port = int.Parse(Environment.GetEnvironmentVariable("CLOUD_PORT") ?? "18080") + 2;
+        public static readonly int Port = int.Parse(Environment.GetEnvironmentVariable("CLOUD_PORT") ?? "18080") + 10;
         public static readonly string Url = "http://127.0.0.1:" + Port + "/";
         public static readonly string Root = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..", ".."));
         public static readonly string Current = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "AldaNex, Inc", "Current");
