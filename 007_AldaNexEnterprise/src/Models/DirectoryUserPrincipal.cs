@@ -64,8 +64,7 @@ namespace AldaNex.Enterprise.Models
             if (resultEntry.Attributes.Contains("objectGUID"))
                 ret.ObjectGuid = resultEntry.Attributes["objectGUID"].ToGuidArray().First();
 
-            // SecurityIdentifier is Windows-only in .NET; off Windows the SID is left unset.
-            if (resultEntry.Attributes.Contains("objectSid") && Environment.OSVersion.Platform == PlatformID.Win32NT)
+            if (resultEntry.Attributes.Contains("objectSid"))
                 ret.ObjectSid = resultEntry.Attributes["objectSid"].ToSidArray().First(); 
 
             if (resultEntry.Attributes.Contains("sAMAccountName"))
