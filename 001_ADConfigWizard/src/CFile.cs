@@ -112,7 +112,7 @@ namespace ADConfigWizard
                     if (_mirrorConfigs.ContainsKey(mirrorSection.Key))
                     {
                         var mirrorConfig = _mirrorConfigs[mirrorSection.Key];
-                        if (mirrorConfig != null)
+                        if (mirrorConfig != null && mirrorSection.Value != null)
                             save(mirrorConfig, mirrorSection.Value);
                     }
                 }
