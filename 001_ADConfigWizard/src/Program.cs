@@ -89,7 +89,7 @@ namespace ADConfigWizard
                     // passed unquoted.
                     for (int i = 0; i < ARGS.Length; i++)
                     {
-                        path += ARGS[i] + " ";
+                        path += (i > 0 ? " " : "") + ARGS[i];
                     }
                     FILENAME = Path.Combine(path, "ConnectorService.exe.config");
                     string mirrorFilename = Path.Combine(path, "Console.exe.config");
