@@ -620,7 +620,7 @@ namespace AldaNex.Enterprise.Connector.Service.Updater
             var updatePath = AldaNex.Enterprise.Connector.UpdateProxy.UpdaterStarter.FindLatestUpdate();
             var currentPath = GetCurrentDirectory();
 
-            // If the backup copy fails, this still returns true with nothing changed, and no check
+            // If the backup copy fails, this returns false with nothing changed, and no check
             // file is written.
             if (EnsureFolder(backupPath))
             {
@@ -654,8 +654,9 @@ namespace AldaNex.Enterprise.Connector.Service.Updater
                         File.Delete(Path.Combine(currentPath, "AldaNex.Enterprise.Connector.dll.real"));
                     }
                     WriteCheckFile();
+                    return true;
                 }
-                return true;
+                return false;
             }
             Logger.Info("Cannot create current installation backup");
             return false;
