@@ -213,7 +213,7 @@ namespace AldaNex.Enterprise.Connector.UpdateProxy
 
         /// <summary>
         /// Returns the full path of the newest folder under DataPath\Current whose name parses as
-        /// "yyyy_M_dd_hh_mm_ss_UPDATE", or null when none parse. Throws if the Current folder does
+        /// "yyyy_M_dd_HH_mm_ss_UPDATE", or null when none parse. Throws if the Current folder does
         /// not exist.
         /// </summary>
         public static string FindLatestUpdate()
@@ -227,9 +227,8 @@ namespace AldaNex.Enterprise.Connector.UpdateProxy
                 var searchDirectory = directory.Substring(directory.LastIndexOf(Path.DirectorySeparatorChar)+1);
                 Logger.Info($"Checking [{searchDirectory}]");
                 DateTime parsedDateTime;
-                // "hh" is a 12-hour field with no AM/PM marker, so 01:00 and 13:00 parse to the
-                // same time, and ordering within a day can be wrong.
-                if(DateTime.TryParseExact(searchDirectory, "yyyy_M_dd_hh_mm_ss_UPDATE", CultureInfo.InvariantCulture, DateTimeStyles.None, out parsedDateTime))
+                // "HH" is a 24-hour field, so afternoon folders parse and order correctly within a day.
+                if(DateTime.TryParseExact(searchDirectory, "yyyy_M_dd_HH_mm_ss_UPDATE", CultureInfo.InvariantCulture, DateTimeStyles.None, out parsedDateTime))
                 {
                     if(latestDateTime == null || latestDateTime < parsedDateTime)
                     {

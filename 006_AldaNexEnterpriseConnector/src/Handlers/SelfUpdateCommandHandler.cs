@@ -96,10 +96,9 @@ namespace AldaNex.Enterprise.Connector.Handlers
                     {
                         includeIt = true;
                         _logger.DebugFormat("URL set to:[{0}]",url);
-                        // A timestamped folder per attempt keeps extracted files apart. With
-                        // 12-hour "hh" and no AM/PM, two attempts twelve hours apart can share a
-                        // name.
-                        var newfolder = Path.Combine(Folders.CurrentVersoinFolder, DateTime.Now.ToString("yyyy_M_dd_hh_mm_ss_UPDATE"));
+                        // A timestamped folder per attempt keeps extracted files apart. The
+                        // 24-hour "HH" is the field the updater parses.
+                        var newfolder = Path.Combine(Folders.CurrentVersoinFolder, DateTime.Now.ToString("yyyy_M_dd_HH_mm_ss_UPDATE"));
                         // The local file takes the last URL path segment, for example "pkg.zip"
                         // from ".../dl/pkg.zip".
                         localFilName = Path.Combine(newfolder, uri.Segments.Last());

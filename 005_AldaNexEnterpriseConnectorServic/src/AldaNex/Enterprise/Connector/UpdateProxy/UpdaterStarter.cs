@@ -179,7 +179,7 @@ namespace AldaNex.Enterprise.Connector.UpdateProxy
                 Logger.Info($"Checking [{fileOrDir}]");
 
                 DateTime outTime;
-                if (DateTime.TryParseExact(fileOrDir, "yyyy_M_dd_hh_mm_ss_UPDATE", CultureInfo.InvariantCulture, DateTimeStyles.None, out outTime))
+                if (DateTime.TryParseExact(fileOrDir, "yyyy_M_dd_HH_mm_ss_UPDATE", CultureInfo.InvariantCulture, DateTimeStyles.None, out outTime))
                 {
                     if (lastTime.HasValue && !(lastTime < outTime))
                     {
