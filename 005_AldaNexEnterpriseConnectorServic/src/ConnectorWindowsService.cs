@@ -21,6 +21,7 @@ namespace AldaNex.Enterprise.Connector.Service
         public string MyLocation { get; set; }
         public string CurrentVersion { get; set; }
         private string _lastDirToken = "";
+        private Timer _restartTimer;
 
         public ConnectorWindowsService()
         {
@@ -94,7 +95,8 @@ namespace AldaNex.Enterprise.Connector.Service
                 Logger.Error("unable to post to sumo", ekk);
             }
 
-            new Timer((ooo) =>
+            _restartTimer?.Dispose();
+            _restartTimer = new Timer((ooo) =>
             {
                 ThreadPool.QueueUserWorkItem((o) =>
                 {
