@@ -20,6 +20,7 @@ namespace AldaNex.Enterprise.Connector.Service
         private FileSystemWatcher _fs;
         private Timer _t;
         private Timer _t2;
+        private Timer _t3;
         private string MyLocation;
         private Action OnStop;
         private Action<string[]> OnStart;
@@ -59,7 +60,7 @@ namespace AldaNex.Enterprise.Connector.Service
             Logger.Info("Restart onstart null- " + (OnStart == null));            
             OnStop();
             Logger.Info("Retsrt called onstop");
-            new Timer((i) =>
+            _t3 = new Timer((i) =>
             {
                 Logger.Info("Restart calling onstart");
                 OnStart(null);
