@@ -166,9 +166,9 @@ namespace AldaNex.Enterprise.Connector
             {
                _logger.InfoFormat("Updating DirectoryChangeNotificationWorker {0} Dir Sync Configuration [Start]", DistinguishedName);
 
-               // The worker is stopped only when this domain owns no target OU, then started again
-               // if it is terminated. The net effect is a restart that applies the new config.
-               DirectoryChangeNotificationWorker  worker = GetRestartChangeNotificationWorker(syncConfig, !HaveanOU, true);
+               // The worker is stopped when this domain owns no target OU, and started again only
+               // when it owns one and the worker is terminated.
+               DirectoryChangeNotificationWorker  worker = GetRestartChangeNotificationWorker(syncConfig, !HaveanOU, HaveanOU);
 
                _logger.InfoFormat("Updating DirectoryChangeNotificationWorker {0} Dir Sync Configuration [Complete]", DistinguishedName);
             }
@@ -215,7 +215,7 @@ namespace AldaNex.Enterprise.Connector
 
         /// <summary>
         /// Filled by PopulateUserContainerList and emptied after each send in UpdateContainerList.
-        /// It is shared with the delayed populate thread without a lock.
+        /// It is shared with the delayed populate thread under a lock on the list itself.
         /// </summary>
         public List<KeyValuePair<string, string>> containerList = new List<KeyValuePair<string, string>>();
 
@@ -442,6 +442,9 @@ namespace AldaNex.Enterprise.Connector
                     try
                     {
                         _connectorDomain = ExecuteDirectoryDiscovery(_tree);
+                        _activeCommandHandlers.Clear();
+                        CreateCommandHandlers();
+                        flags |= ConfigurationChangeFlags.RootDSE;
                     }
                     catch (Exception e)
                     {
@@ -505,13 +508,13 @@ namespace AldaNex.Enterprise.Connector
                 if (DirectoryService != null)
                 {
                     // The previous connection is disposed before it is replaced. The new one is
-                    // then offered to the forest map with TryAdd, which leaves any entry already
-                    // stored for this DN in place.
+                    // then stored in the forest map, replacing any entry already stored for
+                    // this DN.
                     DirectoryService.Dispose();
                 }
 
                 DirectoryService = Config.DirectoryService.CreateDirectoryService(connectorDomain.DnsDomainName, connectorDomain.NTDomainName, _Config.Connector.DomainControllerWhiteList, false, connectorDomain.DCIP);
-                Forest.DirectoryServiceMap.TryAdd(DistinguishedName, DirectoryService);
+                Forest.DirectoryServiceMap[DistinguishedName] = DirectoryService;
 
                 string rootDSE = DirectoryService.GetNamingContextDN(NamingContext.Root);
 
@@ -559,12 +562,15 @@ namespace AldaNex.Enterprise.Connector
             // Nothing is sent outside Production; the list is kept until the next send.
             if (_activeProfile == ConnectorProfile.Production)
             {
+                lock (containerList)
+                {
                 _logger.InfoFormat("Sending ({0}) OU container list to AldaNex [{1}]  [Start]", containerList.Count, DistinguishedName);
                 ConfigService.UpdateUserContainers(containerList, DistinguishedName);
                 _logger.InfoFormat("Sending ({0}) OU container list to AldaNex [{1}]  [Complete]", containerList.Count, DistinguishedName);
                 try
                 { containerList.Clear(); }
                 catch { }
+                }
             }
         }
 
@@ -596,8 +602,11 @@ namespace AldaNex.Enterprise.Connector
                                  try
                                  {
                                      _logger.InfoFormat("PopulateUserContainerListDelayAction [{0}]", DistinguishedName);
+                                     lock (containerList)
+                                     {
                                      PopulateUserContainerList("");
                                      UpdateContainerList();
+                                     }
                                  }
                                  catch { }
                                  finally
@@ -618,6 +627,8 @@ namespace AldaNex.Enterprise.Connector
                 var discoveryService = new ActiveDirectoryDiscoveryService(DirectoryService);
                 _logger.InfoFormat("Discovering possible user containers in [{0}] for directory server [{1}|{2}]...[{3}]", dncDN, DirectoryService.Connection.DomainName, DirectoryService.Connection.ToUriAuthority(), DirectoryService.GetNamingContextDN(NamingContext.Root));
                 // The list is cleared, not appended to, so each run replaces the last result.
+                lock (containerList)
+                {
                 containerList.Clear();
 
                 foreach (var path in discoveryService.GetUserContainerPaths())
@@ -628,6 +639,7 @@ namespace AldaNex.Enterprise.Connector
                         throw new ApplicationHostAbortException("Unable to execute directory service discovery due to a host stop request");
                     }
                     containerList.AddRange(path);
+                }
                 }
 
 
