@@ -127,7 +127,9 @@ namespace AldaNex.Enterprise.Connector
         {
             if (obj == null) throw new ArgumentNullException("obj");
             return 0.GetHashCode()
-                 .CombineHashCode(obj.Credential)
+                 .CombineHashCode(StringComparer.OrdinalIgnoreCase.GetHashCode(obj.Credential.Domain ?? String.Empty))
+                 .CombineHashCode(StringComparer.OrdinalIgnoreCase.GetHashCode(obj.Credential.UserName ?? String.Empty))
+                 .CombineHashCode(StringComparer.Ordinal.GetHashCode(obj.Credential.Password ?? String.Empty))
                  .CombineHashCode(obj.BaseDN ?? String.Empty)
                  .CombineHashCode(obj.ReferralChasing)
                  .CombineHashCode(obj.SearchPageSize)
