@@ -300,16 +300,30 @@ namespace AldaNex.Enterprise.Connector
             int hash = 0;
             hash = hash.GetHashCode();
 
-            // These are hashed as set references, not set contents, so two equal configurations
-            // with separate sets may hash differently.
+            // The static sets are shared and hashed by reference; the per-instance sets are hashed
+            // by their contents, so equal configurations with separate sets hash alike.
             hash = HashCode.CombineHashCode(hash, obj.StaticUserAttributeNames);
             hash = HashCode.CombineHashCode(hash, obj.DeletedUserAttributeNames);
-            hash = HashCode.CombineHashCode(hash, obj.CustomUserAttributeNames);
-            hash = HashCode.CombineHashCode(hash, obj.TargetUserContainers);
+            hash = HashCode.CombineHashCode(hash, GetSetContentHashCode(obj.CustomUserAttributeNames));
+            hash = HashCode.CombineHashCode(hash, GetSetContentHashCode(obj.TargetUserContainers));
             hash = HashCode.CombineHashCode(hash, obj.ResolveNestedGroups);
             hash = HashCode.CombineHashCode(hash, obj.ResolveDeletedUsers);
             hash = HashCode.CombineHashCode(hash, obj.PublishUserContainers);
 
+            return hash;
+        }
+
+        private static int GetSetContentHashCode(HashSet<string> set)
+        {
+            if (set == null)
+            {
+                return 0;
+            }
+            int hash = 0;
+            foreach (string item in set.Distinct(StringComparer.OrdinalIgnoreCase))
+            {
+                hash ^= StringComparer.OrdinalIgnoreCase.GetHashCode(item);
+            }
             return hash;
         }
 
