@@ -338,6 +338,7 @@ namespace AldaNex.Enterprise.Connector
 
         public void Stop()
         {
+            _stopEvent.Set();
             try { _eventService.Publish(ConnectorEventType.ConnectorStopped, "The connector was successfuly stopped."); }
             catch (Exception ex) {  _logger.ErrorFormat("Attempt to notify aldanex of a stop state", ex); }
             try { StopHttpServer(); } catch (Exception ex) {  _logger.ErrorFormat("Attempt to stop httpserver", ex); }
@@ -826,9 +827,9 @@ namespace AldaNex.Enterprise.Connector
         #region Configuration support
         private Configuration RootConfig(Configuration conf)
         {
-            // A throwaway controller is built to do the retry fetch, but it is passed this
-            // listener's connection type, so _listenerWorker must already be initialised.
-            return new ForestConnectorController(conf).RetryGetConfiguration(conf.Connector,_listenerWorker.ConnectionType);
+            // The retry fetch runs on this controller so that its stop event can end the wait. It
+            // is passed this listener's connection type, so _listenerWorker must already be initialised.
+            return RetryGetConfiguration(conf.Connector,_listenerWorker.ConnectionType);
         }
 
         internal Configuration RetryGetConfiguration(ConnectorConfiguration conf, AbstractListenWorker.MuxType muxService)
