@@ -110,6 +110,8 @@ namespace AldaNex.Enterprise.Connector.Handlers {
                     }
                 }
                 catch (System.Exception unhandledException) {
+                    response.WriteResult(Enterprise.Contracts.SecurityOperationResult.Error);
+                    response.WriteReasonCode((int)Enterprise.Contracts.SecurityOperationExceptionFilter.ToSecurityOperationErrorReason(unhandledException));
                     _eventService.Publish(ConnectorEventType.VisibleException, 
                         string.Format("Unable to validate credentials for user [{0}] due to internal error '{1}'", username, unhandledException.Message));
                     var message = "Unable to validate credentials for user due to an internal error";
