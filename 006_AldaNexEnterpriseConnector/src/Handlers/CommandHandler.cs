@@ -56,7 +56,7 @@ namespace AldaNex.Enterprise.Connector.Handlers
                     break;
                 // Only this exact lowercase spelling maps to DistinguishedName. Any other spelling
                 // falls through to default and leaves format as Email.
-                case "distidistinguishedname":
+                case "distinguishedname":
                     format = UserAccountNameFormat.DistinguishedName;
                     break;
                 default:
