@@ -132,6 +132,8 @@ namespace AldaNex.Enterprise.Connector.Handlers
                     string.Format("Unable to change the password for user [{0}] due to internal error '{1}'", userDN, ex.Message));
                 var changePasswordError = string.Format("Unable to change password for user due to internal error '{0}'", ex.Message);
                 _commandHandlerHealth.ReportError(changePasswordError, userDN, externalId);
+                response.WriteResult(SecurityOperationResult.Exception);
+                response.WriteReasonCode((int)SecurityOperationExceptionFilter.ToSecurityOperationErrorReason(ex));
             }
 
             return response;
