@@ -130,6 +130,7 @@ namespace AldaNex.Enterprise.Connector.Handlers
                     string.Format("Unable to reset password for user [{0}] due to internal error '{1}'", userDN, ex.Message));
                 var passwordResetError = string.Format("Unable to reset password for user due to internal error '{0}'", ex.Message);
                 _commandHandlerHealth.ReportError(passwordResetError, userDN, externalId);
+                response.WriteResult(CommandMessageResult.Failed);
             }
 
             return response;
