@@ -107,6 +107,8 @@ namespace AldaNex.Enterprise.Connector.Handlers
                             // Short-circuit order matters: each step runs only if the previous
                             // succeeded, so nothing is extracted before the hash matches and the
                             // batch file is written last.
+                            try
+                            {
                             if (Folders.EnsureFolder(newfolder) && (uri.Scheme.ToLower() == "https") && Download(url, o.ToString())
                                 && VerifyDownloadSHA(o.ToString(), expectedSha) && Extract(o.ToString()) &&
                                 ValidateFileCertificatdes(o.ToString()) &&
@@ -120,7 +122,17 @@ namespace AldaNex.Enterprise.Connector.Handlers
                                 Cleanup(o.ToString());
                                 _eventService.Publish(ConnectorEventType.Notification, "AutoUpdate Failed");
                             }
-                            _Busy = false;
+                            }
+                            catch (Exception ex)
+                            {
+                                _logger.Error(string.Format("AutoUpdate failed because of exception - {0}\r\n{1}", ex.Message, ex));
+                                Cleanup(o.ToString());
+                                _eventService.Publish(ConnectorEventType.Notification, "AutoUpdate Failed");
+                            }
+                            finally
+                            {
+                                _Busy = false;
+                            }
                         }, localFilName);
                     }
                 }
@@ -249,7 +261,7 @@ namespace AldaNex.Enterprise.Connector.Handlers
         {
             if (File.Exists(localFileName))
             {
-                // Throws if an extracted file already exists; the exception propagates out of the
+                // Throws if an extracted file already exists; the exception is caught by the
                 // queued work instead of returning false.
                 ZipFile.ExtractToDirectory(localFileName, Path.GetDirectoryName(localFileName));
                 _logger.InfoFormat("Extracted {0} [COMPLETE]", localFileName);
