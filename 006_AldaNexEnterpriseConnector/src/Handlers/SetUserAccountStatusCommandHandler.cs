@@ -113,6 +113,8 @@ namespace AldaNex.Enterprise.Connector.Handlers
                         request2.UserName, request2.Status, ex.Message));
                 var setUserStatusError = string.Format("Unable to set account status for user due to internal error '{0}'", ex.Message);
                 _commandHandlerHealth.ReportError(setUserStatusError, userDN, externalId);
+                response.WriteResult(SecurityOperationResult.Exception);
+                response.WriteReasonCode((int)SecurityOperationExceptionFilter.ToSecurityOperationErrorReason(ex));
             }
 
             return response;
