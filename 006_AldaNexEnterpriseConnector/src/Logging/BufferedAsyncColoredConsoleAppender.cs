@@ -12,12 +12,22 @@ namespace AldaNex.Enterprise.Connector.Logging {
     public class BufferedAsyncColoredConsoleAppender : ColoredConsoleAppender {
         private ConcurrentQueue<LoggingEvent> _queue;
         private BackgroundWorker _worker;
+        private readonly object _startLock = new object();
 
         public BufferedAsyncColoredConsoleAppender() {
             _queue = new ConcurrentQueue<LoggingEvent>();
 
             _worker = new BackgroundWorker();
             _worker.DoWork += _worker_process_queue;
+            _worker.RunWorkerCompleted += _worker_completed;
+        }
+
+        private void _worker_completed(object sender, RunWorkerCompletedEventArgs e) {
+            lock(_startLock) {
+                if(!_queue.IsEmpty && !_worker.IsBusy) {
+                    _worker.RunWorkerAsync();
+                }
+            }
         }
 
         private void _worker_process_queue(object sender, DoWorkEventArgs e) {
@@ -32,12 +42,15 @@ namespace AldaNex.Enterprise.Connector.Logging {
         }
 
         protected override void Append(LoggingEvent loggingEvent) {
+            loggingEvent.Fix = FixFlags.Partial;
             _queue.Enqueue(loggingEvent);
 
             // RunWorkerAsync throws while the worker is busy, so it is started only when idle. A
             // running worker takes the new event from the queue.
-            if(!_worker.IsBusy) {
-                _worker.RunWorkerAsync();
+            lock(_startLock) {
+                if(!_worker.IsBusy) {
+                    _worker.RunWorkerAsync();
+                }
             }
         }
 
@@ -46,11 +59,14 @@ namespace AldaNex.Enterprise.Connector.Logging {
         /// </summary>
         protected override void Append(LoggingEvent[] loggingEvents) {
             foreach(var loggingEvent in loggingEvents) {
+                loggingEvent.Fix = FixFlags.Partial;
                 _queue.Enqueue(loggingEvent);
             }
 
-            if(!_worker.IsBusy) {
-                _worker.RunWorkerAsync();
+            lock(_startLock) {
+                if(!_worker.IsBusy) {
+                    _worker.RunWorkerAsync();
+                }
             }
         }
     }
