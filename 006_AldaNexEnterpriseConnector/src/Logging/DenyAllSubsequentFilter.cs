@@ -43,9 +43,14 @@ public class DenyAllSubsequentFilter : FilterSkeleton
 
     private bool checkskip()
     {
-        // Passes only while the configured SkipCount is at most the number of earlier accepts for
-        // this pattern.
-        return (this.SkipCount <= myappender._history[this.regexPattern].SkipCount);
+        // Passes only while the configured SkipCount is at most the number of earlier matches
+        // counted for this pattern; a skipped match is counted here.
+        if (this.SkipCount <= myappender._history[this.regexPattern].SkipCount)
+        {
+            return true;
+        }
+        myappender._history[this.regexPattern].SkipCount++;
+        return false;
     }
 
     /// <summary>
