@@ -55,12 +55,12 @@ namespace AldaNex.Enterprise.Connector.Logging {
         private string GetModifiedMessage(string originalMessage) {
             foreach(SensitiveField sensitiveField in _sensitiveFields) {
                 foreach(string startDelimiter in sensitiveField.StartDelimiters) {
-                    // A found value is kept on the shared field and reused for later messages. The
-                    // search runs only while no value is stored.
-                    if(string.IsNullOrEmpty(sensitiveField.SingleMatchedValue)) {
+                    // The value is searched for in each message and kept only for this message.
+                    string matchedValue = null;
+                    if(string.IsNullOrEmpty(matchedValue)) {
                         int startIndex = originalMessage.IndexOf(startDelimiter, StringComparison.OrdinalIgnoreCase);
                         if(startIndex < 0) {
-                            break;
+                            continue;
                         }
 
                         int endIndex = startIndex + startDelimiter.Length;
@@ -69,12 +69,12 @@ namespace AldaNex.Enterprise.Connector.Logging {
                             index = originalMessage.IndexOf(sensitiveField.EndDelimiter, endIndex, StringComparison.OrdinalIgnoreCase);
                         } else {
                             //We are taking all chars after start delimiter until a non-alphabetic or non-numeric character ex: my_secret_key: mask(my_secret_key) since I take chars after :
-                            sensitiveField.SingleMatchedValue = new string(originalMessage.Substring(endIndex).TakeWhile(c => char.IsLetterOrDigit(c)).ToArray());
+                            matchedValue = new string(originalMessage.Substring(endIndex).TakeWhile(c => char.IsLetterOrDigit(c)).ToArray());
                             // With no end delimiter, the value is the run of letters and digits
                             // after the start delimiter. For example, "key:abc1-x" with start
                             // "key:" gives "abc1".
-                            if(!string.IsNullOrEmpty(sensitiveField.SingleMatchedValue)) {
-                                originalMessage = originalMessage.Replace(sensitiveField.SingleMatchedValue, _maskString);
+                            if(!string.IsNullOrEmpty(matchedValue)) {
+                                originalMessage = originalMessage.Replace(matchedValue, _maskString);
                             }
                             break;
                         }
@@ -83,7 +83,7 @@ namespace AldaNex.Enterprise.Connector.Logging {
                         // example, "password=abc;" with start "password=" and end ";" gives "abc".
                         if(index > 0) {
                             int length = index - endIndex;
-                            sensitiveField.SingleMatchedValue = originalMessage.Substring(endIndex, length);
+                            matchedValue = originalMessage.Substring(endIndex, length);
                         } else {
                             break;
                         }
@@ -91,8 +91,8 @@ namespace AldaNex.Enterprise.Connector.Logging {
                     
                     // Replace masks every occurrence of the value in the message, not only the one
                     // after the delimiter.
-                    if(!string.IsNullOrEmpty(sensitiveField.SingleMatchedValue)) {
-                        originalMessage = originalMessage.Replace(sensitiveField.SingleMatchedValue, _maskString);
+                    if(!string.IsNullOrEmpty(matchedValue)) {
+                        originalMessage = originalMessage.Replace(matchedValue, _maskString);
                     }
                 }
             }

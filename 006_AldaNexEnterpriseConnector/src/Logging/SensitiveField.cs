@@ -1,7 +1,7 @@
 namespace AldaNex.Enterprise.Connector.Logging {
     /// <summary>
-    /// One masking rule, read from MaskingConfig.json. Matching uses StartDelimiters, EndDelimiter
-    /// and SingleMatchedValue.
+    /// One masking rule, read from MaskingConfig.json. Matching uses StartDelimiters and
+    /// EndDelimiter.
     /// </summary>
     public class SensitiveField {
         /// <summary>
