@@ -35,10 +35,10 @@ namespace AldaNex.Enterprise.Connector.Services
             };
 
         /// <summary>
-        /// Static and unsynchronized: counts are shared by every instance, and concurrent writers
-        /// may lose updates, which the swallowed exceptions hide.
+        /// Static: counts are shared by every instance; access is guarded by _errorLogLock.
         /// </summary>
         private static Dictionary<string, int> _errorLog = new Dictionary<string, int>();
+        private static readonly object _errorLogLock = new object();
 
         void StoreMessageCount(string message)
         {
@@ -47,13 +47,16 @@ namespace AldaNex.Enterprise.Connector.Services
             {
                 // A count that has reached int.MaxValue goes to Add, which throws for the existing
                 // key and is swallowed, so the count stays at the maximum.
-                if (_errorLog.ContainsKey(message) && _errorLog[message] < int.MaxValue)
+                lock (_errorLogLock)
                 {
-                    _errorLog[message]++;
-                }
-                else
-                {
-                    _errorLog.Add(message, 1);
+                    if (_errorLog.ContainsKey(message) && _errorLog[message] < int.MaxValue)
+                    {
+                        _errorLog[message]++;
+                    }
+                    else
+                    {
+                        _errorLog.Add(message, 1);
+                    }
                 }
             }
             catch { }
@@ -63,7 +66,10 @@ namespace AldaNex.Enterprise.Connector.Services
         {
             try
             {
-                _errorLog.Clear();
+                lock (_errorLogLock)
+                {
+                    _errorLog.Clear();
+                }
             }
             catch { }
         }
@@ -79,9 +85,12 @@ namespace AldaNex.Enterprise.Connector.Services
                 try
                 {
                     StringBuilder sb = new StringBuilder();
-                    foreach (var item in _errorLog)
+                    lock (_errorLogLock)
                     {
-                        sb.AppendFormat("[{0}] - {1}\r\n", item.Value, item.Key);
+                        foreach (var item in _errorLog)
+                        {
+                            sb.AppendFormat("[{0}] - {1}\r\n", item.Value, item.Key);
+                        }
                     }
 
                     return sb.ToString();
