@@ -158,7 +158,7 @@ namespace AldaNex.Enterprise.Connector.Services
             // Validate content type to avoid blind cast
             if (!response.HasContentType(ContentType.Xml))
             {
-                errorMessage = String.Format("Unable to read XML response from [{0}] due to invalid content type [{1}]", response.ResponseUri, response.ContentType);
+                errorMessage = String.Format("Unable to read XML response from [{0}] due to invalid content type [{1}]", response.ResponseUri.ToObfuscatedUrl(), response.ContentType);
                 this._logger.Error(errorMessage);
 
                 throw new WebApiException(errorMessage);
@@ -171,7 +171,7 @@ namespace AldaNex.Enterprise.Connector.Services
             }
             catch (Exception readException)
             {
-                errorMessage = String.Format("Unable to read XML response from [{0}] due to error '{1}'", response.ResponseUri, readException.Message);
+                errorMessage = String.Format("Unable to read XML response from [{0}] due to error '{1}'", response.ResponseUri.ToObfuscatedUrl(), readException.Message);
                 this._logger.ErrorFormat("{0}\r\n{1}", errorMessage, readException.ToString());
 
                 throw new WebApiException(errorMessage, readException);
@@ -185,12 +185,12 @@ namespace AldaNex.Enterprise.Connector.Services
                 if (document == null)
                 {
                     // directory didn't return any content
-                    throw new WebApiException(String.Format("Xml content is empty from [{0}]", response.ResponseUri));
+                    throw new WebApiException(String.Format("Xml content is empty from [{0}]", response.ResponseUri.ToObfuscatedUrl()));
                 }
             }
             catch (XmlException parseException)
             {
-                errorMessage = String.Format("Unable to parse XML response from [{0}] due to error '{1}'", response.ResponseUri, parseException.Message);
+                errorMessage = String.Format("Unable to parse XML response from [{0}] due to error '{1}'", response.ResponseUri.ToObfuscatedUrl(), parseException.Message);
                 this._logger.ErrorFormat("{0}\r\n{1}", errorMessage, parseException.ToString());
                 // Logs the raw body at debug level so a malformed reply can be inspected.
                 this._logger.Debug(xml);
