@@ -79,7 +79,6 @@ namespace AldaNex.Enterprise.Connector
         {
             if (obj == null) throw new ArgumentNullException("obj");
             return 0.GetHashCode()
-                 .CombineHashCode(obj.IsUserSyncEnabled)
                  .CombineHashCode(obj.IsProvisioningEnabled)
                  .CombineHashCode(obj.IsDirectoryNotificationEnabled)
                  .CombineHashCode(obj.Profile)
