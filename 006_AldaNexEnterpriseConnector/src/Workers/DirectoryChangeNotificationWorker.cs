@@ -160,7 +160,7 @@ namespace AldaNex.Enterprise.Connector.Workers
                 // Entries under the deleted-objects container are handled from the notification
                 // entry alone. An entry that is not reported as deleted falls through and is read
                 // back from the directory like any other change.
-                if (entryDN.EndsWith(_deletedObjectsDN))
+                if (!String.IsNullOrEmpty(_deletedObjectsDN) && entryDN.EndsWith(_deletedObjectsDN))
                 {
                     isDeleted = e.Entry.IsDeleted();
                     if (isDeleted.GetValueOrDefault(false))
