@@ -96,7 +96,7 @@ namespace AldaNex.Enterprise.Connector.Workers
 
                     // report failure to connector, using a visible exception for the first
                     // failure as this is an extremely critical error
-                    if (retryCount < 1)
+                    if (retryCount <= 1)
                     {
                         // Only this condition controls when failures are published as a visible
                         // event. Every other failure is only logged and reported to directory
