@@ -119,8 +119,12 @@ namespace AldaNex.Enterprise.Connector.Workers
                         DirectorySyncPollWorker directorySyncPollWorker =
                       domain.GetWorker<DirectorySyncPollWorker>(WorkerType.DirectorySyncPoll);
 
-                        // queueMonitor is dereferenced without a null check here, although the
-                        // check above allows it to be null.
+                        // queueMonitor may be null, as the check above allows; the domain is skipped then.
+                        if (queueMonitor == null)
+                        {
+                            Logger.WarnFormat("No queue monitor worker in forest, directory sync on {0} skipped", domain.DistinguishedName);
+                            continue;
+                        }
                         directorySyncPollWorker.StartSync(new AutoResetEvent(false), queueMonitor.SyncQueueEntryProcessor);
 
                         Helpers.noexception(() =>
