@@ -28,6 +28,7 @@ namespace AldaNex.Enterprise.Connector.Workers.ListenerWorker
         private TcpClient _tcpClient;
         private SslStream _sslStream;
         private byte[] _readBuffer;
+        private readonly StringBuilder _pendingData = new StringBuilder();
         private long _lastPingSerialized;
         private long _lastPongSerialized;
         private int _retryCount;
@@ -167,6 +168,7 @@ namespace AldaNex.Enterprise.Connector.Workers.ListenerWorker
                     _tcpClient = new TcpClient(_config.MuxUri.Host, _config.MuxUri.Port);
                     _tcpClient.Client.Blocking = true;
                     _readBuffer = new byte[_tcpClient.ReceiveBufferSize];
+                    _pendingData.Clear();
 
                     // [2] Open up a SSL stream within the TCP connection
                     this.Logger.InfoFormat(
@@ -554,15 +556,24 @@ namespace AldaNex.Enterprise.Connector.Workers.ListenerWorker
                         {
                             // Read an undertermined number of bytes until an EOL is found
                             var read = _sslStream.Read(_readBuffer, 0, _readBuffer.Length);
-                            var cleanedString = Encoding.ASCII.GetString(_readBuffer, 0, read);
-                            cleanedString = cleanedString.Trim('\0');   // Clean up bytes used to identify if the stream is idle
-                            if (!string.IsNullOrEmpty(cleanedString) && cleanedString != "\n")
+                            _pendingData.Append(Encoding.ASCII.GetString(_readBuffer, 0, read));
+                            var pending = _pendingData.ToString();
+                            var eol = pending.LastIndexOf('\n');
+                            if (eol >= 0)
                             {
-                                // Remove the trailing new line and white space
-                                cleanedString = cleanedString.TrimEnd();
+                                _pendingData.Remove(0, eol + 1);
+                                foreach (var line in pending.Substring(0, eol).Split('\n'))
+                                {
+                                    var cleanedString = line.Trim('\0');   // Clean up bytes used to identify if the stream is idle
+                                    if (!string.IsNullOrEmpty(cleanedString))
+                                    {
+                                        // Remove the trailing new line and white space
+                                        cleanedString = cleanedString.TrimEnd();
 
-                                // Queue our request so that we may do more work if required
-                                ThreadPool.QueueUserWorkItem(this._processRequestCallback, cleanedString);
+                                        // Queue our request so that we may do more work if required
+                                        ThreadPool.QueueUserWorkItem(this._processRequestCallback, cleanedString);
+                                    }
+                                }
                             }
 
                             PauseMillisecondsBetweenLoop = 0;
