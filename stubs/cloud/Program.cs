@@ -210,11 +210,10 @@ app.MapPost("/_control/command", async (HttpRequest r) =>
             fields[k] = Convert.ToBase64String(aes.EncryptCbc(Encoding.UTF8.GetBytes(Cloud.Str(fields[k])), iv));
         fields["iv"] = Convert.ToBase64String(iv);
     }
-    // The connector flattens the body to k:v|k:v, reads 1024-byte frames without reassembly and
-    // drops the link on any frame containing "registration".
+    // The connector flattens the body to k:v|k:v and drops the link on any frame containing
+    // "registration".
     if (fields.Any(kv => Cloud.Str(kv.Value).IndexOfAny(new[] { ':', '|' }) >= 0)) return Results.Json(new { error = "field values may not contain ':' or '|'" }, statusCode: 400);
     var frame = "42" + new JsonArray("command", new JsonObject { ["message-id"] = messageId, ["payload"] = new JsonObject { ["body"] = fields.ToJsonString(Cloud.Json) } }).ToJsonString(Cloud.Json);
-    if (Encoding.UTF8.GetByteCount(frame) >= 1024) return Results.Json(new { error = "frame is 1 KiB or more", frame }, statusCode: 413);
     if (frame.Contains("registration", StringComparison.OrdinalIgnoreCase)) return Results.Json(new { error = "frame may not contain 'registration'" }, statusCode: 400);
     var reply = new TaskCompletionSource<JsonObject>(TaskCreationOptions.RunContinuationsAsynchronously);
     Mux.Waiting[messageId] = reply;

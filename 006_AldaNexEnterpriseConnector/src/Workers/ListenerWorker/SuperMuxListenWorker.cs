@@ -209,7 +209,7 @@ namespace AldaNex.Enterprise.Connector.Workers.ListenerWorker
                     _muxHealth.ReportError(msg);
                     var response = JObject.FromObject(new MuxResponse(null, msg)
                     {
-                        message_id = state["message-id"].Value<string>()
+                        message_id = messageId
                     });
                     SendResponse(response, cmd, messageId, e.ArrivedAt);
                 }
@@ -839,6 +839,7 @@ namespace AldaNex.Enterprise.Connector.Workers.ListenerWorker
             private CancellationToken _cancel = CancellationToken.None;
             private CancellationTokenSource _SendCancel = new System.Threading.CancellationTokenSource();
             private CancellationTokenSource _cancelSendReceive = new CancellationTokenSource();
+            private EventHandler<UnobservedTaskExceptionEventArgs> _unobservedHandler;
             public readonly log4net.ILog Logger;
 
             #region Events
@@ -866,15 +867,15 @@ namespace AldaNex.Enterprise.Connector.Workers.ListenerWorker
                     _SendCancel.Cancel();
                 });
 
-                // This handler is static and is added once per wrapper. Each reconnect adds
-                // another one, so one unobserved exception is logged once for every wrapper
-                // created so far.
-                TaskScheduler.UnobservedTaskException += (object sender, UnobservedTaskExceptionEventArgs args) =>
+                // This handler is static and is added once per wrapper. It is removed again
+                // in Disconnect, so only the current wrapper logs unobserved exceptions.
+                _unobservedHandler = (object sender, UnobservedTaskExceptionEventArgs args) =>
                 {
                     var msg = "Unobserved Task Exception";
                     Logger.ErrorFormat("{0} due to - {1}", msg, args.Exception);
                     _muxHealth.ReportErrorFormat("{0} due to error '{1}'", msg, args.Exception.Message);
                 };
+                TaskScheduler.UnobservedTaskException += _unobservedHandler;
             }
 
             #region Connect
@@ -948,15 +949,23 @@ namespace AldaNex.Enterprise.Connector.Workers.ListenerWorker
                 {
                     try
                     {
-                        // 1024-byte buffer with no joining of fragments: a larger message arrives
-                        // as several entries, and each one is parsed on its own by the receiver.
+                        // 1024-byte buffer that grows as needed: fragments are joined until the
+                        // end of the message, and the whole message is passed on as one entry.
                         byte[] bytes = new byte[1024];
 
                         while (_websocket.State == WebSocketState.Open && State == WebSocketWrapperState.Open)
                         {
                             Array.Clear(bytes, 0, bytes.Length);
 
-                            var read = _websocket.ReceiveAsync(new ArraySegment<byte>(bytes), _cancel).Result;
+                            int count = 0;
+                            WebSocketReceiveResult read;
+                            do
+                            {
+                                if (count == bytes.Length)
+                                    Array.Resize(ref bytes, bytes.Length * 2);
+                                read = _websocket.ReceiveAsync(new ArraySegment<byte>(bytes, count, bytes.Length - count), _cancel).Result;
+                                count += read.Count;
+                            } while (!read.EndOfMessage && read.MessageType != WebSocketMessageType.Close);
 
                             // After a close frame the entry is still passed on with MessageType
                             // Close. The receiver handles it by disconnecting again, and the
@@ -971,7 +980,7 @@ namespace AldaNex.Enterprise.Connector.Workers.ListenerWorker
 
                             var entry = new MessageEntry()
                             {
-                                Data = new ArraySegment<byte>(bytes, 0, read.Count),
+                                Data = new ArraySegment<byte>(bytes, 0, count),
                                 MessageType = read.MessageType,
                                 EndOfMessage = read.EndOfMessage
                             };
@@ -1104,6 +1113,8 @@ namespace AldaNex.Enterprise.Connector.Workers.ListenerWorker
                         Helpers.noexception(() => _websocket.Dispose());
                     }
                 }
+
+                TaskScheduler.UnobservedTaskException -= _unobservedHandler;
 
                 // The state change and the Disconnected event happen at most once per wrapper,
                 // even though the send loop, the receive loop and the ping loop may all call
