@@ -777,6 +777,8 @@ namespace AldaNex.Enterprise.Connector.Workers.Processors
 		{
 			var batchQueueItems = new List<SyncQueueEntry<string, SyncUserAccount>>();
 			
+			try
+			{
 			foreach (var queueItem in queueItems)
 			{
 				var shouldProcess = false;
@@ -869,6 +871,18 @@ namespace AldaNex.Enterprise.Connector.Workers.Processors
 						}
 					}
 				}
+			}
+			}
+			catch
+			{
+				lock (processingUsers)
+				{
+					foreach (var checkedOutItem in batchQueueItems)
+					{
+						processingUsers.Remove(checkedOutItem.Identifier);
+					}
+				}
+				throw;
 			}
 			return batchQueueItems;
 		}
