@@ -64,9 +64,9 @@ namespace AldaNex.Enterprise.DirectoryServices
 		{
 			var other = obj as AldanexLdapConnection;
 			// Equality compares domain servers only, so two connections to the same server IP are
-			// equal; this throws if the other connection has no domain server.
+			// equal; two connections without a domain server are equal to each other.
 			if (other != null)
-				return other.DomainServer.Equals(this.DomainServer);
+				return object.Equals(other.DomainServer, this.DomainServer);
 			
 			return false;
 		}
