@@ -24,9 +24,24 @@ namespace AldaNex.Enterprise.DirectoryServices
 		public DN CreateChildDN(RdnAttributeType attributeType, string attributeValue)
 		{
 			var dn = (DN)this._parentDN.Clone();
-			// The RDN text is "type=value" with the value inserted as given and not escaped.
-			dn.addRDN(new RDN(string.Format("{0}={1}", attributeType.ToString(), attributeValue)));
+			// The RDN text is "type=value" with DN special characters in the value escaped.
+			dn.addRDN(new RDN(string.Format("{0}={1}", attributeType.ToString(), EscapeRdnValue(attributeValue))));
 			return dn;
+		}
+
+		private static string EscapeRdnValue(string value)
+		{
+			if (string.IsNullOrEmpty(value)) return value;
+			var sb = new System.Text.StringBuilder();
+			for (int i = 0; i < value.Length; i++)
+			{
+				char c = value[i];
+				if (c == ',' || c == '+' || c == '"' || c == '\\' || c == '<' || c == '>' || c == ';' || c == '=' ||
+					(i == 0 && (c == ' ' || c == '#')) || (i == value.Length - 1 && c == ' '))
+					sb.Append('\\');
+				sb.Append(c);
+			}
+			return sb.ToString();
 		}
 
 
