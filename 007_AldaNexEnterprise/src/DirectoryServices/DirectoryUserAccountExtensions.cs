@@ -39,6 +39,10 @@ namespace AldaNex.Enterprise.DirectoryServices
 					{
 						return null;
 					}
+					catch (ArgumentException)
+					{
+						return null;
+					}
 				}
 			}
 
