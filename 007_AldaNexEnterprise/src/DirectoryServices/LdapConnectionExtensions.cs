@@ -13,8 +13,8 @@ namespace AldaNex.Enterprise.DirectoryServices
 				return false;
 
 			var ldapIdentifier = connection.Directory as LdapDirectoryIdentifier;
-			// True only when an LDAP identifier exists and lists no servers.
-			return ldapIdentifier != null && ldapIdentifier.Servers.Length == 0;
+			// True only when an LDAP identifier exists and lists at least one server.
+			return ldapIdentifier != null && ldapIdentifier.Servers.Length > 0;
 		}
 
 		/// <summary>
