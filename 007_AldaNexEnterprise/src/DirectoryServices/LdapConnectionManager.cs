@@ -592,6 +592,8 @@ namespace AldaNex.Enterprise.DirectoryServices
             _logger.DebugFormat("{0}: WaitForValidConnection [Start]", this.guid);
             var count = ReleaseAllUpgradeReadLocks();
             _logger.DebugFormat("{0}: WaitForValidConnection [Released Locks]", this.guid);
+            // Discards a signal left from an earlier pass that no caller was waiting for.
+            _signalCollectionUpdated.Reset();
             // Wakes the worker now instead of leaving it to its 30 s timeout.
             this._signalPopulateServers.Set();
             _logger.DebugFormat("{0}: WaitForValidConnection [Signaled Worker]", this.guid);
