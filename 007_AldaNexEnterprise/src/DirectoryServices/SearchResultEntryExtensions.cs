@@ -174,7 +174,7 @@ namespace AldaNex.Enterprise.DirectoryServices
             return resultEntry.Attributes
                 .Values
                 .OfType<DirectoryAttribute>()
-                .ToDictionary(k => k.Name, v => v.GetValues(typeof(String)).Cast<String>().ToHashSet());
+                .ToDictionary(k => k.Name, v => ToValueSet(v));
         }
 
         public static Dictionary<String, HashSet<String>> ToAttributeValueDictionary(this SearchResultEntry resultEntry, Func<DirectoryAttribute, Boolean> predicate)
@@ -193,7 +193,7 @@ namespace AldaNex.Enterprise.DirectoryServices
                 .Values
                 .OfType<DirectoryAttribute>()
                 .Where(predicate)
-                .ToDictionary(k => k.Name, v => v.GetValues(typeof(String)).Cast<String>().ToHashSet());
+                .ToDictionary(k => k.Name, v => ToValueSet(v));
         }
 
         public static Guid? GetObjectGuid(this SearchResultEntry resultEntry)
@@ -348,6 +348,18 @@ namespace AldaNex.Enterprise.DirectoryServices
             }
 
             return uac;
+        }
+
+        // Values that are not valid UTF-8 text are returned as base64.
+        private static HashSet<String> ToValueSet(DirectoryAttribute attribute)
+        {
+            var values = new HashSet<String>();
+            for (var i = 0; i < attribute.Count; i++)
+            {
+                var value = attribute[i];
+                values.Add(value as String ?? Convert.ToBase64String((Byte[])value));
+            }
+            return values;
         }
 
         #endregion
