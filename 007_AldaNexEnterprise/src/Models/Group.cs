@@ -65,8 +65,8 @@ namespace AldaNex.Enterprise.Models
         }
 
         /// <summary>
-        /// Copy gets a new MemberOf set, but it uses the default case-sensitive comparer instead of
-        /// the original's case-insensitive one. The SID object is shared with the original.
+        /// Copy gets a new MemberOf set that uses the same comparer as the original's set.
+        /// The SID object is shared with the original.
         /// </summary>
         public Group Copy()
         {
@@ -77,7 +77,7 @@ namespace AldaNex.Enterprise.Models
             group.SamAccountName = this.SamAccountName;
             if (this.MemberOf != null)
             {
-                group.MemberOf = new HashSet<string>();
+                group.MemberOf = new HashSet<string>(this.MemberOf.Comparer);
                 foreach (var group2 in this.MemberOf) group.MemberOf.Add(group2);
             }
 
