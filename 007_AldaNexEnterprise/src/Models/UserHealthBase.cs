@@ -40,7 +40,7 @@ namespace AldaNex.Enterprise.Models
         }
         public virtual List<UserHealthError> UserErrors
         {
-            get { return _userErrorMappings.Values.ToList(); }
+            get { lock (_userErrorMappings) { return _userErrorMappings.Values.ToList(); } }
         }
 
         private int _uniqueUserWarningCount = 0;
@@ -50,7 +50,7 @@ namespace AldaNex.Enterprise.Models
         }
         public virtual List<UserHealthError> UserWarnings
         {
-            get { return _userWarningMappings.Values.ToList(); }
+            get { lock (_userWarningMappings) { return _userWarningMappings.Values.ToList(); } }
         }
 
         /// <summary>
