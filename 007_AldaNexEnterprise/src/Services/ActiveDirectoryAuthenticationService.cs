@@ -46,7 +46,7 @@ namespace AldaNex.Enterprise.Services
 
         #region ResolveToWindowsUserName()
         /// <summary>
-        /// Only Email, Unknown and DistinguishedName names are looked up in the directory. Any
+        /// Only Email, Unknown, UserPrincipalName and DistinguishedName names are looked up in the directory. Any
         /// other format is returned unchanged, and resultEntry then stays null.
         /// </summary>
         protected string ResolveToWindowsUserName(string userName, UserAccountNameFormat format, out SearchResultEntry resultEntry)
@@ -55,7 +55,7 @@ namespace AldaNex.Enterprise.Services
             string resolvedNameValue = userName;
             _logger.DebugFormat("Resolving [{0}] [{1}] with [{2}] ", format.ToString().ToLowerInvariant(), userName, _directory.GetNamingContextDN(NamingContext.Default));
             //because our native windows authentication mechanism fails on UPN we'll resolve a UPN to SAM first
-            if ((format == UserAccountNameFormat.Email) || (format == UserAccountNameFormat.Unknown) || (format == UserAccountNameFormat.DistidistinguishedName))
+            if ((format == UserAccountNameFormat.Email) || (format == UserAccountNameFormat.Unknown) || (format == UserAccountNameFormat.UserPrincipalName) || (format == UserAccountNameFormat.DistidistinguishedName))
             {
                 _logger.DebugFormat("Resolving {0} [{1}] with [{2}]to either a SamAccountName or UserPrincipalName identifier...", format.ToString().ToLowerInvariant(), userName, _directory.GetNamingContextDN(NamingContext.Default));
                 // If the connection state is invalid, the exception is swallowed and the
