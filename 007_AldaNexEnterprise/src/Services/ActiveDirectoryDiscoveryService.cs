@@ -199,7 +199,7 @@ namespace AldaNex.Enterprise.Services {
 							// Wait for both work items to signal  
 							WaitHandle.WaitAll(waitHandles);					    
 					}catch(Exception e) {
-						Failedones.Add(forest.Name);
+						AddFailed(forest.Name);
 						Notify_UnableToConnect($"WorkTheForest: [{forest.Name}] - {e.ToString()}");
 						if(OnDomainConnectError != null)
 							OnDomainConnectError(null, new ConnectToDomainErrordEventArgs { DomainName = forest.Name, Error = "WorkTheForest: " + e.Message });
@@ -233,14 +233,14 @@ namespace AldaNex.Enterprise.Services {
 										// everything that uses it is done.
 										WorkTheForest(ff);
 									}else {
-										Failedones.Add(state.TargetName);
+										AddFailed(state.TargetName);
 									}
 								}catch(Exception ee) {
 									var evtArgs = new ConnectToDomainErrordEventArgs { Error = "WorkTheForest_Relations: " + ee.Message };
 									if(ff != null) {
-										Failedones.Add(ff.Name); evtArgs.DomainName = ff.Name;
+										AddFailed(ff.Name); evtArgs.DomainName = ff.Name;
 									}else {
-										Failedones.Add(state.TargetName); evtArgs.DomainName = state.TargetName;
+										AddFailed(state.TargetName); evtArgs.DomainName = state.TargetName;
 									}
 									
 									Notify_UnableToConnect($"WorkTheForest_Relations-GeForest [{state.TargetName}] - {ee.Message}");
@@ -254,7 +254,7 @@ namespace AldaNex.Enterprise.Services {
 						}, OnException: null);
 				}catch (Exception e) {
 					if(Failedones != null && forest!= null) {
-						Failedones.Add(forest.Name);
+						AddFailed(forest.Name);
 						Notify_UnableToConnect($"WorkTheForest_Relations [{forest.Name}] - {e.Message}");
 						if(OnDomainConnectError != null)
 							OnDomainConnectError(null, new ConnectToDomainErrordEventArgs { DomainName = forest.Name, Error = "WorkTheForest_Relations_EX:" + e.Message });
@@ -269,7 +269,7 @@ namespace AldaNex.Enterprise.Services {
 
 			private void WorkTheForest_Domains(Forest forest) {
 				try {
-					if(!Failedones.Contains(forest.Name)) {
+					if(!IsFailed(forest.Name)) {
 						var srvScan = ShouldExploreDomain(forest.Name);
 						if (srvScan > 0) {							
 							ConsoleSpinner.Wrap(()=> {
@@ -294,7 +294,7 @@ namespace AldaNex.Enterprise.Services {
 						Notify_Log($"{Environment.NewLine}WorkTheForest_Domains failed ones contain [{ forest.Name }]{Environment.NewLine}");
 					}
 				}catch(Exception e) {
-					Failedones.Add(forest.Name);
+					AddFailed(forest.Name);
 					Notify_UnableToConnect($"WorkTheForest_Domains [{forest.Name}] - {e.Message}");
 					if(OnDomainConnectError != null)
 						OnDomainConnectError(null, new ConnectToDomainErrordEventArgs { DomainName = forest.Name, Error = "WorkTheForest_Domains_EX:" + e.Message });
@@ -302,7 +302,7 @@ namespace AldaNex.Enterprise.Services {
 			}
 
 			public void WorkTheDomain(Domain domain) {
-					if(ShouldAddDomain(domain.Name, domain) && !Failedones.Contains(domain.Name)) {
+					if(ShouldAddDomain(domain.Name, domain) && !IsFailed(domain.Name)) {
 					
 					   try {
 						DomainToDirectoryTree(domain);						
@@ -337,7 +337,7 @@ namespace AldaNex.Enterprise.Services {
 												}
 											}catch(Exception e) {
 												if(d != null) {
-													Failedones.Add(d.Name);
+													AddFailed(d.Name);
 													if(OnDomainConnectError != null)
 														OnDomainConnectError(null, new ConnectToDomainErrordEventArgs { DomainName = d.Name, Error = "WorkTheDomain A: " + e.Message });
 													Notify_UnableToConnect($"WorkTheDomain A - [{d.Name}] - {e.Message}");
@@ -357,13 +357,13 @@ namespace AldaNex.Enterprise.Services {
 								}
 							}							
 						} catch (Exception t) {
-							Failedones.Add(domain.Name);
+							AddFailed(domain.Name);
 							Notify_UnableToConnect($"WorkTheDomain B - [{domain.Name}] - {t.Message} - {t}");
 							if(OnDomainConnectError != null)
 								OnDomainConnectError(null, new ConnectToDomainErrordEventArgs { DomainName = domain.Name, Error = "WorkTheDomain EX2: " + t.Message });
 						}
 					}else {
-						Notify_Log($"{Environment.NewLine}WorkTheDomain shouldadd FALSE [{domain.Name}]-->[{Failedones.Contains(domain.Name)}]{Environment.NewLine}");
+						Notify_Log($"{Environment.NewLine}WorkTheDomain shouldadd FALSE [{domain.Name}]-->[{IsFailed(domain.Name)}]{Environment.NewLine}");
 					}
 			}
 			#endregion
@@ -418,6 +418,18 @@ namespace AldaNex.Enterprise.Services {
 					li.Add(t);
 				}
 				return li;
+			}
+
+			private void AddFailed(String name) {
+				lock(Failedones) {
+					Failedones.Add(name);
+				}
+			}
+
+			private bool IsFailed(String name) {
+				lock(Failedones) {
+					return Failedones.Contains(name);
+				}
 			}
 
 			private void DomainToDirectoryTree(Domain domain) {
@@ -481,7 +493,7 @@ namespace AldaNex.Enterprise.Services {
 					OnDomainFound(null, new DomainDiscovertyEventArgs(tree));
 					tree = null;
 				} catch {
-					Failedones.Add(domain.Name);
+					AddFailed(domain.Name);
 					// errCodes marks each finished step with 0x01, so the first zero byte names
 					// the step that failed. For example, if the connection throws before
 					// errCodes[0] is set, the index is 0 and the message reads "Unable to set
@@ -568,8 +580,17 @@ namespace AldaNex.Enterprise.Services {
 				l.WorkTheForest(l.Current);
 				// Waits for the forwarded OnDomainFound handlers to finish, for up to 30 seconds.
 				// After that the forest is returned even if some handlers are still running.
-				if(_onDomainFoundResetEventCollection.Count > 0)
-					WaitHandle.WaitAll(_onDomainFoundResetEventCollection.ToArray(),TimeSpan.FromSeconds(30));
+				if(_onDomainFoundResetEventCollection.Count > 0) {
+					WaitHandle[] pending;
+					lock(_onDomainFoundSync) {
+						pending = _onDomainFoundResetEventCollection.ToArray();
+					}
+					var waitTimer = Stopwatch.StartNew();
+					foreach(var h in pending) {
+						var left = TimeSpan.FromSeconds(30) - waitTimer.Elapsed;
+						if(!h.WaitOne(left > TimeSpan.Zero ? left : TimeSpan.Zero)) break;
+					}
+				}
 				
 				st1.Stop();
 
@@ -781,6 +802,7 @@ namespace AldaNex.Enterprise.Services {
 		#region Map DirectoryTree from DirectoryService
 
 		private List<WaitHandle> _onDomainFoundResetEventCollection;
+		private readonly Object _onDomainFoundSync = new Object();
 		private const String ATT_ERR = "AttrbuteException: ";
 		private readonly DirectoryService _directory;
 
@@ -792,10 +814,12 @@ namespace AldaNex.Enterprise.Services {
 		private void onDomainFound(object sender, EventArgs e) {
 			try {
 				if(e is DomainDiscovertyEventArgs) {
-					DirectoryForest.Trees.Add((e as DomainDiscovertyEventArgs).DirectoryTree);
-					(e as DomainDiscovertyEventArgs).IsDomainInLocalForest = _localForestDomains.Contains((e as DomainDiscovertyEventArgs).DirectoryTree.DnsDomainName);
 					var onDomainFoundManualReset = new ManualResetEvent(false);
-					_onDomainFoundResetEventCollection.Add(onDomainFoundManualReset);
+					lock(_onDomainFoundSync) {
+						DirectoryForest.Trees.Add((e as DomainDiscovertyEventArgs).DirectoryTree);
+						(e as DomainDiscovertyEventArgs).IsDomainInLocalForest = _localForestDomains.Contains((e as DomainDiscovertyEventArgs).DirectoryTree.DnsDomainName);
+						_onDomainFoundResetEventCollection.Add(onDomainFoundManualReset);
+					}
 
 					var x = ThreadPool.QueueUserWorkItem((object s) => {
 						try {
@@ -1025,7 +1049,7 @@ namespace AldaNex.Enterprise.Services {
 			if(forestRootTree != null) {
 				forest.DnsDomainName = forestRootTree.DnsDomainName;			
 				forest.DistinguishedName = forestRootTree.DistinguishedName;
-				forest.Trees.Each(t => t.ForestDnsDomainName = forestRootTree.DistinguishedName);
+				forest.Trees.Each(t => t.ForestDnsDomainName = forestRootTree.DnsDomainName);
 			}
 			
 			return forest;
