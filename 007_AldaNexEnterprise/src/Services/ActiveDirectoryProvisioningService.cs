@@ -138,9 +138,10 @@ namespace AldaNex.Enterprise.Services
                 // A null value in the request means "clear": a delete is sent only if the entry
                 // currently has the attribute. A null for an attribute the entry lacks produces no
                 // modification.
-                if (source == null && target.ContainsKey(attr))
+                if (source == null)
                 {
-                    result.Add(DirectoryAttributeBuilder.CreateModification(attr, DirectoryAttributeOperation.Delete));
+                    if (target.ContainsKey(attr))
+                        result.Add(DirectoryAttributeBuilder.CreateModification(attr, DirectoryAttributeOperation.Delete));
                     continue;
                 }
 
@@ -675,6 +676,10 @@ namespace AldaNex.Enterprise.Services
                 if (CreateOuTree(_directory, account.DistinguishedName))
                 {
                     _directory.CreateEntry(account.DistinguishedName, directoryAttributes.ToArray());
+                }
+                else
+                {
+                    throw new InvalidOperationException(string.Format("Unable to create parent OUs for user: [{0}]", account.DistinguishedName));
                 }
             }
             catch (DirectoryOperationException ex)
