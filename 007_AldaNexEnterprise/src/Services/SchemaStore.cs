@@ -26,7 +26,10 @@ namespace AldaNex.Enterprise.Services
             var result = "";
             // An unknown key returns null, not the empty string, because TryGetValue resets the
             // out value.
-            _Dic.TryGetValue(key, out result);
+            lock (_sync)
+            {
+                _Dic.TryGetValue(key, out result);
+            }
 
             return result;
         }
