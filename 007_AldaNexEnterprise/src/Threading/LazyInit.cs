@@ -75,8 +75,11 @@ namespace AldaNex.Enterprise.Threading
                             m_value = m_init();
                         }
 
-                        m_syncLock = null;
-                        m_init = null;
+                        if (m_value != null)
+                        {
+                            m_syncLock = null;
+                            m_init = null;
+                        }
                     }
                 }
                 return m_value;
