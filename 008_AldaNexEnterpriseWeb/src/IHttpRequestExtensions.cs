@@ -11,14 +11,17 @@ namespace AldaNex.Enterprise.Web
         /// </summary>
         public static bool HasPrincipal(this IHttpRequest request)
         {
-            var principal = request.Items["Principal"];
+            object principal;
+            request.Items.TryGetValue("Principal", out principal);
             return principal is IPrincipal;
         }
 
         public static IPrincipal GetPrincipal(this IHttpRequest request)
         {
             // Yields null when the item is absent or is not an IPrincipal.
-            var principal = request.Items["Principal"] as IPrincipal;
+            object item;
+            request.Items.TryGetValue("Principal", out item);
+            var principal = item as IPrincipal;
             return principal;
         }
 
