@@ -49,6 +49,7 @@ namespace Security.Tests
             diags.StandardInput.Write("x");
             diags.StandardInput.Flush();
             Assert.True(diags.WaitForExit(30000));
+            diags.WaitForExit(); // the last output events arrive after the exit
 
             var lines = output.ToString().Split('\n').Select(l => l.Trim()).ToList();
             Assert.Contains(lines, l => l.StartsWith("Version") && l.Contains("1.0.0"));
