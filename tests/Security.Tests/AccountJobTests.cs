@@ -132,6 +132,8 @@ namespace Security.Tests
             Assert.Equal("512", Read(dn, "userAccountControl"));
             Assert.Equal("ok", (string)Status("user", Sam(dn) + MailDomain, UserAccountStatus.PasswordExpired)["result"]);
             Assert.Equal("0", Read(dn, "pwdLastSet"));
+            // The service has no way to lock an account; its error still comes back as a result.
+            Assert.Equal("error", (string)Status("user", Sam(dn) + MailDomain, UserAccountStatus.Locked)["result"]);
             Assert.Equal("failed/" + (int)UserAccountStatusFailReason.UnableToResolveUserName, Outcome(Status("user", "nobody-" + _run + MailDomain, UserAccountStatus.Disabled)));
         }
 
@@ -212,7 +214,7 @@ namespace Security.Tests
         public void Authentication_and_permission_requests_resolve_the_name_and_stop_at_the_windows_calls()
         {
             var dn = NewUser();
-            JObject Authenticate(string userDN, string email) => Command(new JObject { ["cmd"] = "auth_req", ["dn"] = userDN, ["user"] = email, ["attr"] = "email", ["pass"] = Password });
+            JObject Authenticate(string userDN, string email, string attribute = "email") => Command(new JObject { ["cmd"] = "auth_req", ["dn"] = userDN, ["user"] = email, ["attr"] = attribute, ["pass"] = Password });
 
             // Neither the DN nor the email names a user, so no logon is tried.
             Assert.Equal("failed/" + (int)AuthenticationFailReason.UnableToResolveUserName, Outcome(Authenticate("CN=nobody-" + _run + ",OU=Sales," + BaseDN, "nobody-" + _run + MailDomain)));
@@ -220,6 +222,8 @@ namespace Security.Tests
             // DOMAIN\sAMAccountName (NTAccount, LogonUser) needs Windows.
             Assert.Equal("error/" + (int)SecurityOperationErrorReason.InternalError, Outcome(Authenticate("CN=moved-" + _run + ",OU=Sales," + BaseDN, Sam(dn) + MailDomain)));
             Assert.Contains(_connector.Get("_control/events"), e => (string)e["notes"] == "Unable to validate credentials for user [" + Sam(dn) + MailDomain + "] due to error 'Windows Principal functionality is not supported on this platform.'");
+            // distinguishedName is a login attribute the handler takes, so the logon is tried.
+            Assert.Equal("error/" + (int)SecurityOperationErrorReason.InternalError, Outcome(Authenticate(dn, dn, "distinguishedName")));
 
             var permission = _connector.Command(new JObject { ["cmd"] = "permission_req", ["objpath"] = dn }.ToString());
             Assert.Equal("ok/Windows Principal functionality is not supported on this platform.", permission["result"] + "/" + permission["permissionset"]);

@@ -5,9 +5,13 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
 using AldaNex.Enterprise.Connector;
+using AldaNex.Enterprise.Connector.Logging;
 using AldaNex.Enterprise.Connector.Messages;
 using AldaNex.Enterprise.Connector.Services;
 using AldaNex.Enterprise.Hosting;
+using log4net;
+using log4net.Appender;
+using log4net.Repository.Hierarchy;
 using Xunit;
 
 namespace Security.Tests
@@ -94,6 +98,29 @@ namespace Security.Tests
 
             var noExclusions = ConfigurationReply.Parse(CloudConfiguration()).UserSync;
             Assert.True(noExclusions.IsValidParentOU("CN=Eve,OU=Contractors,OU=Sales,DC=test,DC=aldanex,DC=lan"));
+        }
+
+        [Fact]
+        public void Logs_mask_the_value_after_each_delimiter_in_every_message()
+        {
+            var root = ((Hierarchy)LogManager.GetRepository(typeof(LoggerUtil).Assembly)).Root;
+            var memory = new MemoryAppender();
+            root.AddAppender(memory);
+            try
+            {
+                LoggerUtil.ReorderAppenders();
+                var log = LogManager.GetLogger(typeof(ConnectorRulesTests));
+                log.Error("GET /config?api_key=KEYONE&directory_token=TOKONE&x=1");
+                log.Error("GET /config?api_key=KEYTWO&x=1");
+                log.Error("POST /register?token=TOKTWO&x=1");
+
+                Assert.Equal(new[] { "GET /config?api_key=[Redacted]&directory_token=[Redacted]&x=1", "GET /config?api_key=[Redacted]&x=1", "POST /register?token=[Redacted]&x=1" },
+                    memory.GetEvents().Select(e => e.RenderedMessage).Where(m => m.Contains("&x=1")));
+            }
+            finally
+            {
+                root.RemoveAppender(memory);
+            }
         }
 
         private class CountingWorker : AbstractSignalWorker

@@ -25,6 +25,8 @@ namespace Security.Tests
             Assert.Equal("ping_rsp", (string)reply["cmd"]);
             Assert.Equal("ok", (string)reply["result"]);
             Assert.Equal("Defined", (string)reply["profile"]);
+            // A frame longer than the 1024-byte receive buffer arrives in parts, joined into one command.
+            Assert.Equal("ping_rsp", (string)_connector.Command("{\"cmd\":\"ping\",\"pad\":\"" + new string('x', 3000) + "\"}")["cmd"]);
         }
 
         [Fact]

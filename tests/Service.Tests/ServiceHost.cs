@@ -110,7 +110,7 @@ namespace Service.Tests
         /// <summary>A new update folder in Current, named as the updater looks for it.</summary>
         public static string NewUpdate()
         {
-            var update = Path.Combine(Current, DateTime.Now.ToString("yyyy_M_dd_hh_mm_ss_UPDATE"));
+            var update = Path.Combine(Current, DateTime.Now.ToString("yyyy_M_dd_HH_mm_ss_UPDATE"));
             Directory.CreateDirectory(update);
             return update;
         }

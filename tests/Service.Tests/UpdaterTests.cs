@@ -113,6 +113,17 @@ namespace Service.Tests
             }
         }
 
+        [Fact]
+        public void The_newest_update_folder_is_found_by_its_24_hour_time()
+        {
+            var morning = Path.Combine(ServiceHost.Current, "2099_1_05_09_00_00_UPDATE");
+            var afternoon = Path.Combine(ServiceHost.Current, "2099_1_05_13_00_00_UPDATE");
+            _folders.Add(Directory.CreateDirectory(morning).FullName);
+            _folders.Add(Directory.CreateDirectory(afternoon).FullName);
+
+            Assert.Equal(afternoon, AldaNex.Enterprise.Connector.UpdateProxy.UpdaterStarter.FindLatestUpdate());
+        }
+
         [Theory]
         [InlineData(null, "main-us.example", "mux-us.example", "main-us.example")]
         [InlineData("mux-eu.example", "old.example", "mux-eu.example", "main-eu.example")]
