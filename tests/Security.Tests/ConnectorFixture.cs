@@ -48,7 +48,7 @@ namespace Security.Tests
 
         private static string CopyConsole()
         {
-            var source = Path.Combine(Root, "002_AldaNexEnterpriseConnectorConsol", "bin", "Debug", "net10.0");
+            var source = Path.Combine(Root, "AldaNex.Enterprise.Connector.Console", "bin", "Debug", "net10.0");
             var folder = Path.Combine(Path.GetTempPath(), "console-" + Guid.NewGuid().ToString("N"));
             foreach (var file in Directory.GetFiles(source, "*", SearchOption.AllDirectories))
             {

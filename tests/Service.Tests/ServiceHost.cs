@@ -75,9 +75,9 @@ namespace Service.Tests
         {
             var install = Path.Combine(Path.GetTempPath(), "install-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(install);
-            foreach (var file in Directory.GetFiles(Path.Combine(Root, "005_AldaNexEnterpriseConnectorServic", "bin", "Debug", "net48")))
+            foreach (var file in Directory.GetFiles(Path.Combine(Root, "AldaNex.Enterprise.Connector.Service", "bin", "Debug", "net48")))
                 File.Copy(file, Path.Combine(install, Path.GetFileName(file)));
-            File.Copy(Path.Combine(Root, "002_AldaNexEnterpriseConnectorConsol", "Console.exe.config"), Path.Combine(install, "Console.exe.config"), true);
+            File.Copy(Path.Combine(Root, "AldaNex.Enterprise.Connector.Console", "Console.exe.config"), Path.Combine(install, "Console.exe.config"), true);
             File.WriteAllText(Path.Combine(install, "DirectoryToken.txt"), "test-directory-token");
             PointAtCloud(Path.Combine(install, "ConnectorService.exe.config"));
             return install;

@@ -75,7 +75,7 @@ namespace Service.Tests
             var cwd = Environment.CurrentDirectory;
             try
             {
-                File.Copy(Path.Combine(ServiceHost.Root, "003_AldaNexEnterpriseConnector", "bin", "Debug", "net48", ServiceHost.UpdaterExe), Path.Combine(update, ServiceHost.UpdaterExe));
+                File.Copy(Path.Combine(ServiceHost.Root, "AldaNex.Enterprise.Connector.Service.Updater", "bin", "Debug", "net48", ServiceHost.UpdaterExe), Path.Combine(update, ServiceHost.UpdaterExe));
                 var bat = $"\"{update}\"\"v_1_0_1\"\"{ServiceHost.Current}\"";
 
                 // Not three quoted parts: the file stays and nothing is copied.

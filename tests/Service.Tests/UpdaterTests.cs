@@ -45,7 +45,7 @@ namespace Service.Tests
                 // The service is up again, with a new command channel.
                 string again = null;
                 ServiceHost.WaitFor(() => (again = ServiceHost.Sid()) != null && again != sid, "the service's new registration");
-                Assert.Equal(File.ReadAllBytes(Path.Combine(ServiceHost.Root, "006_AldaNexEnterpriseConnector", "bin", "Debug", "net48", Connector)), File.ReadAllBytes(Path.Combine(install, Connector)));
+                Assert.Equal(File.ReadAllBytes(Path.Combine(ServiceHost.Root, "AldaNex.Enterprise.Connector", "bin", "Debug", "net48", Connector)), File.ReadAllBytes(Path.Combine(install, Connector)));
                 Assert.False(File.Exists(Path.Combine(install, "update.zip")));
                 Assert.Empty(Directory.GetDirectories(install, "*_Backup"));
                 Assert.Empty(Directory.GetFiles(install, "*.backup_*"));
