@@ -60,9 +60,9 @@ namespace AldaNex.Enterprise.Connector.Service
                         InternalStopAnDrop();
                         OnStart(null);
                     }
-                    catch (Exception kk)
+                    catch (Exception restartError)
                     {
-                        Logger.Error($"Active Directory Connector failed to restart due to error '{kk.Message}', shutting down...", kk);
+                        Logger.Error($"Active Directory Connector failed to restart due to error '{restartError.Message}', shutting down...", restartError);
                         Stop();
                     }
                 }
@@ -90,13 +90,13 @@ namespace AldaNex.Enterprise.Connector.Service
                 Logger.Info(post);
                 PostToSumo(post);
             }
-            catch (Exception ekk)
+            catch (Exception postError)
             {
-                Logger.Error("unable to post to sumo", ekk);
+                Logger.Error("unable to post to sumo", postError);
             }
 
             _restartTimer?.Dispose();
-            _restartTimer = new Timer((ooo) =>
+            _restartTimer = new Timer((state) =>
             {
                 ThreadPool.QueueUserWorkItem((o) =>
                 {
@@ -106,9 +106,9 @@ namespace AldaNex.Enterprise.Connector.Service
                         InternalStopAnDrop();
                         OnStart(null);
                     }
-                    catch (Exception iii)
+                    catch (Exception restartError)
                     {
-                        Logger.Error("failed to restart app domain", iii);
+                        Logger.Error("failed to restart app domain", restartError);
                     }
                 });
             }, null, 5000, -1);

@@ -18,9 +18,9 @@ namespace AldaNex.Enterprise.Connector.Service
         public const string RESTARTFILENAME = "restart.dat";
 
         private FileSystemWatcher _fs;
-        private Timer _t;
-        private Timer _t2;
-        private Timer _t3;
+        private Timer _updateTimer;
+        private Timer _restartTimer;
+        private Timer _startTimer;
         private string MyLocation;
         private Action OnStop;
         private Action<string[]> OnStart;
@@ -40,8 +40,8 @@ namespace AldaNex.Enterprise.Connector.Service
             MyLocation = mylocatoin;
             OnStart = onStart;
             OnStop = onStop;
-            _t = new Timer(RunIt, null, -1, -1);
-            _t2 = new Timer(Restart, null, -1, -1);
+            _updateTimer = new Timer(RunIt, null, -1, -1);
+            _restartTimer = new Timer(Restart, null, -1, -1);
         }
 
         public void StartListening(string location)
@@ -60,7 +60,7 @@ namespace AldaNex.Enterprise.Connector.Service
             Logger.Info("Restart onstart null- " + (OnStart == null));            
             OnStop();
             Logger.Info("Retsrt called onstop");
-            _t3 = new Timer((i) =>
+            _startTimer = new Timer((i) =>
             {
                 Logger.Info("Restart calling onstart");
                 OnStart(null);
@@ -99,10 +99,10 @@ namespace AldaNex.Enterprise.Connector.Service
 
                             UpdaterStarter.LaunchUpdater();
                         }
-                        catch (Exception exx)
+                        catch (Exception updateError)
                         {
                             Logger.Info("Failed to update");
-                            Logger.Error(exx);
+                            Logger.Error(updateError);
                         }
                     }
                 }
@@ -124,13 +124,13 @@ namespace AldaNex.Enterprise.Connector.Service
                 {
                     _UpdateQue = true;
                     _fileName = e.FullPath;
-                    _t.Change(3000, -1);
+                    _updateTimer.Change(3000, -1);
                 }
                 else if (e.FullPath.Contains(RESTARTFILENAME) || e.Name.Contains(RESTARTFILENAME) && !_UpdateQue)
                 {
                     Logger.Info("restart.dat detected");
                     _UpdateQue = true;
-                    _t2.Change(3000, -1);
+                    _restartTimer.Change(3000, -1);
                 }
             }
             catch (Exception ex)
