@@ -67,7 +67,7 @@ namespace AldaNex.Enterprise.Connector.Handlers
                 || string.IsNullOrEmpty(newPassword))
             {
                 response.WriteResult(CommandMessageResult.Failed);
-                response.WriteReasonCode(1);
+                response.WriteReasonCode((int)CommandMessageReasonCode.InvalidRequest);
                 return response;
             }
 

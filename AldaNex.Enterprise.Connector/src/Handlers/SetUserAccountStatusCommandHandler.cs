@@ -62,7 +62,7 @@ namespace AldaNex.Enterprise.Connector.Handlers
                 || !Enum.IsDefined(typeof(UserAccountStatus), userStatusVal))
             {
                 response.WriteResult(CommandMessageResult.Failed);
-                response.WriteReasonCode(1);
+                response.WriteReasonCode((int)CommandMessageReasonCode.InvalidRequest);
                 return response;
             }
 

@@ -166,9 +166,8 @@ namespace AldaNex.Enterprise.Utils
         /// <returns>Whether the predicate became true</returns>
         public bool SuspendUntil(Func<bool> a, int retryCount, int minimumTimeoutMilliseconds, int pauseMilliseconds, WaitHandle[] additionalHandls = null)
         {
-            // 0x102 matches WaitHandle.WaitTimeout.
-            var threadWaitResult = 0x102;
-            var timedout = false;
+            var threadWaitResult = WaitHandle.WaitTimeout;
+            var predicateMet = false;
 
             var startTime = DateTime.Now;
 
@@ -185,15 +184,15 @@ namespace AldaNex.Enterprise.Utils
                 //decrement retry count.. if we are done retrying, abort
                 if (Interlocked.Decrement(ref retryCount) <= 0)    
                 {
-                    break; //no need to wait, leave timedout = false
+                    break; //no need to wait, leave predicateMet = false
                 }
 
                 //check predicate and return if predicate is true
                 if (a())
                 {
-                    // timedout is the return value and is set true only here, so true means the
+                    // predicateMet is the return value and is set true only here, so true means the
                     // predicate held.
-                    timedout = true;
+                    predicateMet = true;
                     break;
                 }
 
@@ -219,7 +218,7 @@ namespace AldaNex.Enterprise.Utils
                 }
             }
             while (true);
-            return timedout;
+            return predicateMet;
         }
     }
 }

@@ -132,7 +132,6 @@ namespace AldaNex.Enterprise.Connector.Workers.ListenerWorker
                     if (command != null)
                     {
                         var serializedCommand = command.Serialize();
-                        var bsc = Encoding.ASCII.GetBytes(serializedCommand);
 
                         var muxResponse = new MuxResponse(command, serializedCommand)
                         {
@@ -931,7 +930,7 @@ namespace AldaNex.Enterprise.Connector.Workers.ListenerWorker
 
             public void Send(MessageEntry entry)
             {
-                if (entry.ArrivedAt != null && entry.ArrivedAt.ElapsedMilliseconds >= 2000)
+                if (entry.ArrivedAt != null && entry.ArrivedAt.ElapsedMilliseconds >= MAX_ELLAPSE_TIME_IN_MS)
                 {
                     Logger.InfoFormat("#{0}: [Enqueuing], QSize: {1},  Elapsed: {2} ms", entry.MessageId, sendMessageQueue.Count, entry.ArrivedAt.ElapsedMilliseconds);
                 }
@@ -1023,7 +1022,7 @@ namespace AldaNex.Enterprise.Connector.Workers.ListenerWorker
                                  MessageEntry entry = null;
                                  if (sendMessageQueue.TryDequeue(out entry))
                                  {
-                                     if (entry.ArrivedAt != null && entry.ArrivedAt.ElapsedMilliseconds >= 2000)
+                                     if (entry.ArrivedAt != null && entry.ArrivedAt.ElapsedMilliseconds >= MAX_ELLAPSE_TIME_IN_MS)
                                      {
                                          Logger.InfoFormat("#{0}: [{1}] - [Send], QSize: {2}, Elapsed: {3} ms", entry.MessageId, entry.Command, sendMessageQueue.Count, entry.ArrivedAt.ElapsedMilliseconds);
                                      }
