@@ -21,7 +21,7 @@ namespace AldaNex.Enterprise.Connector.Console
          SecurityUtil.SetSupportedSecurityProtocolToSecured();
          // Exactly one argument, case- and whitespace-insensitive, selects diagnostics; any other
          // argument list runs the connector.
-         if (args != null && args.Length == 1 && ((string)args[0]).ToLower().Trim() == "/d")
+         if (args != null && args.Length == 1 && args[0].ToLower().Trim() == "/d")
          {
             Diags diags = new Diags();
             diags.Discover();

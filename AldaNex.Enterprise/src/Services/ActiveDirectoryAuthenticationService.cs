@@ -128,8 +128,7 @@ namespace AldaNex.Enterprise.Services
                 {
                     // Input that is not base64 is treated as unresolvable, not as an error, so
                     // callers report UnableToResolveUserName.
-                    Guid? tmpGuid = default(Guid?);
-                    return tmpGuid;
+                    return null;
                 }
             }
 
@@ -797,10 +796,10 @@ namespace AldaNex.Enterprise.Services
             {
                 return dse.Message;
             }
-            catch (Exception ue)
+            catch (Exception ex)
             {
-                _logger.Error(@"CurrentPermissionSetOn", ue);
-                return ue.Message;
+                _logger.Error(@"CurrentPermissionSetOn", ex);
+                return ex.Message;
             }
         }
 
@@ -813,11 +812,11 @@ namespace AldaNex.Enterprise.Services
                 // The subtree search returns a single entry, which may be the target itself or an
                 // object below it. allowedAttributesEffective is a constructed attribute and is
                 // returned only when it is named explicitly.
-                SearchResultEntry sre = _directory.SearchForOne(target, "(objectClass=*)", System.DirectoryServices.Protocols.SearchScope.Subtree, new string[] { @"allowedAttributesEffective" });
-                _logger.Debug(string.Format("CurrentPermissionSetOn - result for allowedAttributesEffective is null [{0}]", sre==null));
-                // If sre is null this call's behaviour decides the outcome. Any exception it
+                SearchResultEntry permissionEntry = _directory.SearchForOne(target, "(objectClass=*)", System.DirectoryServices.Protocols.SearchScope.Subtree, new string[] { @"allowedAttributesEffective" });
+                _logger.Debug(string.Format("CurrentPermissionSetOn - result for allowedAttributesEffective is null [{0}]", permissionEntry==null));
+                // If permissionEntry is null this call's behaviour decides the outcome. Any exception it
                 // throws is caught below and recorded as "Error way2".
-                Dictionary<string, HashSet<string>> attribs = sre.ToAttributeValueDictionary();
+                Dictionary<string, HashSet<string>> attribs = permissionEntry.ToAttributeValueDictionary();
                 _logger.Debug(string.Format("CurrentPermissionSetOn converted to dic [{0}]", attribs == null));
                 List<string> toSort = new List<string>();
 
@@ -869,14 +868,14 @@ namespace AldaNex.Enterprise.Services
                     {
                         if (rule is ActiveDirectoryAccessRule)
                         {
-                            ActiveDirectoryAccessRule ru = (rule as ActiveDirectoryAccessRule);
+                            ActiveDirectoryAccessRule accessRule = (rule as ActiveDirectoryAccessRule);
 
-                            if ((ru.AccessControlType == AccessControlType.Deny) && CurrentInRole(curUser, ru))
+                            if ((accessRule.AccessControlType == AccessControlType.Deny) && CurrentInRole(curUser, accessRule))
                             { 
                                 // The schema name for the ACE's object type is used when it is
                                 // known. Otherwise the GUID is given without braces, so an ACE
                                 // that applies to all properties appears as the all-zero GUID.
-                                ret.Add(@"Deny", ((SchemaStore.HasKey(ru.ObjectType.ToString()) ?? ru.ObjectType.ToString().Replace("{", "").Replace("}", ""))));
+                                ret.Add(@"Deny", ((SchemaStore.HasKey(accessRule.ObjectType.ToString()) ?? accessRule.ObjectType.ToString().Replace("{", "").Replace("}", ""))));
                             }
                         }
                     }
@@ -893,11 +892,11 @@ namespace AldaNex.Enterprise.Services
             }
         }
 
-        private bool CurrentInRole(WindowsIdentity cur, ActiveDirectoryAccessRule ru)
+        private bool CurrentInRole(WindowsIdentity cur, ActiveDirectoryAccessRule accessRule)
         {
             // Only rules whose identity translated to NTAccount are tested. Group membership is
             // taken from the process token.
-            return (ru.IdentityReference as NTAccount) != null ? new WindowsPrincipal(cur).IsInRole((ru.IdentityReference as NTAccount).Value) : false;
+            return (accessRule.IdentityReference as NTAccount) != null ? new WindowsPrincipal(cur).IsInRole((accessRule.IdentityReference as NTAccount).Value) : false;
         }
         #endregion
 

@@ -235,17 +235,17 @@ namespace AldaNex.Enterprise.Services
             }
             var match = _errorCodeRegex.Match(msg);
             int val = 0;
-            int val2 = 0;
+            int ldapErrorCode = 0;
             // Named group errCode is group 1, so Groups[1] reads the code. With no match the value
             // is empty and Convert throws, which drops to the second pass below.
-            Match m2 = Regex.Match(msg, " data (?<errCode>[0-9A-Fa-f]+),");
+            Match dataCodeMatch = _errorCodeRegex2.Match(msg);
             try
             {
-                val2 = Convert.ToInt32(m2.Groups[1].Value, 16);
-                _logger.InfoFormat("LDAPErrors: [{0}]  --> {1}",m2.Groups[1].Value,(LDAPErrors)val2);
+                ldapErrorCode = Convert.ToInt32(dataCodeMatch.Groups[1].Value, 16);
+                _logger.InfoFormat("LDAPErrors: [{0}]  --> {1}",dataCodeMatch.Groups[1].Value,(LDAPErrors)ldapErrorCode);
                 // Any number parses and casts; codes not listed fall to the default case and
                 // return UnParsed, so once this pass parses a code the second pass never runs.
-                switch ((LDAPErrors)val2)
+                switch ((LDAPErrors)ldapErrorCode)
                 {
                     case LDAPErrors.ERROR_ACCOUNT_RESTRICTION:
                     // Both restriction codes give AccountRestriction.
@@ -342,7 +342,7 @@ namespace AldaNex.Enterprise.Services
                 {
                     LogonError le = (LogonError)val;
                     _logger.InfoFormat("hexparsed: " + le.ToString());
-                    switch ((LogonError)val)
+                    switch (le)
                     {
                         case LogonError.AccountRestriction:
                             {

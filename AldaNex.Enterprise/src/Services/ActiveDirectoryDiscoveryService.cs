@@ -95,15 +95,15 @@ namespace AldaNex.Enterprise.Services {
 			/// </summary>
 			public List<Domain> SucsessfullDomains {
 				get {
-					return _D.Where(x => !Failedones.Contains(x.Value.Name)).Select(x => x.Value).ToList();
+					return _claimedDomains.Where(x => !Failedones.Contains(x.Value.Name)).Select(x => x.Value).ToList();
 				}
 			}
 			private Object _SyncOnMe_Forest= new Object();
 			private Object _SyncOnMe_Domain= new Object();
 			private List<String> _visited = new List<String>();
 			public List<String> Failedones = new List<String>();
-			private Dictionary<String, Forest> _V = new Dictionary<String, Forest>();
-			private Dictionary<String, Domain> _D = new Dictionary<String, Domain>();
+			private Dictionary<String, Forest> _claimedForests = new Dictionary<String, Forest>();
+			private Dictionary<String, Domain> _claimedDomains = new Dictionary<String, Domain>();
 			public Forest Current { get {return Forest.GetCurrentForest(); }}
 
 			#region ctor
@@ -133,21 +133,21 @@ namespace AldaNex.Enterprise.Services {
 			/// throws does not stop the rest from being released.
 			/// </summary>
 			internal void MemRelease() {
-				if(_D != null) {
+				if(_claimedDomains != null) {
 					try {
-						foreach(var o in _D) {
+						foreach(var o in _claimedDomains) {
 							try { o.Value.Dispose(); } catch { }
 						}
 					} catch { }
-					try { _D.Clear(); } catch { }
+					try { _claimedDomains.Clear(); } catch { }
 				}
-				if(_V != null) {
+				if(_claimedForests != null) {
 					try {
-						foreach(var o in _V) {
+						foreach(var o in _claimedForests) {
 							try { o.Value.Dispose(); } catch { }
 						}
 					}catch { }
-					try { _V.Clear(); } catch { }
+					try { _claimedForests.Clear(); } catch { }
 				}
 			}
             /// <summary>
@@ -157,13 +157,13 @@ namespace AldaNex.Enterprise.Services {
             internal void Clear() {
 				MemRelease();
 				
-				_D.Clear();				
+				_claimedDomains.Clear();				
 				foreach(var us in UserSchemas) {
 					us.Clean();
 				}
 				UserSchemas.Clear();
 				Failedones.Clear();
-				_V.Clear();
+				_claimedForests.Clear();
 				_visited.Clear();
             }
 
@@ -220,10 +220,10 @@ namespace AldaNex.Enterprise.Services {
 
 						    _logger.Debug(string.Format(Environment.NewLine + "\t" + "WorkTheForest_Relations----Rel Source: [{0}]" + Environment.NewLine + "\t" + "Rel Target: [{1}]" + Environment.NewLine + "\t" + "Rel Type: [{2}]" + Environment.NewLine + "\t" + "Rel Direction: [{3}]", state.SourceName, state.TargetName, state.TrustType, state.TrustDirection));
 
-							// Targets already recorded in _V were claimed earlier. Skipping them
+							// Targets already recorded in _claimedForests were claimed earlier. Skipping them
 							// here avoids connecting to the same forest again, and ShouldAddForest
 							// still guards against two threads racing past this check.
-							if (!_V.ContainsKey(state.TargetName)) {
+							if (!_claimedForests.ContainsKey(state.TargetName)) {
 								Forest ff = null;
 								try {
 									if(ShouldExploreDomain(state.TargetName) >= 0) {
@@ -377,11 +377,11 @@ namespace AldaNex.Enterprise.Services {
 				// caller claim a domain name, so each domain is processed once even when it can be
 				// reached through several trust paths.
 				lock(_SyncOnMe_Domain) {
-					if(_D.ContainsKey(location)) {
+					if(_claimedDomains.ContainsKey(location)) {
 						return false;
 					}else {
 						try {
-							_D.Add(location,d);
+							_claimedDomains.Add(location,d);
 							return true;
 						}catch {
 							return false;
@@ -397,11 +397,11 @@ namespace AldaNex.Enterprise.Services {
 				// cycles between forests from recursing forever. The first thread to reach a
 				// forest name wins.
 				lock(_SyncOnMe_Forest) {
-					if(_V.ContainsKey(location)) {
+					if(_claimedForests.ContainsKey(location)) {
 						return false;
 					} else {
 						try {
-							_V.Add(location, f);
+							_claimedForests.Add(location, f);
 							return true;
 						}catch {
 							return false;
@@ -520,12 +520,12 @@ namespace AldaNex.Enterprise.Services {
 				OnDomainFound += onDomainFound;							
 				// The locator reports to the private onDomainFound, which stores the tree and then
 				// forwards it to the caller's handler on the pool.
-				l = new LocateAllDomains(this.onDomainFound,ShouldExploreDomain, dcWhiteList, isFindAllDomainControllersEnabled, useServerDnsName);												
+				_locator = new LocateAllDomains(this.onDomainFound,ShouldExploreDomain, dcWhiteList, isFindAllDomainControllersEnabled, useServerDnsName);												
 				// Missing callbacks become no-ops, so the locator can call them without checking
 				// for null.
-				l.Notify_UnableToConnect = UnableToConnect ?? (s => { });
-				l.Notify_getclasses = GetClassSchema2;
-				l.Notify_Log = notifyLog ?? (s => { });
+				_locator.Notify_UnableToConnect = UnableToConnect ?? (s => { });
+				_locator.Notify_getclasses = GetClassSchema2;
+				_locator.Notify_Log = notifyLog ?? (s => { });
 				DirectoryForest = new DirectoryForest {
 					Trees = new List<DirectoryTree>(),					
 				};
@@ -536,8 +536,8 @@ namespace AldaNex.Enterprise.Services {
 		}
 
 		public void clean() {
-			if(l != null)
-				l.Clear();
+			if(_locator != null)
+				_locator.Clear();
 			_localForestDomains.Clear();
 			if(DirectoryForest != null) {
 				if(DirectoryForest.Trees != null) {
@@ -570,14 +570,14 @@ namespace AldaNex.Enterprise.Services {
 			DirectoryForest = new DirectoryForest {
 				Trees = new List<DirectoryTree>()				
 			};
-				l.Clear();				
+				_locator.Clear();				
 			var st1 = System.Diagnostics.Stopwatch.StartNew();
 			// Local forest domain names are collected before the walk, so onDomainFound can flag
 			// each tree as inside or outside the local forest.
-			foreach(Domain d in l.Current.Domains) {
+			foreach(Domain d in _locator.Current.Domains) {
 				_localForestDomains.Add(d.Name);
 			}
-				l.WorkTheForest(l.Current);
+				_locator.WorkTheForest(_locator.Current);
 				// Waits for the forwarded OnDomainFound handlers to finish, for up to 30 seconds.
 				// After that the forest is returned even if some handlers are still running.
 				if(_onDomainFoundResetEventCollection.Count > 0) {
@@ -594,26 +594,26 @@ namespace AldaNex.Enterprise.Services {
 				
 				st1.Stop();
 
-				DirectoryForest.DirectorySchemaClass.AddRange(l.UserSchemas);
+				DirectoryForest.DirectorySchemaClass.AddRange(_locator.UserSchemas);
 				try {
-					var sucsessfullDomains = l.SucsessfullDomains;
-					PrintDebugInfo(l.Notify_Log, l,st1, sucsessfullDomains);
+					var sucsessfullDomains = _locator.SucsessfullDomains;
+					PrintDebugInfo(_locator.Notify_Log, _locator,st1, sucsessfullDomains);
 				}catch(Exception) { }
 			}catch{
 
 			}
 				// Runs whether or not discovery threw, releasing the Domain and Forest objects
 				// that were held for deduplication.
-				l.MemRelease();
+				_locator.MemRelease();
 			return DirectoryForest;			
 		}
 
-		private static void PrintDebugInfo(Action<String> lg, LocateAllDomains l, Stopwatch stopWatch, List<Domain> goodones) {
+		private static void PrintDebugInfo(Action<String> lg, LocateAllDomains locator, Stopwatch stopWatch, List<Domain> goodones) {
 			var sb = new StringBuilder();
 
 			sb.AppendLine("-----------------------------------------");
 			sb.AppendLine("----------------Failed-------------------");
-			foreach(var v in l.Failedones) {
+			foreach(var v in locator.Failedones) {
 				sb.AppendLine("\t" + v);
 			}
 			sb.AppendLine("-----------------------------------------");
@@ -647,21 +647,21 @@ namespace AldaNex.Enterprise.Services {
 				if(p == null) return "ActiveDirectorySchemaProperty is null";
 
 				if(p is ActiveDirectorySchemaProperty) {
-					var s1 = p as ActiveDirectorySchemaProperty;
+					var schemaProperty = p as ActiveDirectorySchemaProperty;
 					var v = new StringBuilder();
-					v.Append("\t" + "Name: " + withtry(() => s1.Name.ToString()));
-					v.Append("\t" + "IsDefunct: " + withtry(() => s1.IsDefunct.ToString()));
-					v.Append("\t" + "LinkId: " + withtry(() => s1.LinkId.HasValue.ToString()));
-					v.Append("\t" + "IsSingleValued: " + withtry(() => s1.IsSingleValued.ToString()));
-					v.Append("\t" + "Syntax: " + withtry(() => s1.Syntax.ToString()));
-					var rEt = v.ToString();
+					v.Append("\t" + "Name: " + withtry(() => schemaProperty.Name.ToString()));
+					v.Append("\t" + "IsDefunct: " + withtry(() => schemaProperty.IsDefunct.ToString()));
+					v.Append("\t" + "LinkId: " + withtry(() => schemaProperty.LinkId.HasValue.ToString()));
+					v.Append("\t" + "IsSingleValued: " + withtry(() => schemaProperty.IsSingleValued.ToString()));
+					v.Append("\t" + "Syntax: " + withtry(() => schemaProperty.Syntax.ToString()));
+					var description = v.ToString();
 					// Each property read in withtry that throws comes back prefixed with ATT_ERR,
 					// so finding that prefix in the joined text means at least one read failed and
 					// listeners are told which property it was.
-					if(rEt.Contains(ATT_ERR) && OnAttributeAccessException != null) {
-						OnAttributeAccessException((withtry(() => s1.Name.ToString())),null);
+					if(description.Contains(ATT_ERR) && OnAttributeAccessException != null) {
+						OnAttributeAccessException((withtry(() => schemaProperty.Name.ToString())),null);
 					}
-					return rEt;
+					return description;
 				}
 				return p.ToString() + " is not a ActiveDirectorySchemaProperty";
 			};
@@ -683,8 +683,8 @@ namespace AldaNex.Enterprise.Services {
 							.OfType<ActiveDirectorySchemaClass>().ToList().Select(c => c.Name).ToList();
 						try {		
 							var x = "";
-							foreach(var ak in scMod.PossibleParentClassses) {
-								x += ak + ",";
+							foreach(var parentClass in scMod.PossibleParentClassses) {
+								x += parentClass + ",";
 							}
 							lg(String.Format("Found PossibleParentClassses for [{0}]->[{1}]->[{2}] ", forest.Name, adClass, x));
 						}catch (Exception e) {
@@ -775,7 +775,7 @@ namespace AldaNex.Enterprise.Services {
 				}
 			}			
 			if(DefaultTOnNull) {
-				return ret ?? (T)(default(T));
+				return ret ?? default(T);
 			}
 			return (ret == null ) ? defaultVal : ret;			
 		}
@@ -848,7 +848,7 @@ namespace AldaNex.Enterprise.Services {
 		}
 
 		private List<String> _localForestDomains = new List<String>();
-		private LocateAllDomains l;
+		private LocateAllDomains _locator;
 
 		#endregion
 

@@ -8,17 +8,17 @@ namespace AldaNex.Enterprise.Services
     /// </summary>
     public static class SchemaStore
     {
-        static Dictionary<string, string> _Dic;
+        static Dictionary<string, string> _namesByGuid;
         static object _sync;
 
 
         static SchemaStore()
         {
-            _Dic = new Dictionary<string, string>();
+            _namesByGuid = new Dictionary<string, string>();
             _sync = new object();
 
-            _Dic["ab721a53-1e2f-11d0-9819-00aa0040529b"] = "Change password";
-            _Dic["00299570-246d-11d0-a768-00aa006e0529"] = "Reset password";
+            _namesByGuid["ab721a53-1e2f-11d0-9819-00aa0040529b"] = "Change password";
+            _namesByGuid["00299570-246d-11d0-a768-00aa006e0529"] = "Reset password";
         }
 
         public static string HasKey(string key)
@@ -28,7 +28,7 @@ namespace AldaNex.Enterprise.Services
             // out value.
             lock (_sync)
             {
-                _Dic.TryGetValue(key, out result);
+                _namesByGuid.TryGetValue(key, out result);
             }
 
             return result;
@@ -41,9 +41,9 @@ namespace AldaNex.Enterprise.Services
                 try
                 {
                     // First value for a key wins; later adds of the same key are ignored.
-                    if (!_Dic.ContainsKey(key))
+                    if (!_namesByGuid.ContainsKey(key))
                     {
-                        _Dic[key] = val;
+                        _namesByGuid[key] = val;
                     }
                 } catch
                 {
