@@ -458,10 +458,10 @@ namespace AldaNex.Enterprise.Web
 
                 // Checked after the prefixes are added but before Listener.Start; the throw is
                 // caught, logged and rethrown below.
-                var strCollisionChek = Listener.Prefixes.Select(x => new { x, u = UriFromPrefix(x)}).Where(a => a.u != null)
+                var anyPortInUse = Listener.Prefixes.Select(x => new { x, u = UriFromPrefix(x)}).Where(a => a.u != null)
                                         .Select(a => PortInUse(a.u.Port)).Any(b => b);
 
-                if (strCollisionChek)
+                if (anyPortInUse)
                 {
                     throw new ArgumentException("Port already in use.");
                 }

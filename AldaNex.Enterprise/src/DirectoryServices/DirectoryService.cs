@@ -787,16 +787,16 @@ namespace AldaNex.Enterprise.DirectoryServices {
             Queue<long> pageTimeHistory = new Queue<long>();
 
             Action<long> logPageTimeQueue = (page) => {
-                long avgTime = 0; int j = 0;
+                long totalTime = 0; int j = 0;
                 var sb = new StringBuilder();
                 sb.Append("Page Time History [ ");
                 foreach (var pageTime in pageTimeHistory) {
-                    avgTime += pageTime;
+                    totalTime += pageTime;
                     j++;
                     sb.Append(pageTime + "ms ");
                 }
                 sb.Append("]");
-                sb.AppendFormat(" Avg: {0}ms | Page Count: {1}", (double)avgTime / (double)j, page);
+                sb.AppendFormat(" Avg: {0}ms | Page Count: {1}", (double)totalTime / (double)j, page);
                 _logger.Info(sb.ToString());
             };
 

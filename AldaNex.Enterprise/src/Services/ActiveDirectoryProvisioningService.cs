@@ -150,37 +150,37 @@ namespace AldaNex.Enterprise.Services
                     var targetAttr = target[attr];
                     // Values read from the request's attribute are compared with the values read
                     // from the existing entry.
-                    var targetValues = source.GetValues(typeof(string)) as string[];
-                    var sourceValues = targetAttr.GetValues(typeof(string)) as string[];
+                    var sourceValues = source.GetValues(typeof(string)) as string[];
+                    var targetValues = targetAttr.GetValues(typeof(string)) as string[];
 
                     // If the existing entry has PasswordDoesNotExpire and the request's
                     // userAccountControl does not, the flag is added back to the value that will
                     // be written. This keeps the flag once it is set in the directory.
-                    if (string.Equals(attr, ActiveDirectoryNames.UserAccountControl, StringComparison.OrdinalIgnoreCase) && sourceValues.Length > 0 && targetValues.Length > 0)
+                    if (string.Equals(attr, ActiveDirectoryNames.UserAccountControl, StringComparison.OrdinalIgnoreCase) && targetValues.Length > 0 && sourceValues.Length > 0)
                     {
-                        var sourceValue = (UserAccountControlFlags)Convert.ToInt32(sourceValues[0]);
                         var targetValue = (UserAccountControlFlags)Convert.ToInt32(targetValues[0]);
+                        var sourceValue = (UserAccountControlFlags)Convert.ToInt32(sourceValues[0]);
 
-                        if ((targetValue & UserAccountControlFlags.PasswordDoesNotExpire) != UserAccountControlFlags.PasswordDoesNotExpire
-                            && (sourceValue & UserAccountControlFlags.PasswordDoesNotExpire) == UserAccountControlFlags.PasswordDoesNotExpire)
+                        if ((sourceValue & UserAccountControlFlags.PasswordDoesNotExpire) != UserAccountControlFlags.PasswordDoesNotExpire
+                            && (targetValue & UserAccountControlFlags.PasswordDoesNotExpire) == UserAccountControlFlags.PasswordDoesNotExpire)
                         {
-                            targetValue = targetValue | UserAccountControlFlags.PasswordDoesNotExpire;
-                            targetValues[0] = Convert.ToInt32(targetValue).ToString();
+                            sourceValue = sourceValue | UserAccountControlFlags.PasswordDoesNotExpire;
+                            sourceValues[0] = Convert.ToInt32(sourceValue).ToString();
                         }
                     }
                     // The comparison ignores value order and is ordinal (case-sensitive), so
                     // reordered values do not cause a write but a change in case does.
-                    if (!targetValues.OrderBy(x => x).SequenceEqual(sourceValues.OrderBy(x => x), StringComparer.Ordinal))
+                    if (!sourceValues.OrderBy(x => x).SequenceEqual(targetValues.OrderBy(x => x), StringComparer.Ordinal))
                     {
                         // An empty set of request values for an attribute the entry holds clears
                         // the attribute instead of writing an empty replace.
-                        if (targetValues.ToArray().Length < 1)
+                        if (sourceValues.ToArray().Length < 1)
                         {
                             result.Add(DirectoryAttributeBuilder.CreateModification(attr, DirectoryAttributeOperation.Delete));
                         }
                         else
                         {
-                            result.Add(DirectoryAttributeBuilder.CreateModification(attr, DirectoryAttributeOperation.Replace,targetValues));
+                            result.Add(DirectoryAttributeBuilder.CreateModification(attr, DirectoryAttributeOperation.Replace,sourceValues));
                         }
                     }                    
                 }
