@@ -273,10 +273,10 @@ namespace AldaNex.Enterprise.Connector
                 _logger.Info("# Start Listener [Start]");
                 _listenerWorker.Start();
                 _logger.Info("# Start Listener [Complete]");
-                var c = _listenerWorker != null && _listenerWorker.IsConnected;
-                _superMuxHealth.IsConnected = c;
+                var isConnected = _listenerWorker != null && _listenerWorker.IsConnected;
+                _superMuxHealth.IsConnected = isConnected;
                 _superMuxHealth.ConnectionType = (int)_listenerWorker.ConnectionType;
-                _eventService.Publish(ConnectorEventType.ConnectorStarted, string.Format("The connector was {0}", c ? "successfully started" : "started but listenworker not yet connected"));
+                _eventService.Publish(ConnectorEventType.ConnectorStarted, string.Format("The connector was {0}", isConnected ? "successfully started" : "started but listenworker not yet connected"));
                 System.Threading.ThreadPool.QueueUserWorkItem(o=>{
                     
                     // The delay gives discovery and the listener time to settle before the status
@@ -379,10 +379,10 @@ namespace AldaNex.Enterprise.Connector
                 {
                     // Each user goes to the first domain whose DN matches by DC components. A user
                     // with no loaded domain is logged and skipped.
-                    var c = this.FirstOrDefault( ct => user.DistinguishedName.DCMatch(ct.DistinguishedName) ); 
-                    if(c != null) {
+                    var controller = this.FirstOrDefault( ct => user.DistinguishedName.DCMatch(ct.DistinguishedName) ); 
+                    if(controller != null) {
                         try { 
-                            c.UserRepository.Upsert(user);
+                            controller.UserRepository.Upsert(user);
                         }
                         catch(ArgumentException ex)
                         {
@@ -879,7 +879,7 @@ namespace AldaNex.Enterprise.Connector
                     var isError = false;
                     //the dc is looked up only if the DCIP is not set
                     //or it can not be converted to a set of ip addresses
-                    if (string.IsNullOrEmpty(domain.DCIP) || (isError =  domain.DCIP.Split(',').ToList().Exists(ipAddress => { IPAddress ad; return !IPAddress.TryParse(ipAddress, out ad); })))
+                    if (string.IsNullOrEmpty(domain.DCIP) || (isError =  domain.DCIP.Split(',').ToList().Exists(ipAddress => { return !IPAddress.TryParse(ipAddress, out _); })))
                     {
                         if (isError) {
                             var err = string.Format("DCIP value [{0}] for [{1}] cannot be converted to the valid set of IP addresses", domain.DCIP, domain.DnsDomainName);
@@ -1164,7 +1164,7 @@ namespace AldaNex.Enterprise.Connector
                                         // reset. For example, a mask of 24 (16 plus 8) has the bit
                                         // set. Already loaded domains must be re-registered with
                                         // the new IdP worker because it starts empty.
-                                        if (newConfig.Workers.Profile == ConnectorProfile.Defined && ((int)changeFlags & 16) == 16)
+                                        if (newConfig.Workers.Profile == ConnectorProfile.Defined && (changeFlags & ConfigurationChangeFlags.IdentityProviderConfig) == ConfigurationChangeFlags.IdentityProviderConfig)
                                         {
                                             StopHttpServer();
                                             if (newConfig.IdentityProvider.IsEnabled)
@@ -1257,9 +1257,9 @@ namespace AldaNex.Enterprise.Connector
 
         private void RemoveUnwantedDomains(ConfigurationChangeFlags changeFlags)
         {
-            // Domains are pruned only when the change mask is exactly 32, so a change that carries
-            // other flags as well leaves every loaded domain in place.
-            if ((int)changeFlags == 32)
+            // Domains are pruned only when the change mask is exactly ForestServiceConfig, so a
+            // change that carries other flags as well leaves every loaded domain in place.
+            if (changeFlags == ConfigurationChangeFlags.ForestServiceConfig)
             {
                 // stopthese is a deferred query over this list. Each later use re-runs FinalCall
                 // against the current _config, so it must be evaluated before RemoveAll alters the

@@ -194,9 +194,9 @@ namespace AldaNex.Enterprise.Connector.Handlers
                 var location = System.Reflection.Assembly.GetExecutingAssembly().Location;
                 _logger.DebugFormat("Looking for certificate in: [{0}]", location);
                 var CurrentCert = new X509Certificate2(X509Certificate.CreateFromSignedFile(location));
-                var PubLength = CurrentCert.GetPublicKey();
+                var currentPublicKey = CurrentCert.GetPublicKey();
 
-                _logger.DebugFormat("key length [{0}]",PubLength.Length);
+                _logger.DebugFormat("key length [{0}]",currentPublicKey.Length);
 
                 _logger.DebugFormat("Looking for extracted files here [{0}]", Path.GetDirectoryName(p));
                 return new DirectoryInfo(Path.GetDirectoryName(p)).GetFiles().Where(
@@ -221,7 +221,7 @@ namespace AldaNex.Enterprise.Connector.Handlers
                             Cert = a.a.cert,
                             name = a.a.fil.fil.Name,
                             Valid = a.a.cert.Verify(),
-                            OfEqualLength = PubLength.Length.Equals(a.a.cert.GetPublicKey().Length)
+                            OfEqualLength = currentPublicKey.Length.Equals(a.a.cert.GetPublicKey().Length)
                         }).All(f => (f.Valid && f.OfEqualLength && (f.Cert.Subject == CurrentCert.Subject) && ValidateCert(f.Cert)));
             }
             catch (Exception ex)
@@ -235,13 +235,13 @@ namespace AldaNex.Enterprise.Connector.Handlers
         private bool VerifyDownloadSHA(string p, string expectedsha)
         {
             bool pass = false;
-            var bytes = new SHA1CryptoServiceProvider();
+            var sha1 = new SHA1CryptoServiceProvider();
             using (var fs = System.IO.File.Open(p, FileMode.Open, FileAccess.ReadWrite, FileShare.ReadWrite))
             {
                 // BitConverter gives uppercase hex pairs separated by dashes, such as "0A-1B-...",
                 // so the expected sha must use exactly that form; the comparison is
                 // case-sensitive.
-                pass = BitConverter.ToString(bytes.ComputeHash(fs)) == expectedsha;
+                pass = BitConverter.ToString(sha1.ComputeHash(fs)) == expectedsha;
                 fs.Close();
             }
             var message = string.Format("hash match [{0}]",pass);

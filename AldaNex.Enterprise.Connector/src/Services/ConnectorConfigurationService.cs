@@ -645,7 +645,7 @@ namespace AldaNex.Enterprise.Connector.Services
 				return false;
 			}
 
-			var badYous = dnList.Where(
+			var ousOutsideRoot = dnList.Where(
 				d =>
 				{
 					var p = d;
@@ -660,7 +660,7 @@ namespace AldaNex.Enterprise.Connector.Services
 				}
 				).ToList();
 
-			if (badYous != null && badYous.Count() > 0)
+			if (ousOutsideRoot != null && ousOutsideRoot.Count() > 0)
 			{
 				foreach (var p in dnList)
 				{
@@ -668,8 +668,8 @@ namespace AldaNex.Enterprise.Connector.Services
 				}
 
 			}
-			_logger.DebugFormat("Returning [{0}] from ValidateOURequest [{1}]", badYous.Count() == 0, badYous.Count());
-			return badYous.Count() == 0;
+			_logger.DebugFormat("Returning [{0}] from ValidateOURequest [{1}]", ousOutsideRoot.Count() == 0, ousOutsideRoot.Count());
+			return ousOutsideRoot.Count() == 0;
 		}
 
 		public void UpdateUserContainers(IList<KeyValuePair<string, string>> dnList, string rootou)

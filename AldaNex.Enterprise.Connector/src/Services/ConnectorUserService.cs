@@ -141,18 +141,18 @@ namespace AldaNex.Enterprise.Connector.Services
             {
                 get
                 {
-                    var xr = -1;
-                    Helpers.noexception(() => xr = data.Count > 0 ? data.Max(m => m.Value.Count()) : 0);
-                    return xr;
+                    var hashSize = -1;
+                    Helpers.noexception(() => hashSize = data.Count > 0 ? data.Max(m => m.Value.Count()) : 0);
+                    return hashSize;
                 }
             }
             public static int AvgHashSize
             {
                 get
                 {
-                    var xr = -1;
-                    Helpers.noexception(() => xr = data.Count > 0 ? (int)data.Average(m => m.Value.Count()) : 0);
-                    return xr;
+                    var hashSize = -1;
+                    Helpers.noexception(() => hashSize = data.Count > 0 ? (int)data.Average(m => m.Value.Count()) : 0);
+                    return hashSize;
                 }
 
             }
@@ -446,8 +446,8 @@ namespace AldaNex.Enterprise.Connector.Services
                     case Services.History.ShouldProcessResult.Yes:
                     default:
                         {
-                            var itisprocessing = this.History.SetProcessing(user.Account.ObjectGuid, true);
-                            if (!itisprocessing)
+                            var claimed = this.History.SetProcessing(user.Account.ObjectGuid, true);
+                            if (!claimed)
                             {
                                 _logger.DebugFormat("The request for updating user: [{0}] cannot be done now because it is now being updated.", user.Account);
                                 // The finally block below still clears the processing flag here,

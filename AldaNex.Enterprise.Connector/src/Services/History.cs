@@ -42,13 +42,13 @@ namespace AldaNex.Enterprise.Connector.Services
         {
             lock (_lockProcessingItems)
             {
-                var b = false;
+                var changed = false;
                 if (isProcessing)
                 {
                     if (!_processingItems.ContainsKey(ObjectGuid))
                     {
                         _processingItems.Add(ObjectGuid, isProcessing);
-                        b = true;
+                        changed = true;
                     }
                 }
                 else
@@ -57,9 +57,9 @@ namespace AldaNex.Enterprise.Connector.Services
                     {
                         _processingItems.Remove(ObjectGuid);
                     }
-                    b = true;
+                    changed = true;
                 }
-                return b;
+                return changed;
             }
         }
         /// <summary>
@@ -71,21 +71,21 @@ namespace AldaNex.Enterprise.Connector.Services
         {
             lock (this._SyncMe)
             {
-                var b = DateTime.MinValue;
-                if (_items.TryGetValue(ObjectGuid, out b))
+                var lastUpdateTime = DateTime.MinValue;
+                if (_items.TryGetValue(ObjectGuid, out lastUpdateTime))
                 {
-                    var n = DateTime.Now;
+                    var now = DateTime.Now;
 
                     // The stale check runs before the interval check, so an older record is
                     // refused even after a long gap.
-                    if (currentUpdatingTime < b)
+                    if (currentUpdatingTime < lastUpdateTime)
                     {
-                        return Print($"ShouldProcess: --- stale data for [{ObjectGuid}], thisone [{currentUpdatingTime}] lastone [{b}]", ShouldProcessResult.No_Stale);
+                        return Print($"ShouldProcess: --- stale data for [{ObjectGuid}], thisone [{currentUpdatingTime}] lastone [{lastUpdateTime}]", ShouldProcessResult.No_Stale);
                     }
                     // The gap is taken from the stored update time, not from when it was received.
                     // With MIN_TIME 5, a value stored 6 seconds ago is accepted and 4 seconds ago
                     // is refused.
-                    if (n.Subtract(b).TotalSeconds > MIN_TIME)
+                    if (now.Subtract(lastUpdateTime).TotalSeconds > MIN_TIME)
                     {
                         // Only accepted updates move the stored time forward; refused ones leave
                         // it as it was.
@@ -128,9 +128,9 @@ namespace AldaNex.Enterprise.Connector.Services
                 }
             }
         }
-        private ShouldProcessResult Print(string g, ShouldProcessResult r)
+        private ShouldProcessResult Print(string message, ShouldProcessResult r)
         {
-            _logger.InfoFormat("{2}{0}->[{1}]{2}", g, r, Environment.NewLine);
+            _logger.InfoFormat("{2}{0}->[{1}]{2}", message, r, Environment.NewLine);
             return r;
         }
 

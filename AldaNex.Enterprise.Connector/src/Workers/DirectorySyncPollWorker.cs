@@ -24,7 +24,7 @@ namespace AldaNex.Enterprise.Connector.Workers
     {
         // Each instance represents a partition and its health.
         DirectoryHealth _directoryHealth;
-        UInt64 _mycnt = 0;
+        UInt64 _entryCount = 0;
 
         /// <summary>
         ///     Indicates how long the working thread should wait to be signaled.
@@ -71,12 +71,12 @@ namespace AldaNex.Enterprise.Connector.Workers
         public const string NAME = "DirectorySyncPoll";
 
         Dictionary<string, string> _Managers = new Dictionary<string, string>();
-        object _mgjSyncLock = new object();
+        object _managersLock = new object();
 
         public void StartSync(EventWaitHandle stopHandle, ISyncQueueEntryProcessor syncQueueEntryProcessor)
         {
             Logger.InfoFormat("# {0} [Start] on {1}", Name, _directory.GetNamingContextDN(NamingContext.Default));
-            _mycnt = 0;
+            _entryCount = 0;
             _potentialUserCount = 0;
             var timer = Stopwatch.StartNew();
 
@@ -187,7 +187,7 @@ namespace AldaNex.Enterprise.Connector.Workers
         /// flushes it once throughput is reached. Entries with no change are dropped, and entries
         /// with a missing manager are dropped with a warning.
         /// </summary>
-        private void AddRunIf4(ref List<SyncQueueEntry<string, SyncUserAccount>> lst, ref SyncQueueEntry<string, SyncUserAccount> item, ISyncQueueEntryProcessor syncQueueEntryProcessor, bool runanyway = false, string searchRootDN = "")
+        private void QueueOrBufferEntry(ref List<SyncQueueEntry<string, SyncUserAccount>> lst, ref SyncQueueEntry<string, SyncUserAccount> item, ISyncQueueEntryProcessor syncQueueEntryProcessor, bool runanyway = false, string searchRootDN = "")
         {
             bool errMissingManager = false;
             if (item.Entry.DoesUserNeedToSync(item.Operation, _userRepository, _config, out errMissingManager))
@@ -196,18 +196,18 @@ namespace AldaNex.Enterprise.Connector.Workers
                 {
                     Logger.InfoFormat("Queue Sync User: [{0}] on [{1}]", item.Entry, searchRootDN);
                     _userQueue.Enqueue(searchRootDN, item.Entry, item.Operation);
-                    // _mycnt is shared with the batch overload, so the "Added" count also includes
+                    // _entryCount is shared with the batch overload, so the "Added" count also includes
                     // batch flushes done in the same cycle.
-                    _mycnt++;
-                    if ((_mycnt % 1000) == 0)
+                    _entryCount++;
+                    if ((_entryCount % 1000) == 0)
                     {
-                        Logger.InfoFormat("Added {0} entries to the queue", _mycnt);
+                        Logger.InfoFormat("Added {0} entries to the queue", _entryCount);
                     }
                 }
                 else
                 {
                     lst.Add(item);
-                    AddRunIf4(ref lst, syncQueueEntryProcessor, runanyway, searchRootDN);
+                    ProcessBufferedEntries(ref lst, syncQueueEntryProcessor, runanyway, searchRootDN);
                 }
             }
             else
@@ -230,20 +230,20 @@ namespace AldaNex.Enterprise.Connector.Workers
         /// entries wait and the 50th triggers the batch. Entries are cleaned and the list emptied
         /// afterwards so the next batch starts empty.
         /// </summary>
-        private void AddRunIf4(ref List<SyncQueueEntry<string, SyncUserAccount>> lst, ISyncQueueEntryProcessor syncQueueEntryProcessor, bool runanyway = false, string searchRootDN = "")
+        private void ProcessBufferedEntries(ref List<SyncQueueEntry<string, SyncUserAccount>> lst, ISyncQueueEntryProcessor syncQueueEntryProcessor, bool runanyway = false, string searchRootDN = "")
         {
             // runanyway with an empty list does nothing, so page-end flushes on pages with no
             // changes cost nothing.
             if (lst.Count >= _config.updateUserThroughput || (runanyway && lst.Count > 0))
             {
-                if ((++_mycnt % 100) == 0)
+                if ((++_entryCount % 100) == 0)
                 {
                     Logger.InfoFormat("Processing {0} entries on {1}. {2} been processed this cycle",
-                                   lst.Count, searchRootDN, _mycnt);
+                                   lst.Count, searchRootDN, _entryCount);
                 }
 
                 //Integer roll-over test.
-                if (_mycnt >= 9223372036854775707) _mycnt = 0;
+                if (_entryCount >= 9223372036854775707) _entryCount = 0;
 
                 ThreadPoolEx pool = new ThreadPoolEx();
 
@@ -343,7 +343,7 @@ namespace AldaNex.Enterprise.Connector.Workers
                             Interlocked.Increment(ref _potentialUserCount);
                             if (item.Operation == SyncQueueOperation.CreateUpdate)
                             {
-                                AddRunIf4(ref lst, ref item, syncQueueEntryProcessor, false, searchRootDN);
+                                QueueOrBufferEntry(ref lst, ref item, syncQueueEntryProcessor, false, searchRootDN);
                                 syncCount += 1;
                             }
                             else
@@ -351,7 +351,7 @@ namespace AldaNex.Enterprise.Connector.Workers
                                 if (item.Operation == SyncQueueOperation.Move ||
                                     item.Operation == SyncQueueOperation.OutOfScope)
                                 {
-                                    AddRunIf4(ref lst, ref item, syncQueueEntryProcessor, false, searchRootDN);
+                                    QueueOrBufferEntry(ref lst, ref item, syncQueueEntryProcessor, false, searchRootDN);
                                     removeCount += 1;
                                 }
                                 else
@@ -366,7 +366,7 @@ namespace AldaNex.Enterprise.Connector.Workers
 
                     //kill anything in the lst since we came from a page
 
-                    AddRunIf4(ref lst, syncQueueEntryProcessor, true, searchRootDN); //Force run anyway.
+                    ProcessBufferedEntries(ref lst, syncQueueEntryProcessor, true, searchRootDN); //Force run anyway.
                 }
 
                 allSucceeded = true;
@@ -464,13 +464,13 @@ namespace AldaNex.Enterprise.Connector.Workers
                             item.Context = searchRootDN;
                             if (item.Operation == SyncQueueOperation.Delete)
                             {
-                                AddRunIf4(ref lst, ref item, syncQueueEntryProcessor, false, searchRootDN);
+                                QueueOrBufferEntry(ref lst, ref item, syncQueueEntryProcessor, false, searchRootDN);
                                 deleteCount += 1;
                             }
                         }
                     }
 
-                    AddRunIf4(ref lst, syncQueueEntryProcessor, true, searchRootDN); //Force run anyway.
+                    ProcessBufferedEntries(ref lst, syncQueueEntryProcessor, true, searchRootDN); //Force run anyway.
                 }
 
                 allSucceeded = true;
@@ -534,17 +534,17 @@ namespace AldaNex.Enterprise.Connector.Workers
                     var unaccountUser = new SyncUserAccount(digest);
                     unaccountUser.UserRepositor = _userRepository;
                     unaccountUser.Reason = SyncQueueOperation.Unknown;
-                    var ssi = new SyncQueueEntry<string, SyncUserAccount>
+                    var unaccountedEntry = new SyncQueueEntry<string, SyncUserAccount>
                     {
                         Entry = unaccountUser, 
                         Operation = SyncQueueOperation.Unknown,
                         Context = searchRootDN
                     };
 
-                    AddRunIf4(ref lst, ref ssi, syncQueueEntryProcessor, false, searchRootDN);
+                    QueueOrBufferEntry(ref lst, ref unaccountedEntry, syncQueueEntryProcessor, false, searchRootDN);
                 }
             }
-            AddRunIf4(ref lst, syncQueueEntryProcessor, true, searchRootDN); //Force run anyway.
+            ProcessBufferedEntries(ref lst, syncQueueEntryProcessor, true, searchRootDN); //Force run anyway.
 
             lst.Clear();
             lst = null;
@@ -830,13 +830,13 @@ namespace AldaNex.Enterprise.Connector.Workers
         {
             get
             {
-                var approximateMillisecondSyncTime = (int)Math.Floor(
+                var approximateSyncSeconds = (int)Math.Floor(
                     _userQueue.Count() * .5 +
                         _userRepository.Count() * .2 +
                             MinWaitTimeout.TotalSeconds);
-                return approximateMillisecondSyncTime > MaxWaitTimeout.TotalSeconds
+                return approximateSyncSeconds > MaxWaitTimeout.TotalSeconds
                      ? MaxWaitTimeout
-                     : TimeSpan.FromSeconds(approximateMillisecondSyncTime);
+                     : TimeSpan.FromSeconds(approximateSyncSeconds);
             }
         }
 
@@ -847,7 +847,7 @@ namespace AldaNex.Enterprise.Connector.Workers
         /// </summary>
         private void PopulateManagers(string searchRootDN,string DistinguishedName = "")
         {
-            lock (_mgjSyncLock)
+            lock (_managersLock)
             {
                 QueryExpression expression = new QueryExpression(ExpressionOperator.And);
                 expression.Add(QueryComparison.GetClass("user"));

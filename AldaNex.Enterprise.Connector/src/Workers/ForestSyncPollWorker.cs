@@ -85,11 +85,11 @@ namespace AldaNex.Enterprise.Connector.Workers
                 var queueMonitor = Forest.FindForestWorker<ForestSyncUserQueueMonitorWorkerCollection>();
 
 
-                var allcCount = Forest.Sum(d => d.UserRepository.Count());
+                var repositoryUserCount = Forest.Sum(d => d.UserRepository.Count());
                 // Skips the sync when the backlog exceeds the repository size times
                 // RepoSizeMultiplierFilter, unless forced. For example, with 1,000 users and a
                 // multiplier of 2, a queue of 2,001 skips the sync.
-                if (_config.ForceSyncRegardlessOfQUeue == false && queueMonitor != null && queueMonitor.QueueCount > 0 && allcCount > 0 && queueMonitor.QueueCount > (allcCount * _config.RepoSizeMultiplierFilter))
+                if (_config.ForceSyncRegardlessOfQUeue == false && queueMonitor != null && queueMonitor.QueueCount > 0 && repositoryUserCount > 0 && queueMonitor.QueueCount > (repositoryUserCount * _config.RepoSizeMultiplierFilter))
                 {
                     Logger.WarnFormat("Syncronization is currently underway. this request is ignored [{0}] users in the queue", queueMonitor.QueueCount);
                 }

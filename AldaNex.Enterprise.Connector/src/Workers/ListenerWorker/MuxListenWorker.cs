@@ -125,7 +125,7 @@ namespace AldaNex.Enterprise.Connector.Workers.ListenerWorker
         //===============================================
         // CALLBACK FUNCTION - Validates the server certificate presented by the multiplexer
         private bool OnServerCertificateValidation( 
-              object ob,
+              object sender,
               X509Certificate cert, 
               X509Chain chain, 
               SslPolicyErrors errs)
@@ -135,15 +135,15 @@ namespace AldaNex.Enterprise.Connector.Workers.ListenerWorker
                 Logger.DebugFormat("\r\n**********************************   Cert Validate Start ***************************");
                 Logger.Debug(string.Format("\tSslPolicyErrors - {0}", errs));
                 Logger.DebugFormat("Verifying server certificate {0} with public key {1}", cert.Subject, cert.GetPublicKeyString());
-                Logger.DebugFormat(Helpers.sslStreamHelper.sslStreamAsString(ob as SslStream));
+                Logger.DebugFormat(Helpers.sslStreamHelper.sslStreamAsString(sender as SslStream));
                 Logger.Debug(Helpers.sslStreamHelper.certAsString(cert));
                 Logger.Debug(Helpers.sslStreamHelper.chainasstring(chain));
                 Logger.DebugFormat("**********************************   Cert Validate End   ****************************\r\n");
             }
-            catch (Exception lex)
+            catch (Exception ex)
             {
 
-                try { Logger.Error(lex); } catch { }
+                try { Logger.Error(ex); } catch { }
             }
             return !_config.ValidateSSLCertificate || errs == SslPolicyErrors.None;
         }
