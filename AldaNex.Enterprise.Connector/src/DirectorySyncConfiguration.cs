@@ -304,26 +304,12 @@ namespace AldaNex.Enterprise.Connector
             // by their contents, so equal configurations with separate sets hash alike.
             hash = HashCode.CombineHashCode(hash, obj.StaticUserAttributeNames);
             hash = HashCode.CombineHashCode(hash, obj.DeletedUserAttributeNames);
-            hash = HashCode.CombineHashCode(hash, GetSetContentHashCode(obj.CustomUserAttributeNames));
-            hash = HashCode.CombineHashCode(hash, GetSetContentHashCode(obj.TargetUserContainers));
+            hash = HashCode.CombineHashCode(hash, HashCode.GetHashCodeForOrderNoMatterCollection(obj.CustomUserAttributeNames.Select(StringComparer.OrdinalIgnoreCase.GetHashCode)));
+            hash = HashCode.CombineHashCode(hash, HashCode.GetHashCodeForOrderNoMatterCollection(obj.TargetUserContainers.Select(StringComparer.OrdinalIgnoreCase.GetHashCode)));
             hash = HashCode.CombineHashCode(hash, obj.ResolveNestedGroups);
             hash = HashCode.CombineHashCode(hash, obj.ResolveDeletedUsers);
             hash = HashCode.CombineHashCode(hash, obj.PublishUserContainers);
 
-            return hash;
-        }
-
-        private static int GetSetContentHashCode(HashSet<string> set)
-        {
-            if (set == null)
-            {
-                return 0;
-            }
-            int hash = 0;
-            foreach (string item in set.Distinct(StringComparer.OrdinalIgnoreCase))
-            {
-                hash ^= StringComparer.OrdinalIgnoreCase.GetHashCode(item);
-            }
             return hash;
         }
 

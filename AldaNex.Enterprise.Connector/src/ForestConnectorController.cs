@@ -1394,9 +1394,7 @@ namespace AldaNex.Enterprise.Connector
         {
             try
             {
-                RemoveDomainCommandHandlers(item);
                 item.ReloadConfiguration(updatedConfig); //Tell the domain to LoadUpdateConfiguration 
-                ReaddDomainCommandHandlers(item);
             } catch(Exception e) {
                 var m = "ReloadConfiguration Exception: " + e.ToString();
                 _logger.Error(m);
