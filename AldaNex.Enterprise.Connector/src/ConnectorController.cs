@@ -559,8 +559,8 @@ namespace AldaNex.Enterprise.Connector
 
         public void UpdateContainerList()
         {
-            // Nothing is sent outside Production; the list is kept until the next send.
-            if (_activeProfile == ConnectorProfile.Production)
+            // Nothing is sent outside Production or with OU publishing off; the list is kept until the next send.
+            if (_activeProfile == ConnectorProfile.Production && Config.UserSync.PublishUserContainers)
             {
                 lock (containerList)
                 {

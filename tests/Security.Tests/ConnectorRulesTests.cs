@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
@@ -73,6 +74,24 @@ namespace Security.Tests
             Assert.True(config.Workers.IsUserSyncEnabled);
             Assert.False(config.IdentityProvider.IsEnabled);
             Assert.Equal(new[] { "TEST.ALDANEX.LAN" }, config.ForestService.IncludeDomains.Cast<string>());
+
+            var forced = ConfigurationReply.Parse(CloudConfiguration().Replace("<validatessl>", "<forcefullsync>true</forcefullsync><validatessl>")
+                .Replace("</configuration>", "<publish_ous_disabled>true</publish_ous_disabled></configuration>"));
+            Assert.True(forced.ForestService.ForceSyncRegardlessOfQUeue);
+            Assert.Equal(new[] { "TEST.ALDANEX.LAN" }, forced.ForestService.IncludeDomains.Cast<string>());
+            Assert.False(forced.UserSync.PublishUserContainers);
+        }
+
+        [Fact]
+        public void A_domain_with_OU_publishing_off_sends_no_OU_list()
+        {
+            var config = new Configuration();
+            config.UserSync.PublishUserContainers = false;
+            var domain = new ConnectorController(new ForestConnectorController(new Configuration()), config);
+            typeof(ConnectorController).GetProperty("ConfigService", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(domain, new ConnectorConfigurationService(config.Connector));
+            domain.SwitchProfile(AldaNex.Enterprise.Models.ConnectorProfile.Production);
+
+            Assert.Null(Record.Exception(() => domain.UpdateContainerList()));
         }
 
         [Fact]

@@ -1,6 +1,13 @@
 using System;
 using System.DirectoryServices.Protocols;
 using System.Linq;
+using System.Threading;
+using AldaNex.Enterprise.Connector;
+using AldaNex.Enterprise.Connector.Services;
+using AldaNex.Enterprise.Connector.Workers;
+using AldaNex.Enterprise.DirectoryServices;
+using AldaNex.Enterprise.Models;
+using AldaNex.Enterprise.Repositories;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -84,6 +91,47 @@ namespace Security.Tests
                 ConnectorFixture.WaitFor(() => Kept("destroyed", d => (string)d["query"]["id"] == deletedId).Any(), "the deleted user's destroy");
                 directory.SendRequest(new DeleteRequest("CN=" + moved + ",OU=Disabled," + Base));
             }
+        }
+
+        private static DirectoryService Service()
+        {
+            return new DirectoryService(new LdapConnectionConfiguration { DnsDomainName = "test.aldanex.lan", NTDomainName = "TEST", UseServerDnsName = true, ConnectionTimeout = TimeSpan.FromSeconds(30) });
+        }
+
+        [Fact]
+        public void The_poll_workers_own_loop_queues_the_users_when_persistent_queueing_is_off()
+        {
+            var settings = AldaNex.Enterprise.Connector.Properties.Settings.Default;
+            settings["QueueSyncUsers"] = false;
+            try
+            {
+                var config = new Configuration();
+                config.DirectoryService.BaseDN = Base;
+                config.UserSync.TargetUserContainers.Add("OU=Sales," + Base);
+                var queue = new SafeSyncUserAccountQueue(1000);
+                using var directory = Service();
+                var worker = new DirectorySyncPollWorker(null, config, directory, new ConnectorEventService(config.Connector),
+                    new SafeSyncUserAccountRepository(), queue, new SafeGroupRepository(), new AutoResetEvent(false));
+
+                worker.OneLoop(new AutoResetEvent(false));
+
+                Assert.Contains(queue, e => e.Entry.Account.DistinguishedName == "CN=Bob Berg,OU=Sales," + Base);
+            }
+            finally
+            {
+                settings["QueueSyncUsers"] = true;
+            }
+        }
+
+        [Fact]
+        public void A_page_the_directory_refuses_throws_its_error_when_there_is_no_reconnect()
+        {
+            using var directory = Service();
+            // The change notification control takes only (objectClass=*), so the DC refuses this page.
+            var notification = new DirectoryControl("1.2.840.113556.1.4.528", null, true, true);
+
+            Assert.Throws<InvalidConnectionStateException>(() =>
+                directory.LazyPageSearch(Base, "(objectClass=user)", SearchScope.Subtree, new[] { "cn" }, controls: new[] { notification }).ToList());
         }
 
         [Fact]

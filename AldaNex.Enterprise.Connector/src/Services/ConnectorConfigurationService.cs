@@ -440,15 +440,13 @@ namespace AldaNex.Enterprise.Connector.Services
 							config.ForestService.ForceSyncRegardlessOfQUeue = Convert.ToBoolean(forcefullsync.GetNonEmptyInnerTextOrDefault("False"));
 						}
 
-						// Reads the same forcefullsync node as the block above, so
-						// RepoSizeMultiplierFilter is parsed from that boolean text;
-						// Convert.ToInt16 throws on "true" or "false", which jumps to the outer
-						// catch and skips every setting after this point, including OU publishing
-						// and the log-upload filters.
+						// Reads the same forcefullsync node as the block above; its boolean text is
+						// no number, so RepoSizeMultiplierFilter then keeps its setting.
 						var logMultiplier = doc.SelectSingleNode("/configuration/forest/forcefullsync");
-						if (logMultiplier != null)
+						short multiplier;
+						if (logMultiplier != null && Int16.TryParse(logMultiplier.GetNonEmptyInnerTextOrDefault("2"), out multiplier))
 						{
-							config.ForestService.RepoSizeMultiplierFilter = Convert.ToInt16(logMultiplier.GetNonEmptyInnerTextOrDefault("2"));
+							config.ForestService.RepoSizeMultiplierFilter = multiplier;
 						}
 
 						var forestdiscovery = doc.SelectSingleNode("/configuration/forest/discovery");
@@ -483,7 +481,7 @@ namespace AldaNex.Enterprise.Connector.Services
 
 						if (publishOUsNode != null)
 						{
-							config.UserSync.PublishUserContainers = Convert.ToBoolean(publishOUsNode.GetNonEmptyInnerTextOrDefault("true"));
+							config.UserSync.PublishUserContainers = !Convert.ToBoolean(publishOUsNode.GetNonEmptyInnerTextOrDefault("false"));
 						}
 
 

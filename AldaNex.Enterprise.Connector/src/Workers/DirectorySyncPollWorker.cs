@@ -182,8 +182,9 @@ namespace AldaNex.Enterprise.Connector.Workers
         }
 
         /// <summary>
-        /// Decides per entry whether anything needs to sync. When QueueSyncUsers is set the entry
-        /// goes to the persistent queue; otherwise it is buffered in lst and the batch overload
+        /// Decides per entry whether anything needs to sync. When QueueSyncUsers is set, or no
+        /// processor is given (the worker's own loop), the entry goes to the persistent queue;
+        /// otherwise it is buffered in lst and the batch overload
         /// flushes it once throughput is reached. Entries with no change are dropped, and entries
         /// with a missing manager are dropped with a warning.
         /// </summary>
@@ -192,7 +193,7 @@ namespace AldaNex.Enterprise.Connector.Workers
             bool errMissingManager = false;
             if (item.Entry.DoesUserNeedToSync(item.Operation, _userRepository, _config, out errMissingManager))
             {
-                if (_config.QueueSyncUsers)
+                if (_config.QueueSyncUsers || syncQueueEntryProcessor == null)
                 {
                     Logger.InfoFormat("Queue Sync User: [{0}] on [{1}]", item.Entry, searchRootDN);
                     _userQueue.Enqueue(searchRootDN, item.Entry, item.Operation);

@@ -821,6 +821,7 @@ namespace AldaNex.Enterprise.DirectoryServices {
                         DirectoryService._logger.Info("Attempting Directory Query Retry After Reconnect");
                         searchResponse = this.GetResponse<SearchResponse>(searchRequest);
                     }
+                    else throw;
                 }
                 catch (Exception) {
                     pageTimer.Stop(); AddQueueTime(pageTimer.ElapsedMilliseconds); logPageTimeQueue(pageCount);
